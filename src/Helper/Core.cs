@@ -5,6 +5,7 @@ using ScheduleOne.DevUtilities;
 using ScheduleOne.Map;
 using ScheduleOne.NPCs;
 using S1API.Quests;
+using Constants = S1API.Quests.Constants;
 using bigpimpin.Messaging;
 using bigpimpin.Quests;
 using bigpimpin.NPC;

@@ -25,7 +25,7 @@ namespace bigpimpin.Helper
 
                 var pick = WindowForDesiredStart(desiredHour);
 
-                if (tier.HasValue && (tier.Value == EscortTier.Middle || tier.Value == EscortTier.Madam)
+                if (tier.HasValue && (tier.Value == EscortTier.Street || tier.Value == EscortTier.Madam)
                     && ModConfig.EscortSleepEnabled)
                 {
                     int wake = ClampHour(ModConfig.EscortSleepUntilHour);

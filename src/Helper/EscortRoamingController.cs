@@ -110,7 +110,7 @@ internal static class EscortRoamingController
                 TierStandPoint sp = def.Tiers[s];
                 if (sp == null) continue;
                 // Only these four tiers roam; stand points for other tiers are ignored.
-                if (sp.Tier != EscortTier.Wax && sp.Tier != EscortTier.Madam
+                if (sp.Tier != EscortTier.Street && sp.Tier != EscortTier.Madam
                     && sp.Tier != EscortTier.Executive && sp.Tier != EscortTier.Presidential) continue;
 
                 EscortInstance inst = ShowroomEscorts.Get(def.LocationId, sp.Tier);
@@ -179,7 +179,7 @@ internal static class EscortRoamingController
 
             // Suppress conditions inside the per-plan loop so a sudden active reservation
             // drops the escort back to Idle without throwing the rest of the plans off.
-            if ((p.Tier == EscortTier.Wax || p.Tier == EscortTier.Madam) && EscortSleepSchedule.IsSleeping(p.Tier))
+            if ((p.Tier == EscortTier.Street || p.Tier == EscortTier.Madam) && EscortSleepSchedule.IsSleeping(p.Tier))
             {
                 // Sleeping escort: head home and stay parked.
                 AbortAndReturn(p, force: false);

@@ -5,14 +5,14 @@ namespace bigpimpin.Helper
     internal static class EscortSleepSchedule
     {
         /// <summary>
-        /// Only Middle and Madam tiers sleep. With sleep 22 and wake 6 the window wraps midnight:
+        /// Only Street and Madam tiers sleep. With sleep 22 and wake 6 the window wraps midnight:
         /// hours 22, 23 and 0 to 5 are asleep, and 6 is awake. Equal hours turn sleep off.
         /// </summary>
         public static bool IsSleeping(EscortTier tier)
         {
             if (!ModConfig.EscortSleepEnabled)
                 return false;
-            if (tier != EscortTier.Middle && tier != EscortTier.Madam)
+            if (tier != EscortTier.Street && tier != EscortTier.Madam)
                 return false;
 
             int wake = ClampHour(ModConfig.EscortSleepUntilHour);

@@ -156,9 +156,9 @@ namespace bigpimpin.Helper
                 BigPimpMessaging.SendEscortMessageExternal(
                     tier,
                     EscortReminderTexts.PermanentLeaveEscortGoodbye(tier));
-                // Passes persistent: true, unlike the punched-away re-offer, which uses the
+                // Passes announceOffer: true, unlike the punched-away re-offer, which uses the
                 // default.
-                BigPimpMessaging.NotifyTierLeftReoffer(tier, persistent: true);
+                BigPimpMessaging.NotifyTierLeftReoffer(tier, announceOffer: true);
                 try { BigPimpinSaveData.Instance?.PushNow(); } catch { }
             }
             catch (Exception ex) { BPLog.DebugWarn("[bigpimpin] EscortStockReminders.HandlePermanentLeave: " + ex.Message); }

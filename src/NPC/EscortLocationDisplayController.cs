@@ -314,7 +314,7 @@ namespace bigpimpin.NPC
                     try { spawnPos = bigpimpin.Helper.BrothelDoorHelper.GetApproachPoint(); }
                     catch { spawnPos = tier.Position; }
                 }
-                var lease = EscortNPCRegistry.ShowAt(escort, spawnPos, tier.Yaw, definition.LocationId, makeInteractable: true);
+                var lease = EscortNPCRegistry.ShowAt(escort, spawnPos, tier.Yaw, definition.LocationId, smokingIdle: true);
                 if (lease == null)
                 {
                     if (_quietShowAtNullKeys.Add(key))

@@ -19,6 +19,8 @@ using bigpimpin.Helper;
 
 namespace bigpimpin.Patches
 {
+    using NPC = ScheduleOne.NPCs.NPC;
+
     /// <summary>
     /// Blackmail rewards: business discount, and applying leverage against
     /// police searches and curfew enforcement.

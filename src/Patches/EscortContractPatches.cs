@@ -489,11 +489,9 @@ internal static class EscortContractPatches
         {
         }
 
-        // Per-tier payout — only when a non-vanilla payout scheme is active. In the default 50/50
-        // mode the vanilla cash handover remains the source of truth.
+        // Per-tier payout, through the payout method the settings choose.
         if (!suppressCashPayout &&
             contractPayment > 0f &&
-            ModConfig.GetActivePayout() != PayoutScheme.Vanilla5050Split &&
             TryGetContractTier(contract, out EscortTier payoutTier))
         {
             DailyPayoutManager.DispatchPayout(
@@ -502,8 +500,6 @@ internal static class EscortContractPatches
                 payoutTier);
             // Once the per-tier payout is dispatched the flag is forced on, so the later
             // CompleteVirtualEscortHandover finalizes with a payment of 0 and the fee is not paid
-            // twice. In the Vanilla5050Split scheme this block is skipped and vanilla finalization
-            // carries the cash.
             suppressCashPayout = true;
         }
 

@@ -8,7 +8,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using bigpimpin.Products;
-using bigpimpin.Runtime;
 
 namespace bigpimpin.Patches
 {

@@ -5,7 +5,6 @@ using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using bigpimpin.Messaging;
 using bigpimpin.NPC;
-using bigpimpin.Vendors;
 using MelonLoader;
 using S1API.Entities;
 using S1API.Internal.Utils;

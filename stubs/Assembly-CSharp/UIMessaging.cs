@@ -1,0 +1,384 @@
+// Stand-in for the game's ScheduleOne.Messaging and ScheduleOne.UI.Phone.Messages namespaces (Assembly-CSharp).
+using System;
+using System.Collections.Generic;
+using ScheduleOne.DevUtilities;
+using ScheduleOne.Messaging;
+using ScheduleOne.NPCs;
+using ScheduleOne.UI.Phone;
+using ScheduleOne.UI.Phone.Messages;
+using UnityEngine;
+using UnityEngine.UI;
+
+namespace ScheduleOne.Messaging
+{
+    public enum EConversationCategory { Customer, Dealer, Supplier, Other }
+
+    public partial class Message
+    {
+        public enum ESenderType { Player, Other }
+
+        public string text;
+        public ESenderType sender;
+        public bool endOfGroup;
+        public int messageId;
+
+        public Message() { }
+
+        public Message(string _text, ESenderType _type, bool _endOfChain = false, int _messageId = -1)
+        {
+            text = _text;
+            sender = _type;
+            endOfGroup = _endOfChain;
+            messageId = _messageId;
+        }
+    }
+
+    // A reply the player can send at any time (a button under the conversation).
+    public partial class SendableMessage
+    {
+        public string Text;
+        public Action onSent;
+        public MSGConversation conversation;
+
+        public void Send()
+        {
+            if (conversation != null) conversation.SendMessage(new Message(Text, Message.ESenderType.Player, true, -1), false, true);
+            onSent?.Invoke();
+        }
+    }
+
+    // A reply offered once, in answer to a message (cleared when chosen).
+    public partial class Response
+    {
+        public string text;
+        public string label;
+        public Action callback;
+        public bool disableDefaultResponseBehaviour;
+
+        public Response() { }
+
+        public Response(string _text, string _label, Action _callback = null, bool _disableDefaultResponseBehaviour = false)
+        {
+            text = _text;
+            label = _label;
+            callback = _callback;
+            disableDefaultResponseBehaviour = _disableDefaultResponseBehaviour;
+        }
+    }
+
+    public partial class MSGConversation
+    {
+        public string contactName;
+        public NPC sender;
+        public List<Message> messageHistory = new List<Message>();
+        public List<SendableMessage> Sendables = new List<SendableMessage>();
+        public List<Response> currentResponses = new List<Response>();
+        public List<EConversationCategory> Categories = new List<EConversationCategory>();
+        public List<RectTransform> responseRects = new List<RectTransform>();
+        public List<RectTransform> messageBubbles = new List<RectTransform>();
+
+        public RectTransform entry;
+        public RectTransform container;
+        public RectTransform bubbleContainer;
+        public RectTransform responseContainer;
+        public MessageSenderInterface senderInterface;
+        public Text entryPreviewText;
+
+        public bool IsSenderKnown { get; protected set; } = true;
+        public bool EntryVisible { get; protected set; } = true;
+        public bool HasChanged;
+        public bool read = true;
+        public bool isOpen;
+        public string PreviewText { get; protected set; } = string.Empty;
+
+        public Action<Message> onMessageRendered;
+        public Action onResponsesShown;
+
+        public MSGConversation(NPC _npc, string _contactName)
+        {
+            sender = _npc;
+            contactName = _contactName;
+            MessagesApp.Conversations.Add(this);
+        }
+
+        public void EnsureUIExists()
+        {
+            if (entry != null) return;
+            CreateUI();
+        }
+
+        protected void CreateUI()
+        {
+            entry = NewRect("MessagingEntry", null);
+            RectTransform iconMask = NewRect("IconMask", entry);
+            NewRect("Icon", iconMask).gameObject.AddComponent<Image>();
+            RectTransform badge = NewRect("Category", entry);
+            badge.gameObject.AddComponent<Image>();
+            NewRect("Label", badge).gameObject.AddComponent<Text>().text = CategoryLetter();
+            NewRect("Name", entry).gameObject.AddComponent<Text>().text = contactName;
+            entryPreviewText = NewRect("Preview", entry).gameObject.AddComponent<Text>();
+
+            container = NewRect("MessageApp_Template_(Clone)", null);
+            RectTransform containerMask = NewRect("IconMask", container);
+            NewRect("Icon", containerMask).gameObject.AddComponent<Image>();
+            bubbleContainer = NewRect("Bubbles", container);
+            responseContainer = NewRect("Responses", container);
+            senderInterface = NewRect("SenderInterface", container).gameObject.AddComponent<MessageSenderInterface>();
+            senderInterface.conversation = this;
+
+            MessagesApp app = PlayerSingleton<MessagesApp>.Instance ?? UnityEngine.Object.FindObjectOfType<MessagesApp>();
+            if (app != null) app.CreateConversationUI(this, entry, container);
+            foreach (var message in messageHistory) RenderMessage(message);
+            senderInterface.UpdateSendables();
+            RefreshPreviewText();
+        }
+
+        private static RectTransform NewRect(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            return (RectTransform)go.transform;
+        }
+
+        private string CategoryLetter()
+        {
+            if (Categories.Contains(EConversationCategory.Supplier)) return "S";
+            if (Categories.Contains(EConversationCategory.Dealer)) return "D";
+            if (Categories.Contains(EConversationCategory.Customer)) return "C";
+            return string.Empty;
+        }
+
+        public void SetCategories(List<EConversationCategory> categories)
+        {
+            Categories = categories ?? new List<EConversationCategory>();
+        }
+
+        public void SetIsKnown(bool known)
+        {
+            IsSenderKnown = known;
+        }
+
+        public void SetEntryVisibility(bool visible)
+        {
+            EntryVisible = visible;
+            if (entry != null) entry.gameObject.SetActive(visible);
+        }
+
+        public void MoveToTop()
+        {
+            MessagesApp.Conversations.Remove(this);
+            MessagesApp.Conversations.Insert(0, this);
+            if (entry != null) entry.SetAsFirstSibling();
+        }
+
+        public void RefreshPreviewText()
+        {
+            PreviewText = messageHistory.Count > 0 ? messageHistory[messageHistory.Count - 1].text : string.Empty;
+            if (entryPreviewText != null) entryPreviewText.text = PreviewText;
+        }
+
+        public void SendMessage(Message message, bool notify = true, bool network = true)
+        {
+            if (message == null) return;
+            messageHistory.Add(message);
+            HasChanged = true;
+            if (message.sender == Message.ESenderType.Other && !isOpen) read = false;
+            RenderMessage(message);
+            RefreshPreviewText();
+            if (notify && message.sender == Message.ESenderType.Other)
+            {
+                var notifications = Singleton<ScheduleOne.UI.NotificationsManager>.Instance;
+                if (notifications != null) notifications.SendNotification(contactName, message.text, sender != null ? sender.MugshotSprite : null, 5f, true);
+            }
+        }
+
+        public void RenderMessage(Message message)
+        {
+            if (bubbleContainer == null) return;
+            GameObject bubble = new GameObject("Bubble_" + message.sender, typeof(RectTransform));
+            bubble.transform.SetParent(bubbleContainer, false);
+            bubble.AddComponent<Text>().text = message.text;
+            messageBubbles.Add((RectTransform)bubble.transform);
+            onMessageRendered?.Invoke(message);
+        }
+
+        public SendableMessage CreateSendableMessage(string text)
+        {
+            var sendable = new SendableMessage { Text = text, conversation = this };
+            Sendables.Add(sendable);
+            if (senderInterface != null) senderInterface.UpdateSendables();
+            return sendable;
+        }
+
+        public void SendableChosen(SendableMessage sendable)
+        {
+            if (sendable == null || !Sendables.Contains(sendable)) return;
+            sendable.Send();
+        }
+
+        public void ShowResponses(List<Response> responses, float showResponseDelay = 0f, bool network = true)
+        {
+            ClearResponses(false);
+            currentResponses = responses ?? new List<Response>();
+            if (responseContainer != null)
+            {
+                foreach (var response in currentResponses)
+                {
+                    GameObject go = new GameObject("Response_" + response.label, typeof(RectTransform));
+                    go.transform.SetParent(responseContainer, false);
+                    go.AddComponent<Text>().text = response.text;
+                    responseRects.Add((RectTransform)go.transform);
+                }
+            }
+            SetResponseContainerVisible(currentResponses.Count > 0);
+            onResponsesShown?.Invoke();
+        }
+
+        public void ResponseChosen(Response response, bool network = true)
+        {
+            if (response == null || !currentResponses.Contains(response)) return;
+            if (!response.disableDefaultResponseBehaviour)
+                SendMessage(new Message(response.text, Message.ESenderType.Player, true, -1), false, network);
+            ClearResponses(network);
+            response.callback?.Invoke();
+        }
+
+        public void ClearResponses(bool network = false)
+        {
+            foreach (var rect in responseRects) if (rect != null) UnityEngine.Object.Destroy(rect.gameObject);
+            responseRects.Clear();
+            currentResponses = new List<Response>();
+            SetResponseContainerVisible(false);
+        }
+
+        public void SetResponseContainerVisible(bool visible)
+        {
+            if (responseContainer != null) responseContainer.gameObject.SetActive(visible);
+        }
+
+        public void SetOpen(bool open)
+        {
+            isOpen = open;
+            if (open) read = true;
+            if (container != null) container.gameObject.SetActive(open);
+        }
+    }
+}
+
+namespace ScheduleOne.UI.Phone.Messages
+{
+    public partial class MessageBubble : MonoBehaviour
+    {
+        public string text;
+    }
+
+    // Shows a conversation's sendable messages as buttons.
+    public partial class MessageSenderInterface : MonoBehaviour
+    {
+        public MSGConversation conversation;
+        public List<MessageBubble> sendableBubbles = new List<MessageBubble>();
+        public Dictionary<MessageBubble, SendableMessage> sendableMap = new Dictionary<MessageBubble, SendableMessage>();
+        public List<MessageBubble> bubbleUISelectables = new List<MessageBubble>();
+
+        public void UpdateSendables()
+        {
+            foreach (var bubble in sendableBubbles) if (bubble != null) Destroy(bubble.gameObject);
+            sendableBubbles.Clear();
+            sendableMap.Clear();
+            bubbleUISelectables.Clear();
+            if (conversation == null) return;
+            foreach (var sendable in conversation.Sendables)
+            {
+                GameObject go = new GameObject("Sendable", typeof(RectTransform));
+                go.transform.SetParent(transform, false);
+                MessageBubble bubble = go.AddComponent<MessageBubble>();
+                bubble.text = sendable.Text;
+                sendableBubbles.Add(bubble);
+                sendableMap[bubble] = sendable;
+                bubbleUISelectables.Add(bubble);
+            }
+        }
+    }
+
+    public partial class MessagesApp : App<MessagesApp>
+    {
+        public partial class CategoryInfo
+        {
+            public EConversationCategory Category;
+            public string Name;
+            public Color Color;
+        }
+
+        public static List<MSGConversation> Conversations = new List<MSGConversation>();
+
+        public List<CategoryInfo> categoryInfos = new List<CategoryInfo>
+        {
+            new CategoryInfo { Category = EConversationCategory.Customer, Name = "Customer", Color = new Color(0.3f, 0.6f, 1f) },
+            new CategoryInfo { Category = EConversationCategory.Dealer, Name = "Dealer", Color = new Color(0.4f, 0.8f, 0.4f) },
+            new CategoryInfo { Category = EConversationCategory.Supplier, Name = "Supplier", Color = new Color(0.9f, 0.4f, 0.3f) },
+            new CategoryInfo { Category = EConversationCategory.Other, Name = "Other", Color = Color.white }
+        };
+
+        public RectTransform conversationEntryContainer;
+        public RectTransform conversationContainer;
+        public RectTransform iconContainerRect;
+        public Image iconImage;
+        public MSGConversation currentConversation;
+
+        public override void Awake()
+        {
+            base.Awake();
+            if (conversationEntryContainer == null) conversationEntryContainer = NewChild("EntryContainer");
+            if (conversationContainer == null) conversationContainer = NewChild("ConversationContainer");
+            if (iconContainerRect == null) iconContainerRect = NewChild("IconContainer");
+            if (iconImage == null)
+            {
+                RectTransform mask = NewChild("IconMask", iconContainerRect);
+                iconImage = NewChild("Icon", mask).gameObject.AddComponent<Image>();
+            }
+        }
+
+        private RectTransform NewChild(string name, Transform parent = null)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            go.transform.SetParent(parent != null ? parent : transform, false);
+            return (RectTransform)go.transform;
+        }
+
+        public CategoryInfo GetCategoryInfo(EConversationCategory category)
+        {
+            foreach (var info in categoryInfos) if (info.Category == category) return info;
+            return null;
+        }
+
+        public void CreateConversationUI(MSGConversation c, RectTransform entry, RectTransform container)
+        {
+            if (entry != null) entry.SetParent(conversationEntryContainer, false);
+            if (container != null)
+            {
+                container.SetParent(conversationContainer, false);
+                container.gameObject.SetActive(false);
+            }
+            Sprite mugshot = c != null && c.sender != null ? c.sender.MugshotSprite : null;
+            if (entry != null) SetIcon(entry, mugshot);
+            if (container != null) SetIcon(container, mugshot);
+        }
+
+        private static void SetIcon(RectTransform rect, Sprite sprite)
+        {
+            Transform icon = rect.Find("IconMask/Icon");
+            Image image = icon != null ? icon.GetComponent<Image>() : null;
+            if (image != null) image.sprite = sprite;
+        }
+
+        public void SetCurrentConversation(MSGConversation conversation)
+        {
+            if (currentConversation != null && currentConversation != conversation) currentConversation.SetOpen(false);
+            currentConversation = conversation;
+            if (conversation == null) return;
+            conversation.EnsureUIExists();
+            conversation.SetOpen(true);
+            if (iconImage != null && conversation.sender != null) iconImage.sprite = conversation.sender.MugshotSprite;
+        }
+    }
+}
