@@ -1,3 +1,5 @@
+[assembly: MelonLoader.MelonInfo(typeof(bigpimpin.bigpimpinMod), "BigPimpin", "1.0.0", "bigpimpin")]
+
 namespace bigpimpin;
 
 using Clients;

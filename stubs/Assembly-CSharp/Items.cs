@@ -242,6 +242,12 @@ namespace ScheduleOne.Product
         public List<ProductDefinition> AllProducts = new List<ProductDefinition>();
         public Dictionary<ProductDefinition, float> ProductPrices = new Dictionary<ProductDefinition, float>();
 
+        public override void Awake()
+        {
+            base.Awake();
+            ResetProductLists();
+        }
+
         public void ResetProductLists()
         {
             DiscoveredProducts = new List<ProductDefinition>();

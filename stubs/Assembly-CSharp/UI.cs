@@ -104,7 +104,7 @@ namespace ScheduleOne.UI
             return item.Definition.BasePurchasePrice * item.Quantity * ValueMultiplier;
         }
 
-        public float GetTotalValue()
+        public float GetOfferTotal()
         {
             float total = 0f;
             foreach (var item in SelectedItems) total += GetItemValue(item);
@@ -168,14 +168,16 @@ namespace ScheduleOne.UI.Shop
 
         public void ClearCart() => cartDictionary.Clear();
 
-        public float GetTotalCost()
+        public float GetTotalCost() => SumListings();
+
+        public int GetRoundedCost() => Mathf.CeilToInt(SumListings());
+
+        private float SumListings()
         {
             float total = 0f;
             foreach (var kv in cartDictionary) total += kv.Key.Price * kv.Value;
             return total;
         }
-
-        public int GetRoundedCost() => Mathf.CeilToInt(GetTotalCost());
     }
 }
 

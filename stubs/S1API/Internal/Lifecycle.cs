@@ -92,18 +92,11 @@ namespace S1API.Internal
             S1API.Quests.QuestManager.SaveAll(Path.Combine(folder, "Modded", "Quests"));
         }
 
-        // Host: call after loading a save (or starting a new game) in Main: restores quests, then each Saveable
+        // Host: call after loading a save (or starting a new game) in Main: restores quests, then each registered Saveable
         // gets its fields and OnLoaded, or OnCreated where the save has none.
         public static void LoadAll(string folder)
         {
             S1API.Quests.QuestManager.LoadAll(Path.Combine(folder ?? "", "Modded", "Quests"));
-            foreach (var type in ReflectionUtils.GetDerivedClasses<Saveable>())
-            {
-                if (typeof(S1NPC).IsAssignableFrom(type) || typeof(S1API.Quests.Quest).IsAssignableFrom(type)) continue;
-                if (Saveable.Registered.ContainsKey(type)) continue;
-                try { Activator.CreateInstance(type, true); }
-                catch (Exception ex) { Log.Warning($"Creating {type.Name} failed: {(ex.InnerException ?? ex).Message}"); }
-            }
             foreach (var saveable in Saveable.Registered.Values.ToList())
             {
                 string dir = folder == null ? null : Path.Combine(folder, "Modded", "Saveables", saveable.GetType().Name);

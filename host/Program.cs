@@ -1,0 +1,22 @@
+// The host's start: `dotnet run --project host [-- [--data DIR] [script]]` reads the player's commands
+// from the script file or standard input, one a line, and prints what the player would see.
+using BigPimpinHost;
+
+string dataDir = Path.Combine(Directory.GetCurrentDirectory(), "hostdata");
+string script = null;
+for (int i = 0; i < args.Length; i++)
+{
+    if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
+    else script = args[i];
+}
+
+var session = new HostSession(dataDir);
+session.Start();
+TextReader input = script != null ? new StreamReader(script) : Console.In;
+string line;
+while ((line = input.ReadLine()) != null)
+{
+    if (line.Trim() == "quit") break;
+    session.Execute(line);
+}
+session.Quit();
