@@ -156,7 +156,8 @@ namespace UnityEngine
         public float length { get; set; } = 1f;
         public float frameRate { get; set; } = 60f;
         public bool legacy { get; set; } = true;
-        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { }
+        public Dictionary<(string path, Type type, string property), AnimationCurve> curves { get; } = new Dictionary<(string path, Type type, string property), AnimationCurve>();
+        public void SetCurve(string relativePath, Type type, string propertyName, AnimationCurve curve) { if (curve == null) curves.Remove((relativePath, type, propertyName)); else curves[(relativePath, type, propertyName)] = curve; }
     }
 
     public sealed partial class AnimationState
