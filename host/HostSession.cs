@@ -205,7 +205,7 @@ public partial class HostSession
     {
         Vector3 p = npc.transform.position;
         string line = $"{npc.ID} '{npc.FullName}' at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0})"
-            + (npc.gameObject.activeInHierarchy && npc.IsVisible ? " visible" : " hidden");
+            + (npc.gameObject.activeInHierarchy && npc.IsVisible && BodyShown(npc) ? " visible" : " hidden");
         foreach (var detail in NpcDetails)
         {
             string part = detail(npc);

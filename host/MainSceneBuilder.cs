@@ -39,7 +39,8 @@ public static class MainSceneBuilder
     public static void Build()
     {
         var managers = new GameObject("Managers");
-        managers.AddComponent<Registry>();
+        // The item registry outlives scene loads, as the game's does (the mod registers its products once).
+        if (Singleton<Registry>.Instance == null) UnityEngine.Object.DontDestroyOnLoad(new GameObject("Registry").AddComponent<Registry>());
         managers.AddComponent<Map>().RegionCenters = new Dictionary<EMapRegion, Vector3>
         {
             { EMapRegion.Northtown, new Vector3(-20f, 0f, 80f) },
@@ -99,7 +100,7 @@ public static class MainSceneBuilder
         registry.AddToRegistry(baggie);
         coke.ValidPackaging = new[] { baggie };
         weed.ValidPackaging = new[] { baggie };
-        var cash = ScriptableObject.CreateInstance<ItemDefinition>();
+        var cash = ScriptableObject.CreateInstance<CashDefinition>();
         cash.ID = "cash";
         cash.Name = "Cash";
         cash.StackLimit = 1;

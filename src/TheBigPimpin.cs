@@ -128,7 +128,10 @@ public class bigpimpinMod : MelonMod
             try { Helper.StashNetSync.Reset(); } catch { }
             try { Helper.PunchNetSync.Reset(); } catch { }
             try { Helper.BigPimpMapPoiController.ResetForSceneReload(); } catch { }
+            try { BigPimpMessaging.Initialize(); } catch { }
             try { Helper.WorldPoiScanner.ResetForSceneReload(); } catch { }
+            try { NPC.EscortSmokingBootstrap.ResetForSceneReload(); } catch { }
+            try { NPC.EscortSmokingBootstrap.EnsureStarted(); } catch { }
             try
             {
                 BrothelMusicController.OnSceneLoaded();
@@ -311,8 +314,10 @@ public class bigpimpinMod : MelonMod
             catch { }
 
             // Hand mission/dump drops over after the vanilla collect sequence...
-            try { NPC.EscortDealerCollectHook.Tick(); } catch { }
+            // The stash listener is added first, so it still sees pending cash and leaves the
+            // collect listener to take it.
             try { NPC.EscortMobileInventoryHook.Tick(); } catch { }
+            try { NPC.EscortDealerCollectHook.Tick(); } catch { }
             try { NPC.EscortInventoryManager.TickDrainStashCoke(Time.deltaTime); } catch { }
 
             // Ready only when delivery locations are ensured and at least one product is

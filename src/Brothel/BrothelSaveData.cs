@@ -226,6 +226,7 @@ namespace bigpimpin.Brothel
             try { bigpimpin.Brothel.EscortCashBuckets.Reset(); } catch { }
             try { EscortContractService.ResetForSceneReload(); } catch { }
             try { EscortInventoryManager.LoadFromSave(null); } catch { }
+            try { Products.EscortProductRegistry.LoadListedState(null); } catch { }
             try { Products.EscortProductRegistry.ReapplyVisibility(); } catch { }
         }
     }

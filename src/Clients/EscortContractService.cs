@@ -219,6 +219,10 @@ namespace bigpimpin.Clients
 
                 EscortContractPatches.PrepareEscortContract(contractInfo, customer);
                 customer.OfferContract(contractInfo);
+                // An offer the gate refused leaves the customer without a date: drop the mapping,
+                // or the tier stays busy.
+                if (!string.IsNullOrWhiteSpace(customerId) && !EscortContractPatches.ContainsEscortProductPublic(customer.CurrentContract?.ProductList))
+                    ClearEscortForCustomer(customerId);
                 return true;
             }
             catch { return false; }
@@ -303,7 +307,8 @@ namespace bigpimpin.Clients
             // The timeout only starts running once the initial delay has elapsed.
             if (_restoreInitialDelay > 0f)
             {
-                _restoreInitialDelay -= deltaTime;
+                // Stops at 0: below 0 would read as idle and the restore would never run.
+                _restoreInitialDelay = Mathf.Max(0f, _restoreInitialDelay - deltaTime);
                 return;
             }
 

@@ -233,8 +233,8 @@ internal static class EscortRoamingController
                 }
                 p.TargetType = target.Type;
                 BPLog.Trace("roam", $"Idle->Walking escort='{p.Escort?.Name}' tier={p.Tier} target={target.Position} type={target.Type} dist={Vector3.Distance(npc.transform.position, target.Position):0.0}m");
-                BeginWalk(p, npc, target.Position);
-                p.State = RoamState.Walking;
+                if (BeginWalk(p, npc, target.Position))
+                    p.State = RoamState.Walking;
                 break;
             }
 
@@ -253,8 +253,8 @@ internal static class EscortRoamingController
                 else if (now >= p.WalkDeadlineAt)
                 {
                     BPLog.TraceWarn("navmesh", $"walk timeout escort='{p.Escort?.Name}' tier={p.Tier} state=Walking target={p.Target} pos={npc.transform.position} deadline-budget-exhausted -> Returning");
-                    BeginWalk(p, npc, p.StandPos);
-                    p.State = RoamState.Returning;
+                    if (BeginWalk(p, npc, p.StandPos))
+                        p.State = RoamState.Returning;
                 }
                 else ReissueIfStalled(p, npc, now);
                 break;
@@ -266,8 +266,8 @@ internal static class EscortRoamingController
                 BPLog.Trace("roam", $"AtPOI->Returning escort='{p.Escort?.Name}' tier={p.Tier} home={p.StandPos}");
                 // The POI idle is ended before BeginWalk calls PrepareForWalk for the walk home.
                 EndPoiAction(p);
-                BeginWalk(p, npc, p.StandPos);
-                p.State = RoamState.Returning;
+                if (BeginWalk(p, npc, p.StandPos))
+                    p.State = RoamState.Returning;
                 break;
             }
 
@@ -357,13 +357,13 @@ internal static class EscortRoamingController
         // re-issued when stalled.
         if (p.State != RoamState.Returning)
         {
-            BeginWalk(p, npc, p.StandPos);
-            p.State = RoamState.Returning;
+            if (BeginWalk(p, npc, p.StandPos))
+                p.State = RoamState.Returning;
         }
         else ReissueIfStalled(p, npc, Time.time);
     }
 
-    private static void BeginWalk(Plan p, NPC npc, UnityEngine.Vector3 target)
+    private static bool BeginWalk(Plan p, NPC npc, UnityEngine.Vector3 target)
     {
         // Gracefully degrade on NavMesh failures: if SamplePosition misses we DON'T snap the
         // escort back to Idle — we keep the raw target, push the reissue forward by 5s and
@@ -389,7 +389,7 @@ internal static class EscortRoamingController
             p.Target = target;
             p.NextReissueAt = Time.time + 5f;
             p.WalkDeadlineAt = Time.time + MinWalkTimeout;
-            return;
+            return true;
         }
         // Reachability probe: a baked target may still have no complete path from the
         // agent's current position. Drop back to Idle and retry rather than sending the
@@ -407,7 +407,7 @@ internal static class EscortRoamingController
                     BPLog.TraceWarn("navmesh", $"CalculatePath unreachable escort='{p.Escort?.Name}' tier={p.Tier} from={npc.transform.position} to={snapped} status={status} -> abort, retry next tick");
                     p.State = RoamState.Idle;
                     p.NextStateAt = Time.time + 5f;
-                    return;
+                    return false;
                 }
             }
         }
@@ -448,6 +448,7 @@ internal static class EscortRoamingController
             }
         }
         catch (Exception ex) { BPLog.TraceWarn("navmesh", $"BeginWalk Movement exception escort='{p.Escort?.Name}': {ex.Message}"); }
+        return true;
     }
 
     private static void ReissueIfDue(Plan p, NPC npc, float now)

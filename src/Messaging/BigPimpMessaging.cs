@@ -762,7 +762,7 @@ namespace bigpimpin.Messaging
             // The welcome check always puts the intro back at AwaitSignUp, even when the welcome
             // is already present.
             BigPimpinIntro.CurrentStage = BigPimpinIntro.Stage.AwaitSignUp;
-            if (ConversationContainsOtherMessage(conversation, "Yo, ma man you dont know me yet"))
+            if (ConversationContainsOtherMessage(conversation, "Nelson gave me your number."))
             {
                 return;
             }
@@ -1752,11 +1752,11 @@ namespace bigpimpin.Messaging
 
                     var step = inferred;
 
-                    if (txt.StartsWith("Good shit. Hit Buy", StringComparison.Ordinal))
+                    if (txt.StartsWith("Good shit. Buy when you got the", StringComparison.Ordinal))
                         step = BigPimpinIntro.Stage.AwaitBuy;
                     else if (txt.StartsWith("Aight, I got a clean", StringComparison.Ordinal))
                         step = BigPimpinIntro.Stage.AwaitTakeIt;
-                    else if (txt.StartsWith("Yo, ma man you dont know me yet", StringComparison.Ordinal))
+                    else if (txt.StartsWith("Nelson gave me your number.", StringComparison.Ordinal))
                         step = BigPimpinIntro.Stage.AwaitSignUp;
 
                     // The stage only ever moves forward. History order therefore does not matter,

@@ -108,7 +108,10 @@ internal static class EscortDealerUnlocks
     {
         // Side effects run only when the tier was newly added.
         if (Unlock(tier))
+        {
             ApplyUnlockSideEffects(tier);
+            BigPimpinIntro.OnEscortDealerUnlocked();
+        }
     }
 
     private static void ApplyUnlockSideEffects(EscortTier tier)

@@ -436,6 +436,8 @@ internal static class EscortInventoryManager
                     if (inst == null) continue;
 
                     int qty = inst.Quantity;
+                    // Cash is saved as its balance.
+                    try { CashInstance cash = GameCompat.TryCast<CashInstance>(inst); if (cash != null) qty = Mathf.RoundToInt(cash.Balance); } catch { }
                     // Empty stacks and items without a definition ID are left out.
                     if (qty <= 0) continue;
 
@@ -498,6 +500,7 @@ internal static class EscortInventoryManager
                 try { inst = def.GetDefaultInstance(st.Quantity); }
                 catch { inst = null; }
                 if (inst == null) continue;
+                try { GameCompat.TryCast<CashInstance>(inst)?.SetBalance(st.Quantity); } catch { }
 
                 if (st.Quality >= 0)
                 {

@@ -423,6 +423,8 @@ namespace bigpimpin.NPC
             {
             }
 
+            try { lease.Slot.ActivateShowroomSchedule(); } catch (Exception) { }
+
             try
             {
                 lease.Slot.BeginSmokingIdle();

@@ -2975,9 +2975,9 @@ internal static class EscortContractPatches
                     try
                     {
                         List<ItemInstance> items = new List<ItemInstance>();
-                        // The caller is told the handover was Finalized, with no items and the
-                        // contract fee, and the screen never opens.
-                        callback(HandoverScreen.EHandoverOutcome.Finalized, items, payment);
+                        // The caller is told the handover was Finalized, with no items and no
+                        // fee (RunEscortHandover pays it out), and the screen never opens.
+                        callback(HandoverScreen.EHandoverOutcome.Finalized, items, 0f);
                     }
                     catch (Exception ex)
                     {

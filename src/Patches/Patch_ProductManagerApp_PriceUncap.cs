@@ -161,6 +161,8 @@ namespace bigpimpin.Patches
                     }
                     catch { }
                 }
+                // Tiers still gated leave the discovered list again.
+                EscortProductRegistry.ReapplyVisibility();
             }
             catch (Exception e)
             {

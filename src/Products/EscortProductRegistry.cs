@@ -11,6 +11,7 @@ using ScheduleOne;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.ItemFramework;
 using ScheduleOne.Product;
+using ScheduleOne.UI.Phone.ProductManagerApp;
 
 using UnityEngine;
 
@@ -131,11 +132,11 @@ namespace bigpimpin.Products
                 Register(EscortTier.Executive, "bp_escort_exec", "Executive Date", 1500, template);
                 Register(EscortTier.Presidential, "bp_escort_pres", "Presidential Date", 2500, template);
 
-                // This only adds the products and restores stored listing. It does not apply the
-                // activation or unlock gate.
+                // Adds the products and restores stored listing, then applies the activation and
+                // unlock gate.
                 foreach (ProductDefinition def in _byTier.Values)
                 {
-                    if (def != null) SyncWithProductManager(def);
+                    if (def != null) { SyncWithProductManager(def); ApplyTierVisibilityGate(def); }
                 }
             }
             catch (Exception ex)
@@ -608,9 +609,9 @@ namespace bigpimpin.Products
 
                     SyncWithProductManager(def);
 
-                    // Lists every unlocked tier that is not listed on each pass. An unlisted tier
-                    // is therefore relisted while it stays unlocked.
-                    if (BigPimpinIntro.IsActivated() && IsTierUnlocked(def) && !IsListed(def))
+                    // Lists an unlocked tier that has no stored listing yet, so a tier the player
+                    // unlisted stays unlisted.
+                    if (BigPimpinIntro.IsActivated() && IsTierUnlocked(def) && !_listedById.ContainsKey(def.ID))
                         SetListed(def, true);
 
                     ApplyTierVisibilityGate(def);
@@ -695,6 +696,19 @@ namespace bigpimpin.Products
         {
             if (!_pendingRefresh) return;
             _pendingRefresh = false;
+
+            // The Product Manager app gets a row for each discovered escort and loses the rows of
+            // hidden ones.
+            ProductManagerApp app = UnityEngine.Object.FindObjectOfType<ProductManagerApp>(true);
+            if (app == null) return;
+            ProductEntry[] entries = app.GetComponentsInChildren<ProductEntry>(true);
+            foreach (ProductDefinition def in _byTier.Values)
+            {
+                ProductEntry entry = Array.Find(entries, e => e != null && e.Definition == def);
+                bool discovered = ProductManager.DiscoveredProducts.Contains(def);
+                if (discovered && entry == null) app.CreateEntry(def);
+                else if (!discovered && entry != null) UnityEngine.Object.Destroy(entry.gameObject);
+            }
         }
 
         /// <summary>

@@ -174,6 +174,7 @@ namespace ScheduleOne.Calling
         public void QueueCall(ScheduleOne.ScriptableObjects.PhoneCallData data)
         {
             QueuedCallData = data;
+            onCallQueued?.Invoke(data);
         }
 
         public void ClearQueuedCall()
@@ -186,12 +187,15 @@ namespace ScheduleOne.Calling
             if (QueuedCallData == null) return;
             ActiveCallData = QueuedCallData;
             QueuedCallData = null;
+            PlayStages(ActiveCallData);
+            EndCall();
         }
 
         public void EndCall()
         {
             var call = ActiveCallData;
             ActiveCallData = null;
+            if (call != null) onCallEnded?.Invoke(call);
             if (call != null && call.onCallCompleted != null) call.onCallCompleted.Invoke();
         }
     }

@@ -283,7 +283,8 @@ namespace ScheduleOne.Product
 
         public float GetPrice(ProductDefinition definition)
         {
-            return definition != null && ProductPrices.TryGetValue(definition, out float price) ? price : 0f;
+            if (definition == null) return 0f;
+            return ProductPrices.TryGetValue(definition, out float price) ? price : definition.MarketValue;
         }
 
         public virtual string GetSaveString()
@@ -291,7 +292,7 @@ namespace ScheduleOne.Product
             var lines = new List<string>();
             foreach (var def in DiscoveredProducts) if (def != null) lines.Add("discovered " + def.ID);
             foreach (var def in ListedProducts) if (def != null) lines.Add("listed " + def.ID);
-            foreach (var kv in ProductPrices) if (kv.Key != null) lines.Add("price " + kv.Key.ID + " " + kv.Value.ToString(System.Globalization.CultureInfo.InvariantCulture));
+            foreach (var def in DiscoveredProducts) if (def != null) lines.Add("price " + def.ID + " " + GetPrice(def).ToString(System.Globalization.CultureInfo.InvariantCulture));
             return string.Join("\n", lines);
         }
 

@@ -44,6 +44,8 @@ namespace ScheduleOne.NPCs
             Behaviour = Ensure<ScheduleOne.NPCs.Behaviour.NPCBehaviour>();
             Responses = GetComponent<ScheduleOne.NPCs.Responses.NPCResponses>() ?? gameObject.AddComponent<ScheduleOne.NPCs.Responses.NPCResponses_Civilian>();
             ScheduleManager = Ensure<NPCScheduleManager>();
+            Ensure<NPCInventory>();
+            if (GetComponentInChildren<ScheduleOne.Dialogue.DialogueController>(true) == null) gameObject.AddComponent<ScheduleOne.Dialogue.DialogueController>();
             Movement.npc = this;
             Health.npc = this;
             Actions.npc = this;
@@ -53,6 +55,7 @@ namespace ScheduleOne.NPCs
             Behaviour.Setup();
             if (Avatar == null) Avatar = GetComponentInChildren<ScheduleOne.AvatarFramework.Avatar>(true);
             if (DialogueHandler == null) DialogueHandler = GetComponentInChildren<ScheduleOne.Dialogue.DialogueHandler>(true);
+            if (GetComponentInChildren<ScheduleOne.NPCs.Other.SmokeCigarette>(true) == null) gameObject.AddComponent<ScheduleOne.NPCs.Other.SmokeCigarette>();
         }
 
         private T Ensure<T>() where T : Component => GetComponent<T>() ?? gameObject.AddComponent<T>();

@@ -19,6 +19,8 @@ namespace ScheduleOne.Persistence
             Directory.CreateDirectory(mainPath);
             var products = NetworkSingleton<ProductManager>.Instance;
             if (products != null) File.WriteAllText(Path.Combine(mainPath, ProductManagerLoader.FileName), products.GetSaveString());
+            ConversationSaves.Save(mainPath);
+            GameSaves.Save(mainPath);
             LastSavePath = mainPath;
             onSaveComplete?.Invoke(mainPath);
         }
@@ -80,10 +82,13 @@ namespace ScheduleOne.Persistence.Loaders
         public override void Load(string mainPath)
         {
             LoadedNPCFolders.Clear();
+            ConversationSaves.Loaded.Clear();
             if (string.IsNullOrEmpty(mainPath)) return;
             string folder = Path.Combine(mainPath, "NPCs");
             if (!Directory.Exists(folder)) return;
             LoadedNPCFolders.AddRange(Directory.GetDirectories(folder));
+            ConversationSaves.Load(LoadedNPCFolders);
+            GameSaves.LoadNPCs(LoadedNPCFolders);
         }
     }
 
@@ -97,6 +102,7 @@ namespace ScheduleOne.Persistence.Loaders
             LoadedText = null;
             if (!TryLoadFile(mainPath, FileName, out string contents)) return;
             LoadedText = contents;
+            GameSaves.LoadContracts(contents);
         }
     }
 }

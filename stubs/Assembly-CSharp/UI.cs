@@ -252,12 +252,15 @@ namespace ScheduleOne.UI.Phone.ProductManagerApp
     {
         public ProductDefinition Definition { get; protected set; }
         public Text NameLabel;
+        public Image Icon;
 
         public void Initialize(ProductDefinition definition)
         {
             Definition = definition;
             if (NameLabel == null) NameLabel = gameObject.AddComponent<Text>();
             NameLabel.text = definition != null ? definition.Name : string.Empty;
+            if (Icon == null) Icon = gameObject.AddComponent<Image>();
+            Icon.sprite = definition != null ? Singleton<ProductIconManager>.Instance?.GetIcon(definition.ID) : null;
         }
     }
 
@@ -286,7 +289,11 @@ namespace ScheduleOne.UI.Phone.ProductManagerApp
         public void SetActiveProduct(ProductDefinition productDefinition)
         {
             ActiveProduct = productDefinition;
-            if (ValueLabel == null) ValueLabel = gameObject.AddComponent<InputField>();
+            if (ValueLabel == null)
+            {
+                ValueLabel = gameObject.AddComponent<InputField>();
+                ValueLabel.onEndEdit.AddListener(ValueSubmitted);
+            }
             ValueLabel.characterLimit = 3;
             var manager = NetworkSingleton<ProductManager>.Instance;
             float price = manager != null ? manager.GetPrice(productDefinition) : 0f;

@@ -151,6 +151,8 @@ namespace ScheduleOne.Messaging
         public void SetCategories(List<EConversationCategory> categories)
         {
             Categories = categories ?? new List<EConversationCategory>();
+            Text label = entry != null ? entry.Find("Category/Label")?.GetComponent<Text>() : null;
+            if (label != null) label.text = CategoryLetter();
         }
 
         public void SetIsKnown(bool known)
@@ -180,11 +182,13 @@ namespace ScheduleOne.Messaging
         public void SendMessage(Message message, bool notify = true, bool network = true)
         {
             if (message == null) return;
+            EnsureUIExists();
             messageHistory.Add(message);
             HasChanged = true;
             if (message.sender == Message.ESenderType.Other && !isOpen) read = false;
             RenderMessage(message);
             RefreshPreviewText();
+            onAnyMessageSent?.Invoke(this, message);
             if (notify && message.sender == Message.ESenderType.Other)
             {
                 var notifications = Singleton<ScheduleOne.UI.NotificationsManager>.Instance;
@@ -207,6 +211,7 @@ namespace ScheduleOne.Messaging
             var sendable = new SendableMessage { Text = text, conversation = this };
             Sendables.Add(sendable);
             if (senderInterface != null) senderInterface.UpdateSendables();
+            onAnyButtonOffered?.Invoke(this, text);
             return sendable;
         }
 
@@ -220,6 +225,7 @@ namespace ScheduleOne.Messaging
         {
             ClearResponses(false);
             currentResponses = responses ?? new List<Response>();
+            foreach (var response in currentResponses) onAnyButtonOffered?.Invoke(this, response.text);
             if (responseContainer != null)
             {
                 foreach (var response in currentResponses)
@@ -328,6 +334,7 @@ namespace ScheduleOne.UI.Phone.Messages
         public override void Awake()
         {
             base.Awake();
+            Conversations.Clear();
             if (conversationEntryContainer == null) conversationEntryContainer = NewChild("EntryContainer");
             if (conversationContainer == null) conversationContainer = NewChild("ConversationContainer");
             if (iconContainerRect == null) iconContainerRect = NewChild("IconContainer");

@@ -240,16 +240,23 @@ namespace ScheduleOne.Law
 
         public bool PlayerViolatingCurfew { get; set; }
         private int _lastCheckedTime = -1;
+        private bool _inCurfewHours;
 
         public void Enable() { IsEnabled = true; }
         public void Disable() { IsEnabled = false; PlayerViolatingCurfew = false; }
 
-        // Once per game minute the local player is checked against the curfew.
+        // Once per game minute: the curfew is enabled at its hour and lifted at its end, and the local player is checked against it.
         public void Update()
         {
             var tm = ScheduleOne.GameTime.TimeManager.Instance;
             if (tm == null || tm.CurrentTime == _lastCheckedTime) return;
             _lastCheckedTime = tm.CurrentTime;
+            bool hours = ScheduleOne.GameTime.TimeManager.IsGivenTimeWithinRange(tm.CurrentTime, CurfewStartTime, CurfewEndTime);
+            if (hours != _inCurfewHours)
+            {
+                _inCurfewHours = hours;
+                if (hours) Enable(); else Disable();
+            }
             CheckCurfewViolation();
         }
 

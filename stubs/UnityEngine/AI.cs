@@ -34,8 +34,8 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.points = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
-            return true;
+            path.status = NavMeshObstacle.Blocks(sourcePosition, targetPosition) ? NavMeshPathStatus.PathInvalid : NavMeshPathStatus.PathComplete;
+            return path.status == NavMeshPathStatus.PathComplete;
         }
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {

@@ -291,6 +291,7 @@ namespace UnityEngine
         void CopyInto(GameObject g, Dictionary<object, object> map)
         {
             map[this] = g;
+            if (g.transform.GetType() != transform.GetType()) g.AddComponent(transform.GetType());
             g.transform.CopyLocal(transform);
             map[transform] = g.transform;
             foreach (var c in components.Skip(1))

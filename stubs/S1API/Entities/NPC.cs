@@ -44,6 +44,7 @@ namespace S1API.Entities
             _icon = builder.Icon;
             Drinking.Available = builder.Drinking;
             ItemHolding.Available = builder.ItemHolding;
+            Smoking.Owner = this; Drinking.Owner = this; ItemHolding.Owner = this;
             S1NPC = Lifecycle.SpawnGameNpc(builder, out bool isNew);
             Appearance = new NPCAppearance(this);
             Inventory = new NPCInventory(this);
@@ -114,10 +115,11 @@ namespace S1API.Entities.Actions
     public abstract partial class NPCAction
     {
         // Set by the prefab builder; an action that was never set up does nothing.
+        public NPC Owner { get; internal set; }
         public bool Available { get; internal set; }
-        public bool IsActive { get; private set; }
-        public void Begin() { if (Available) IsActive = true; }
-        public void End() { IsActive = false; }
+        public virtual bool IsActive { get; private set; }
+        public virtual void Begin() { if (Available) IsActive = true; }
+        public virtual void End() { IsActive = false; }
     }
 
     public partial class NPCSmoking : NPCAction { }

@@ -1,0 +1,75 @@
+// The world around the escorts: the ATMs, vending machines and conversation spots of the scene, the
+// vanilla NPCs' cigarettes, what `npcs` shows of a body (walking, idle and what idle), and the
+// "Illegal Rave" mod, loaded on `rave on|off` as an installed mod.
+using System.Reflection;
+using ScheduleOne.Core.Equipping.Framework;
+using ScheduleOne.Money;
+using ScheduleOne.NPCs;
+using ScheduleOne.NPCs.Other;
+using ScheduleOne.NPCs.Schedules;
+using ScheduleOne.ObjectScripts;
+using UnityEngine;
+using UnityEngine.AI;
+using NPC = ScheduleOne.NPCs.NPC;
+
+namespace BigPimpinHost;
+
+public partial class HostSession
+{
+    private static Assembly _raveMod;
+
+    private void RegisterWorld()
+    {
+        MainSceneBuilder.Extras.Add(() =>
+        {
+            var cigarette = ScriptableObject.CreateInstance<EquippableData>();
+            cigarette.AssetPath = "Avatar/Equippables/Cigarette";
+            foreach (var npc in NPCManager.NPCRegistry.Where(n => n != null && S1API.Entities.NPC.Get(n.ID) == null))
+                npc.GetComponentInChildren<SmokeCigarette>(true)._cigarette = cigarette;
+            Place<ATM>("ATM Westville", new Vector3(-145f, -3f, 62f));
+            Place<VendingMachine>("Vending Machine Westville", new Vector3(-118f, -3f, 84f));
+            Place<ConversationLocation>("Conversation Westville", new Vector3(-138f, -3f, 92f));
+            Place<ATM>("ATM Downtown", new Vector3(30f, 0f, 0f));
+        });
+        NpcDetails.Add(npc =>
+        {
+            var agent = npc.GetComponent<NavMeshAgent>();
+            if (agent != null && agent.velocity.sqrMagnitude > 0f) return "walking";
+            var api = S1API.Entities.NPC.Get(npc.ID);
+            if (api != null && api.Smoking.IsActive) return "idle smoking";
+            if (api != null && api.Drinking.IsActive) return "idle drinking";
+            if (api != null && api.ItemHolding.IsActive) return "idle on phone";
+            return "idle";
+        });
+        Register("rave", a =>
+        {
+            bool on = a[0].Equals("on", StringComparison.OrdinalIgnoreCase);
+            if (_raveMod == null)
+            {
+                _raveMod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "IllegalRave.dll"));
+                // The game loads every installed mod before the first frame; the mod looks the rave
+                // mod up once, so the look-up is cleared as a start with the rave mod installed would.
+                typeof(bigpimpin.bigpimpinMod).Assembly.GetType("bigpimpin.Helper.RaveModBridge")
+                    .GetField("_resolved", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
+            }
+            _raveMod.GetType("RaveConfig").GetField("DJLudapimpBooked").SetValue(null, on);
+            _raveMod.GetType("RaveEventManager").GetMethod(on ? "StartRave" : "EndRave").Invoke(null, null);
+            RunFrames(FrameTime);
+            Print(on ? "rave on: Big Pimp booked as DJ" : "rave over");
+        });
+    }
+
+    private static void Place<T>(string name, Vector3 position) where T : Component
+    {
+        var go = new GameObject(name);
+        go.transform.position = position;
+        go.AddComponent<T>();
+    }
+
+    // What the player sees of an NPC's body: the model a mod put in its place, else its avatar.
+    private static bool BodyShown(NPC npc)
+    {
+        Transform model = npc.transform.Find("BigPimpModel");
+        return model != null ? model.gameObject.activeInHierarchy : npc.Avatar == null || npc.Avatar.gameObject.activeInHierarchy;
+    }
+}

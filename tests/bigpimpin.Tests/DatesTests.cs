@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using bigpimpin.Brothel;
+using bigpimpin.Helper;
+using bigpimpin.NPC;
+using bigpimpin.World;
+using Newtonsoft.Json;
+using ScheduleOne.DevUtilities;
+using ScheduleOne.Economy;
+using ScheduleOne.ItemFramework;
+using ScheduleOne.Product;
+using ScheduleOne.Quests;
+using ScheduleOne.UI;
+using Xunit;
+
+namespace bigpimpin.Tests
+{
+    [Collection("Mod")]
+    public class DatesTests
+    {
+        private readonly ModHost _host;
+
+        public DatesTests(ModHost host) { _host = host; }
+
+        // A player's save after the intro with Street recruited, listed and stocked, loaded in a new game (08:00).
+        private string LoadSave(Action<BrothelSaveData> edit = null)
+        {
+            _host.NewGame();
+            var data = new BrothelSaveData
+            {
+                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
+                UnlockedEscortDealers = new List<string> { "Street" },
+                ListedProducts = new Dictionary<string, bool> { { "bp_escort_street", true } },
+                EscortStocks = new List<EscortStockEntry> { new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 } },
+            };
+            edit?.Invoke(data);
+            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
+            return _host.Run("load", "wait 1");
+        }
+
+        private static readonly Regex Accepted = new(@"contract (?<who>[^:]+): Street Date \$(?<price>\d+) window 1200-1800 Active awaiting delivery escort Shay Shay");
+
+        // A date offered at load: accepted for the afternoon; the clock is set to just before its window, then the date runs.
+        private string RunDate(out string price, string clock = "1155", string wait = "200")
+        {
+            Match m = Accepted.Match(_host.Run("contracts"));
+            Assert.True(m.Success, "no Street date accepted");
+            price = m.Groups["price"].Value;
+            return _host.Run("time " + clock, "wait " + wait, "contracts", "inventory bp_escort_midnight_street", "inventory deaddrop", "cash", "bank");
+        }
+
+        // A customer asks for a Street date the way the game offers an order for a listed product.
+        private static Customer OfferStreetDate()
+        {
+            Customer customer = Customer.UnlockedCustomers.First(c => c.CurrentContract == null && c.NPC.ID is "kyle_cooley" or "jessi_waters");
+            var products = new ProductList();
+            products.entries.Add(new ProductList.Entry("bp_escort_street", EQuality.Standard, 1));
+            customer.OfferContract(new ContractInfo(300, products, BrothelDeliveryLocations.GetGuid("MidnightSuites"), new QuestWindowConfig(), true, 600, 0, false));
+            return customer;
+        }
+
+        private static Dictionary<string, long> SoldSecondsAgo(int seconds) => new()
+        {
+            { ShowroomEscorts.Get("MidnightSuites", EscortTier.Street).Id, DateTime.UtcNow.AddSeconds(-seconds).Ticks },
+        };
+
+        [Fact]
+        public void AStreetDateRunsFromOfferToThePayInTheEscortsStash()
+        {
+            LoadSave();
+            string run = _host.Run("wait 400", "contracts", "inventory bp_escort_midnight_street", "cash");
+            Match m = Regex.Match(run, @"contract (?<who>[^:]+): Street Date \$(?<price>\d+) window 1200-1800 Completed escort -");
+            Assert.True(m.Success, run);
+            string price = m.Groups["price"].Value;
+            Assert.Contains($"inventory Shay Shay: cash ${price}", run);
+            Assert.Contains($"Shay Shay: Daddy, just turned a trick — ${price} in my pocket.", run);
+            Assert.Contains("cash 0", run);
+            Assert.Equal(1, PimpProgressionManager.Points);
+
+            // The sale starts her cooldown: no second Street date comes while it runs.
+            string later = _host.Run("wait 400", "contracts");
+            Assert.Single(Regex.Matches(later, "^contract ", RegexOptions.Multiline));
+            Assert.False(EscortCooldownManager.CanSellNow(ShowroomEscorts.Get("MidnightSuites", EscortTier.Street)));
+        }
+
+        [Fact]
+        public void ThePayGoesToTheBankCashOrDeadDropAsTheSettingsSay()
+        {
+            var cases = new[] { ("Payout_BankBalance", "bank +{0} 'Big Pimp - daily take'"), ("Payout_Immediate", "cash +{0} -> {0}"), ("Payout_DeadDrop", "inventory Alleyway behind Top Tattoo: cash ${0}") };
+            try
+            {
+                _host.Run("pref BigPimpin_Payout Payout_CollectAtDealer false");
+                foreach (var (key, expected) in cases)
+                {
+                    _host.Run($"pref BigPimpin_Payout {key} true");
+                    try
+                    {
+                        LoadSave();
+                        string run = RunDate(out string price);
+                        Assert.Contains(string.Format(expected, price), run);
+                        Assert.Contains("inventory Shay Shay: empty", run);
+                    }
+                    finally { _host.Run($"pref BigPimpin_Payout {key} false"); }
+                }
+            }
+            finally { _host.Run("pref BigPimpin_Payout Payout_CollectAtDealer true"); }
+        }
+
+        [Fact]
+        public void HandingTheDateOverYourselfPaysOnlyTheStash()
+        {
+            LoadSave();
+            Customer customer = Customer.UnlockedCustomers.First(c => c.CurrentContract != null);
+            float price = customer.CurrentContract.Payment;
+            string run = _host.Run($"handover {customer.NPC.ID}", "wait 30", "contracts", "inventory bp_escort_midnight_street", "cash");
+            Assert.Contains($"Street Date ${price:0} window 1200-1800 Completed", run);
+            Assert.Contains($"inventory Shay Shay: cash ${price:0}", run);
+            Assert.Contains("cash 0", run);
+        }
+
+        [Fact]
+        public void TheOfferGateRefusesALockedTierAnEmptyStashAndACooldown()
+        {
+            var refusals = new Action<BrothelSaveData>[]
+            {
+                d => d.UnlockedEscortDealers.Clear(),
+                d => d.EscortStocks[0].Stock = 0,
+                d => d.EscortCooldowns = SoldSecondsAgo(30),
+            };
+            foreach (var refuse in refusals)
+            {
+                LoadSave(refuse);
+                Customer customer = OfferStreetDate();
+                Assert.Null(customer.CurrentContract);
+                Assert.DoesNotContain("contract ", _host.Run("wait 60", "contracts"));
+            }
+
+            // Once the cooldown has run out the same offer is taken.
+            LoadSave(d => d.EscortCooldowns = SoldSecondsAgo(61));
+            Assert.NotNull(OfferStreetDate().CurrentContract);
+        }
+
+        [Fact]
+        public void AnOfferRefusedWhileSheSleepsDoesNotKeepTheTierBusy()
+        {
+            _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled true", "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7",
+                "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
+            try
+            {
+                // 08:00: Street sleeps until 14:00, so the offer made at load is refused.
+                LoadSave();
+                Assert.DoesNotContain("contract ", _host.Run("contracts"));
+                string awake = _host.Run("time 1400", "wait 60", "contracts");
+                Assert.Matches(@"contract [^:]+: Street Date \$\d+ window 1800-2400 Active awaiting delivery escort Shay Shay", awake);
+            }
+            finally { _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false"); }
+        }
+
+        [Fact]
+        public void AnAcceptedDateIsOfferedAgainAfterALoad()
+        {
+            LoadSave();
+            Match m = Accepted.Match(_host.Run("wait 5", "contracts"));
+            Assert.True(m.Success);
+            string reloaded = _host.Run("save", "load", "wait 10", "contracts");
+            Assert.Contains($"contract {m.Groups["who"].Value}: Street Date ${m.Groups["price"].Value} window 1200-1800 Active awaiting delivery", reloaded);
+        }
+
+        [Fact]
+        public void DatePointsClimbTheRanksWithBannersAndBigPimpLeaves()
+        {
+            // 38 points and an escort punched 10 times: her date is worth 2 points, reaching Hustla.
+            LoadSave(d => { d.PimpPoints = 38; d.PimpMaxAnnouncedLevel = 0; d.EscortStocks[0].PunchCountTotal = 10; });
+            RunDate(out _);
+            Assert.Equal(40, PimpProgressionManager.Points);
+            var banners = Singleton<NotificationsManager>.Instance.Notifications;
+            Assert.Contains(banners, n => n.Title == "HUSTLAAAAA" && n.Subtitle == "Pimp rank up — you a Hustla now.");
+
+            // 119 points: the next date makes the player Big Pimp; Uncle Nelson texts and Big Pimp leaves his spot.
+            LoadSave(d => { d.PimpPoints = 119; d.PimpMaxAnnouncedLevel = 2; });
+            string run = RunDate(out _) + _host.Run("npcs");
+            Assert.Contains(Singleton<NotificationsManager>.Instance.Notifications, n => n.Title == "BIG PIMP");
+            Assert.Contains("Uncle Nelson: Damn nephew... you really did it.", run);
+            Assert.Matches(@"npc big_pimp '[^']+' at \([^)]+\) hidden", run);
+        }
+    }
+}
