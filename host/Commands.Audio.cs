@@ -22,6 +22,8 @@ public partial class HostSession
             Vector3 player = Player.Local.transform.position;
             foreach (var source in UnityEngine.Object.FindObjectsOfType<AudioSource>())
             {
+                foreach (var shot in source.oneShotCounts)
+                    Print($"audio one-shot '{shot.Key}' on {source.gameObject.name}, {shot.Value} played");
                 if (!source.isPlaying) continue;
                 Vector3 p = source.transform.position;
                 float distance = Vector3.Distance(player, p);

@@ -1,15 +1,20 @@
-// The host's start: `dotnet run --project host [-- [--data DIR] [script]]` reads the player's commands
+// The host's start: `dotnet run --project host [-- [--data DIR] [--lobby PORT [--owner]] [script]]` reads the player's commands
 // from the script file or standard input, one a line, and prints what the player would see.
 using BigPimpinHost;
 
 string dataDir = Path.Combine(Directory.GetCurrentDirectory(), "hostdata");
 string script = null;
+int lobbyPort = 0;
+bool lobbyOwner = false;
 for (int i = 0; i < args.Length; i++)
 {
     if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
+    else if (args[i] == "--lobby" && i + 1 < args.Length) lobbyPort = int.Parse(args[++i]);
+    else if (args[i] == "--owner") lobbyOwner = true;
     else script = args[i];
 }
 
+if (lobbyPort > 0) HostSession.JoinLobby(lobbyPort, lobbyOwner);
 var session = new HostSession(dataDir);
 session.Start();
 TextReader input = script != null ? new StreamReader(script) : Console.In;

@@ -14,7 +14,7 @@ namespace bigpimpin.Helper
     /// cumulative per member and applies the POSITIVE delta via
     /// EscortStockManager.ApplyPunchedAwayFromNetwork.
     ///
-    /// The first value seen for a member only sets the baseline. If a member's
+    /// The first value seen for a member is applied against a zero baseline. If a member's
     /// cumulative ever MOVES BACKWARD (restart), the host rebaselines to the new
     /// lower value without applying anything.
     /// </summary>
@@ -82,10 +82,7 @@ namespace bigpimpin.Helper
                     if (cum == null) continue;   // corrupt/missing → skip, keep last-known
 
                     if (!_seen.TryGetValue(member, out int[] seen))
-                    {
-                        _seen[member] = cum;     // first sight: baseline only
-                        continue;
-                    }
+                        seen = new int[4];       // first sight: nothing of this member applied yet
 
                     // Member cumulative went BACKWARD (client restart reset its
                     // counters while the member key persisted in the lobby):

@@ -36,8 +36,8 @@ namespace bigpimpin.Helper
         public static void Reset()
         {
             _timer = 0f;
-            Array.Clear(_suppliedCum, 0, TierCount);
-            Array.Clear(_collectCum, 0, TierCount);
+            // Client cumulative counts are kept: zeroing them would make the host read the next
+            // payload as a restart and drop what it carries.
             _dirty = false;
             _seenSupplied.Clear();
             _seenCollect.Clear();

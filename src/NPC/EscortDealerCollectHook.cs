@@ -103,8 +103,8 @@ internal static class EscortDealerCollectHook
     {
         try
         {
-            // Client peers do nothing here; collection runs on the host or in single player.
-            if (ModNet.IsClientPeer) return;
+            // Client peers ask the host to collect; collection runs on the host or in single player.
+            if (ModNet.IsClientPeer) { StashNetSync.RequestCollect(tier); return; }
             if (!EscortCashBuckets.IsActiveFor(tier)) return;
 
             int pending = EscortCashBuckets.GetPending(tier);

@@ -5,26 +5,19 @@ using Steamworks;
 
 namespace SteamNetworkLib
 {
-    // Plain state: no lobby unless one is set up (loopback sharing comes later); lobby data lives in this process.
+    // The lobby is the process's Steam lobby (SteamLobby); the client reads and writes its data.
     public partial class SteamNetworkClient
     {
-        public bool IsInLobby { get; set; }
-        public bool IsHost { get; set; }
-        public CSteamID LocalPlayerId { get; set; } = new CSteamID(1);
-        public SteamMemberData MemberData { get; }
-
-        private readonly Dictionary<string, string> _lobbyData = new Dictionary<string, string>();
-
-        public SteamNetworkClient()
-        {
-            MemberData = new SteamMemberData(this);
-        }
+        public bool IsInLobby => SteamLobby.InLobby;
+        public bool IsHost => SteamLobby.InLobby && SteamLobby.IsOwner;
+        public CSteamID LocalPlayerId => SteamLobby.LocalId;
+        public SteamMemberData MemberData { get; } = new SteamMemberData();
 
         public bool TryInitialize() => true;
 
-        public void SetLobbyData(string key, string value) => _lobbyData[key] = value;
+        public void SetLobbyData(string key, string value) => SteamLobby.SetLobbyData(key, value);
 
-        public string GetLobbyData(string key) => _lobbyData.TryGetValue(key, out var v) ? v : null;
+        public string GetLobbyData(string key) => SteamLobby.GetLobbyData(key);
     }
 }
 
@@ -32,23 +25,8 @@ namespace SteamNetworkLib.Core
 {
     public partial class SteamMemberData
     {
-        private readonly SteamNetworkClient _client;
-        private readonly Dictionary<CSteamID, Dictionary<string, string>> _data = new Dictionary<CSteamID, Dictionary<string, string>>();
+        public void SetMemberData(string key, string value) => SteamLobby.SetMemberData(key, value);
 
-        public SteamMemberData(SteamNetworkClient client) { _client = client; }
-
-        public void SetMemberData(string key, string value)
-        {
-            if (!_data.TryGetValue(_client.LocalPlayerId, out var mine)) _data[_client.LocalPlayerId] = mine = new Dictionary<string, string>();
-            mine[key] = value;
-        }
-
-        public Dictionary<CSteamID, string> GetMemberDataForAllPlayers(string key)
-        {
-            var result = new Dictionary<CSteamID, string>();
-            foreach (var kv in _data)
-                if (kv.Value.TryGetValue(key, out var v)) result[kv.Key] = v;
-            return result;
-        }
+        public Dictionary<CSteamID, string> GetMemberDataForAllPlayers(string key) => SteamLobby.GetMemberData(key);
     }
 }

@@ -60,8 +60,6 @@ namespace UnityEngine
                 return playing;
             }
         }
-        public int lastOneShotCount { get; private set; }
-        public AudioClip lastOneShot { get; private set; }
         public void Play() { playing = true; paused = false; startedAt = Time.time; }
         public void Play(ulong delay) => Play();
         public void PlayDelayed(float delay) => Play();
@@ -69,7 +67,8 @@ namespace UnityEngine
         public void Pause() { if (playing) paused = true; }
         public void UnPause() { paused = false; }
         public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-        public void PlayOneShot(AudioClip clip, float volumeScale) { lastOneShot = clip; lastOneShotCount++; }
+        public System.Collections.Generic.Dictionary<string, int> oneShotCounts { get; } = new System.Collections.Generic.Dictionary<string, int>();
+        public void PlayOneShot(AudioClip clip, float volumeScale) { string key = clip != null ? clip.name : ""; oneShotCounts[key] = (oneShotCounts.TryGetValue(key, out int n) ? n : 0) + 1; }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume)
         {

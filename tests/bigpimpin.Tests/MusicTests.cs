@@ -20,5 +20,27 @@ namespace bigpimpin.Tests
             string away = _host.Run("goto 0 0 0", "audio");
             Assert.Matches(@"audio 'BrothelAmbient' .* not audible", away);
         }
+
+        // The announcer's source lives across scene loads: count its one-shots of the line.
+        private int MeetLinesPlayed()
+        {
+            var m = System.Text.RegularExpressions.Regex.Match(_host.Run("audio"), @"one-shot 'meetpimp' on \S+, (\d+) played");
+            return m.Success ? int.Parse(m.Groups[1].Value) : 0;
+        }
+
+        [Fact]
+        public void MeetTheBigPimpLinePlaysOnceNearHimAfterTheCallAndStaysPlayedAcrossALoad()
+        {
+            _host.NewGame();
+            int before = MeetLinesPlayed();
+            _host.Run("goto big_pimp", "wait 3");
+            Assert.Equal(before, MeetLinesPlayed());
+
+            _host.Run("goto 0 0 0", "know salvador", "wait 15", "answer", "goto big_pimp", "wait 8");
+            Assert.Equal(before + 1, MeetLinesPlayed());
+
+            _host.Run("wait 3", "save", "load", "goto big_pimp", "wait 3");
+            Assert.Equal(before + 1, MeetLinesPlayed());
+        }
     }
 }
