@@ -292,6 +292,8 @@ namespace bigpimpin.Clients
                 _restoreInitialDelay = 8f;
                 _restoreTimeout = ActiveUnlockedFloor;
                 _restoreThrottle = 0f;
+                // New offers wait the initial floor, so they cannot take a tier before its saved date is re-offered.
+                ScheduleNext(initial: true);
             }
             else
             {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Clients;
@@ -48,9 +49,11 @@ namespace bigpimpin.Tests
             {
                 _host.Run("know salvador", "wait 15", "answer", "goto deaddrop", "wait 2", "reply big_pimp Yeah", "cash 30000",
                     "reply big_pimp Buy", "reply big_pimp Yeah I'm down for $2,000", "save");
-                // Forty points of dates later, with the cop's leverage held.
+                // Forty points of dates later, with the cop's leverage held and $250 of pay in Shay Shay's stash.
                 EditSave(d =>
                 {
+                    d.EscortInventories = new List<EscortInventorySaveEntry> { new EscortInventorySaveEntry { LocationId = "MidnightSuites", Tier = 0,
+                        Stacks = new List<EscortInventoryStack> { new EscortInventoryStack { DefinitionId = "cash", Quality = -1, Quantity = 250 } } } };
                     d.PimpPoints = 40;
                     d.PimpMaxAnnouncedLevel = 1;
                     d.PimpDatesByTier = new List<int> { 20, 0, 0, 0 };
@@ -63,10 +66,14 @@ namespace bigpimpin.Tests
                 string dates = "";
                 for (int i = 0; i < 30 && !Date.IsMatch(dates); i++) dates = _host.Run("wait 20", "contracts");
                 string accepted = Dates(dates);
+                Assert.NotEqual("", accepted);
                 string before = Look();
+                Assert.Contains("inventory Shay Shay: cash $250, 2x OG Kush", before);
 
                 _host.Run("save");
                 Assert.Contains("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
+                // The next new date was about to be offered when the game was saved.
+                typeof(EscortContractService).GetField("_countdown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 1f);
                 string loaded = _host.Run("load", "contracts");
                 Assert.DoesNotContain("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
                 Assert.DoesNotMatch(Date, loaded);

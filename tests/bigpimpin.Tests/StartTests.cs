@@ -62,7 +62,12 @@ namespace bigpimpin.Tests
                 _host.Run("time 0600");
                 Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
             }
-            finally { _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false"); }
+            finally
+            {
+                _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false",
+                    "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7",
+                    "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
+            }
         }
     }
 }
