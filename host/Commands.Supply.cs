@@ -44,8 +44,8 @@ public partial class HostSession
             {
                 NPC npc = SupplyNpc(target);
                 // An NPC's stash is reached by talking to her; it is whatever the storage menu then shows.
-                if (!menu.IsOpen || menu.OpenedOwner != npc.Inventory) TalkTo(npc);
-                if (!menu.IsOpen || menu.OpenedOwner != npc.Inventory) { Print($"{npc.FullName}'s stash is not open"); return; }
+                if (!menu.IsOpen || !ReferenceEquals(menu.OpenedOwner, npc.Inventory)) TalkTo(npc);
+                if (!menu.IsOpen || !ReferenceEquals(menu.OpenedOwner, npc.Inventory)) { Print($"{npc.FullName}'s stash is not open"); return; }
                 int left = qty;
                 foreach (var slot in npc.Inventory.ItemSlots)
                 {

@@ -77,34 +77,30 @@ public static class MainSceneBuilder
     private static void AddItems()
     {
         var registry = Singleton<Registry>.Instance;
-        var products = NetworkSingleton<ProductManager>.Instance;
-        var weed = ScriptableObject.CreateInstance<ProductDefinition>();
-        weed.ID = "ogkush";
-        weed.Name = "OG Kush";
-        weed.BasePrice = 35f;
-        weed.MarketValue = 38f;
-        weed.DrugTypes.Add(new DrugTypeContainer { DrugType = EDrugType.Marijuana });
-        registry.AddToRegistry(weed);
-        products.AddProduct(weed);
-        var coke = ScriptableObject.CreateInstance<ProductDefinition>();
-        coke.ID = "cocaine";
-        coke.Name = "Cocaine";
-        coke.BasePrice = 150f;
-        coke.MarketValue = 150f;
-        coke.DrugTypes.Add(new DrugTypeContainer { DrugType = EDrugType.Cocaine });
-        registry.AddToRegistry(coke);
-        products.AddProduct(coke);
         var baggie = ScriptableObject.CreateInstance<PackagingDefinition>();
         baggie.ID = "baggie";
         baggie.Name = "Baggie";
         registry.AddToRegistry(baggie);
-        coke.ValidPackaging = new[] { baggie };
-        weed.ValidPackaging = new[] { baggie };
+        AddProduct("ogkush", "OG Kush", 35f, 38f, EDrugType.Marijuana, baggie);
+        AddProduct("cocaine", "Cocaine", 150f, 150f, EDrugType.Cocaine, baggie);
         var cash = ScriptableObject.CreateInstance<CashDefinition>();
         cash.ID = "cash";
         cash.Name = "Cash";
         cash.StackLimit = 1;
         registry.AddToRegistry(cash);
+    }
+
+    private static void AddProduct(string id, string name, float basePrice, float marketValue, EDrugType type, PackagingDefinition packaging)
+    {
+        var product = ScriptableObject.CreateInstance<ProductDefinition>();
+        product.ID = id;
+        product.Name = name;
+        product.BasePrice = basePrice;
+        product.MarketValue = marketValue;
+        product.DrugTypes.Add(new DrugTypeContainer { DrugType = type });
+        product.ValidPackaging = new[] { packaging };
+        Singleton<Registry>.Instance.AddToRegistry(product);
+        NetworkSingleton<ProductManager>.Instance.AddProduct(product);
     }
 
     private static void AddPlayer()

@@ -1,10 +1,6 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
-using Newtonsoft.Json;
 using ScheduleOne.Economy;
 using ScheduleOne.NPCs;
 using Xunit;
@@ -22,27 +18,16 @@ namespace bigpimpin.Tests
         // then the frames Big Pimp's thread needs to register its buttons.
         private string LoadSave(Action<BrothelSaveData> edit, params BlackmailSaveEntry[] leverage)
         {
-            _host.NewGame();
-            var data = new BrothelSaveData
-            {
-                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
-                NelsonCallQueued = true, NelsonCallCompleted = true, NelsonMeetingSmsSent = true,
-                UnlockedEscortDealers = new List<string> { "Street", "Madam", "Executive", "Presidential" },
-                BlackmailStates = new List<BlackmailSaveEntry>(leverage),
-            };
+            BrothelSaveData data = ModHost.AfterIntro("Street", "Madam", "Executive", "Presidential");
+            data.BlackmailStates.AddRange(leverage);
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
-            return _host.Run("load", "wait 15");
+            return _host.LoadSave(data, "wait 15");
         }
 
         private static BlackmailSaveEntry Held(BlackmailTargetClass cls, string shop = null)
             => new BlackmailSaveEntry { TargetClass = (int)cls, BusinessKey = shop, Unlocked = true };
 
         private static Customer Client(string id) => NPCManager.GetNPC(id).GetComponent<Customer>();
-
-        private static int Count(string text, string pattern) => Regex.Matches(text, pattern).Count;
 
         [Fact]
         public void AnExecutiveDateWithTheCopEarnsLeverageThatStopsTheSearch()
@@ -166,7 +151,7 @@ namespace bigpimpin.Tests
             string week = _host.Run("day", "day", "day", "day", "day", "day");
             Assert.DoesNotContain("tithe", week);
             string seventh = _host.Run("day", "bank");
-            Assert.Equal(1, Count(seventh, "Big Pimp: The good Father came through again — \\$500 tithe cut"));
+            Assert.Equal(1, ModHost.Count(seventh, "Big Pimp: The good Father came through again — \\$500 tithe cut"));
             Assert.Contains("bank 500", seventh);
             Assert.DoesNotContain("tithe", _host.Run("day", "day", "day", "day", "day", "day"));
             Assert.Contains("tithe cut", _host.Run("day"));

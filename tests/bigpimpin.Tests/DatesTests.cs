@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using bigpimpin.NPC;
 using bigpimpin.World;
-using Newtonsoft.Json;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.Economy;
 using ScheduleOne.ItemFramework;
@@ -28,19 +26,12 @@ namespace bigpimpin.Tests
         // A player's save after the intro with Street recruited, listed and stocked, loaded in a new game (08:00).
         private string LoadSave(Action<BrothelSaveData> edit = null)
         {
-            _host.NewGame();
-            var data = new BrothelSaveData
-            {
-                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
-                UnlockedEscortDealers = new List<string> { "Street" },
-                ListedProducts = new Dictionary<string, bool> { { "bp_escort_street", true } },
-                EscortStocks = new List<EscortStockEntry> { new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 } },
-            };
+            BrothelSaveData data = ModHost.AfterIntro("Street");
+            data.NelsonCallQueued = data.NelsonCallCompleted = data.NelsonMeetingSmsSent = false; // this save never had Nelson's call marked
+            data.ListedProducts["bp_escort_street"] = true;
+            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 });
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
-            return _host.Run("load", "wait 1");
+            return _host.LoadSave(data, "wait 1");
         }
 
         private static readonly Regex Accepted = new(@"contract (?<who>[^:]+): Street Date \$(?<price>\d+) window 1200-1800 Active awaiting delivery escort Shay Shay");

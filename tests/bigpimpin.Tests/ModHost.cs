@@ -1,7 +1,11 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
+using bigpimpin.Brothel;
+using bigpimpin.Helper;
 using BigPimpinHost;
+using Newtonsoft.Json;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -33,6 +37,43 @@ namespace bigpimpin.Tests
         });
 
         public string NewGame() => Run("newgame");
+
+        // The mod's save in the game's save folder.
+        public string SaveFile => Path.Combine(Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json");
+
+        // Marks a mod save as past the intro: the brothel bought and Uncle Nelson's call and meeting done.
+        public static void CompleteIntro(BrothelSaveData d)
+        {
+            d.IntroCompleted = d.FirstHandoverDone = true;
+            d.IntroDialogStage = (int)BigPimpinIntro.Stage.Completed;
+            d.NelsonCallQueued = d.NelsonCallCompleted = d.NelsonMeetingSmsSent = true;
+        }
+
+        // A player's mod save after the intro with the given tiers recruited.
+        public static BrothelSaveData AfterIntro(params string[] tiers)
+        {
+            var data = new BrothelSaveData();
+            CompleteIntro(data);
+            data.UnlockedEscortDealers.AddRange(tiers);
+            return data;
+        }
+
+        // Writes the given mod save over the current game's.
+        public void WriteSave(BrothelSaveData data)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SaveFile));
+            File.WriteAllText(SaveFile, JsonConvert.SerializeObject(data));
+        }
+
+        // Starts a new game, puts the given mod save in it and loads it; then runs the given commands.
+        public string LoadSave(BrothelSaveData data, params string[] then)
+        {
+            NewGame();
+            WriteSave(data);
+            return Run(["load", .. then]);
+        }
+
+        public static int Count(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;
 
         public static string Capture(Action action)
         {

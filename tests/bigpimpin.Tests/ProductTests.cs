@@ -1,11 +1,8 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using bigpimpin.Brothel;
-using bigpimpin.Helper;
 using bigpimpin.NPC;
 using bigpimpin.Products;
-using Newtonsoft.Json;
 using ScheduleOne.Product;
 using Xunit;
 
@@ -21,17 +18,12 @@ namespace bigpimpin.Tests
         // A player's save after the intro with the given tiers recruited and Street stocked, written into a new game.
         private void WriteSave(string[] tiers, Action<BrothelSaveData> edit = null)
         {
-            var data = new BrothelSaveData
-            {
-                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
-                UnlockedEscortDealers = new List<string>(tiers),
-                ListedProducts = new Dictionary<string, bool> { { "bp_escort_street", true } },
-                EscortStocks = new List<EscortStockEntry> { new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 } },
-            };
+            BrothelSaveData data = ModHost.AfterIntro(tiers);
+            data.NelsonCallQueued = data.NelsonCallCompleted = data.NelsonMeetingSmsSent = false; // this save never had Nelson's call marked
+            data.ListedProducts["bp_escort_street"] = true;
+            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 });
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
+            _host.WriteSave(data);
         }
 
         private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null)

@@ -4,7 +4,6 @@ using System.Linq;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using bigpimpin.NPC;
-using Newtonsoft.Json;
 using ScheduleOne.Product;
 using Xunit;
 
@@ -21,17 +20,9 @@ namespace bigpimpin.Tests
         // then the frames Big Pimp's thread needs to register its buttons.
         private string LoadAfterIntro(Action<BrothelSaveData> edit = null)
         {
-            _host.NewGame();
-            var data = new BrothelSaveData
-            {
-                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
-                NelsonCallQueued = true, NelsonCallCompleted = true, NelsonMeetingSmsSent = true,
-            };
+            BrothelSaveData data = ModHost.AfterIntro();
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
-            return _host.Run("load", "wait 15");
+            return _host.LoadSave(data, "wait 15");
         }
 
         private static bool Discovered(string id) => ProductManager.DiscoveredProducts.Any(p => p.ID == id);
@@ -53,9 +44,10 @@ namespace bigpimpin.Tests
             Assert.True(Discovered("bp_escort_street"));
             Assert.False(Discovered("bp_escort_madam"));
 
-            string shown = _host.Run("wait 15", "npcs", "save");
-            Assert.Matches(@"npc bp_escort_midnight_street 'Shay Shay' at \(-1[23]\d\.\d, ", shown);
-            string saved = File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json"));
+            // Shown at the brothel: she walks in from its door, and may set off to a spot near it.
+            string shown = _host.Run("wait 10", "npcs", "wait 5", "save");
+            Assert.Matches(@"npc bp_escort_midnight_street 'Shay Shay' at \(-1[2-4]\d\.\d, -[23]\.\d, ", shown);
+            string saved = File.ReadAllText(_host.SaveFile);
             Assert.Contains("\"UnlockedEscortDealers\":[\"Street\"]", saved.Replace(" ", "").Replace("\n", ""));
 
             // Entering Main again, Big Pimp's thread gets its buttons again and Street stays hers.

@@ -23,15 +23,12 @@ namespace bigpimpin.Tests
 
         public SaveLoadTests(ModHost host) { _host = host; }
 
-        private string BlobFile => Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json");
-
         // Changes the mod's save the way a longer game would have left it.
         private void EditSave(Action<BrothelSaveData> edit)
         {
-            var data = File.Exists(BlobFile) ? JsonConvert.DeserializeObject<BrothelSaveData>(File.ReadAllText(BlobFile)) : new BrothelSaveData();
+            var data = File.Exists(_host.SaveFile) ? JsonConvert.DeserializeObject<BrothelSaveData>(File.ReadAllText(_host.SaveFile)) : new BrothelSaveData();
             edit(data);
-            Directory.CreateDirectory(Path.GetDirectoryName(BlobFile));
-            File.WriteAllText(BlobFile, JsonConvert.SerializeObject(data));
+            _host.WriteSave(data);
         }
 
         private static readonly Regex Date = new(@"contract (?<who>[^:]+): (?<what>\w+ Date \$\d+) window \d{4}-\d{4} Active awaiting delivery escort \S+");
@@ -138,7 +135,7 @@ namespace bigpimpin.Tests
             Assert.True(EscortContractService.HasActiveEscortContracts());
             _host.Run("save");
 
-            Directory.Delete(Path.GetDirectoryName(BlobFile), true);
+            Directory.Delete(Path.GetDirectoryName(_host.SaveFile), true);
             string loaded = _host.Run("load", "wait 1", "inventory bp_escort_midnight_street", "products");
             Assert.Contains("OnCreated: no mod save-blob", loaded);
             Assert.Contains("inventory Shay Shay: empty", loaded);

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using Xunit;
@@ -13,8 +12,6 @@ namespace bigpimpin.Tests
 
         public StartTests(ModHost host) { _host = host; }
 
-        private static int Count(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;
-
         [Fact]
         public void ModStartsInMainWithBigPimpAndOneNpcPerEscortSlot()
         {
@@ -26,12 +23,12 @@ namespace bigpimpin.Tests
             Assert.Contains("[bigpimpin] Native escort registry ready (products + delivery locations).", run);
             Assert.Matches(@"npc big_pimp 'Big Pimp' at \(-132\.0, -3\.0, 80\.7\)", run);
             foreach (string slot in new[] { "street", "madam", "exec", "pres" })
-                Assert.Equal(1, Count(run, $"^npc bp_escort_midnight_{slot} "));
+                Assert.Equal(1, ModHost.Count(run, $"^npc bp_escort_midnight_{slot} "));
 
             string reloaded = _host.Run("save", "load", "wait 5", "npcs");
-            Assert.Equal(1, Count(reloaded, "^npc big_pimp "));
+            Assert.Equal(1, ModHost.Count(reloaded, "^npc big_pimp "));
             foreach (string slot in new[] { "street", "madam", "exec", "pres" })
-                Assert.Equal(1, Count(reloaded, $"^npc bp_escort_midnight_{slot} "));
+                Assert.Equal(1, ModHost.Count(reloaded, $"^npc bp_escort_midnight_{slot} "));
         }
 
         [Fact]

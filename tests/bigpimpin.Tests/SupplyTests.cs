@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using bigpimpin.NPC;
-using Newtonsoft.Json;
 using ScheduleOne.Effects;
 using ScheduleOne.NPCs;
 using ScheduleOne.Product;
@@ -24,18 +22,9 @@ namespace bigpimpin.Tests
         // A player's save after the intro with the given tiers recruited, loaded in a new game.
         private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null)
         {
-            _host.NewGame();
-            var data = new BrothelSaveData
-            {
-                IntroCompleted = true, FirstHandoverDone = true, IntroDialogStage = (int)BigPimpinIntro.Stage.Completed,
-                NelsonCallQueued = true, NelsonCallCompleted = true, NelsonMeetingSmsSent = true,
-                UnlockedEscortDealers = new List<string>(tiers),
-            };
+            BrothelSaveData data = ModHost.AfterIntro(tiers);
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
-            return _host.Run("load", "wait 3");
+            return _host.LoadSave(data, "wait 3");
         }
 
         private static EscortStockEntry Entry(EscortTier tier, float stock, int punches = 0, int inARow = 0) => new EscortStockEntry

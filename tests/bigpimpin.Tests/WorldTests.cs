@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
-using Newtonsoft.Json;
 using ScheduleOne.Economy;
 using ScheduleOne.NPCs;
 using ScheduleOne.NPCs.Other;
@@ -32,21 +30,10 @@ namespace bigpimpin.Tests
         // A player's save with Street and Madam recruited, loaded in a new game.
         private string LoadSave(Action<BrothelSaveData> edit)
         {
-            _host.NewGame();
             var data = new BrothelSaveData();
             data.UnlockedEscortDealers.AddRange(new[] { "Street", "Madam" });
             edit?.Invoke(data);
-            string dir = Path.Combine(_host.Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData");
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, "brothel_state.json"), JsonConvert.SerializeObject(data));
-            return _host.Run("load");
-        }
-
-        private static void AfterIntro(BrothelSaveData d)
-        {
-            d.IntroCompleted = d.FirstHandoverDone = true;
-            d.IntroDialogStage = (int)BigPimpinIntro.Stage.Completed;
-            d.NelsonCallQueued = d.NelsonCallCompleted = d.NelsonMeetingSmsSent = true;
+            return _host.LoadSave(data);
         }
 
         private static NpcLine Npc(string output, string id)
@@ -107,7 +94,7 @@ namespace bigpimpin.Tests
         [Fact]
         public void AWalkWithNoPathKeepsTheEscortIdleAtHerStandAndPlaysNoPoiAction()
         {
-            LoadSave(AfterIntro);
+            LoadSave(ModHost.CompleteIntro);
             // The stands' yard is fenced in: no path leads out of it.
             foreach (var (x, z, sx, sz) in new[] { (-133f, 74f, 0.2f, 10f), (-126f, 74f, 0.2f, 10f), (-129.5f, 69f, 7.2f, 0.2f), (-129.5f, 79f, 7.2f, 0.2f) })
             {
@@ -137,7 +124,7 @@ namespace bigpimpin.Tests
                 "pref BigPimpin_Escorts Escort_Sleep_Enabled true");
             LoadSave(d =>
             {
-                AfterIntro(d);
+                ModHost.CompleteIntro(d);
                 d.ListedProducts["bp_escort_street"] = true;
                 d.ListedProducts["bp_escort_madam"] = true;
                 d.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = (int)EscortTier.Street, Stock = 10 });
@@ -199,8 +186,8 @@ namespace bigpimpin.Tests
         [Fact]
         public void BigPimpIsShownAfterTheIntroAndHiddenOnceHeHasDeparted()
         {
-            Assert.True(Npc(LoadSave(AfterIntro) + _host.Run("wait 5", "npcs"), "big_pimp").Visible);
-            string departed = LoadSave(d => { AfterIntro(d); d.BigPimpDeparted = true; }) + _host.Run("wait 5", "npcs");
+            Assert.True(Npc(LoadSave(ModHost.CompleteIntro) + _host.Run("wait 5", "npcs"), "big_pimp").Visible);
+            string departed = LoadSave(d => { ModHost.CompleteIntro(d); d.BigPimpDeparted = true; }) + _host.Run("wait 5", "npcs");
             Assert.False(Npc(departed, "big_pimp").Visible);
         }
 
