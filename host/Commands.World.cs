@@ -1,6 +1,7 @@
 // The world around the escorts: the ATMs, vending machines and conversation spots of the scene, the
 // vanilla NPCs' cigarettes, what `npcs` shows of a body (walking, idle and what idle), and the
-// "Illegal Rave" mod, loaded on `rave on|off` as an installed mod.
+// "Illegal Rave" mod, installed with `--rave` (loaded before the game starts, as installed mods are),
+// whose rave `rave on|off` starts or ends.
 using System.Reflection;
 using ScheduleOne.Core.Equipping.Framework;
 using ScheduleOne.Money;
@@ -17,6 +18,8 @@ namespace BigPimpinHost;
 public partial class HostSession
 {
     private static Assembly _raveMod;
+
+    public static void InstallRaveMod() => _raveMod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "IllegalRave.dll"));
 
     private void RegisterWorld()
     {
@@ -44,14 +47,7 @@ public partial class HostSession
         Register("rave", a =>
         {
             bool on = a[0].Equals("on", StringComparison.OrdinalIgnoreCase);
-            if (_raveMod == null)
-            {
-                _raveMod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "IllegalRave.dll"));
-                // The game loads every installed mod before the first frame; the mod looks the rave
-                // mod up once, so the look-up is cleared as a start with the rave mod installed would.
-                typeof(bigpimpin.bigpimpinMod).Assembly.GetType("bigpimpin.Helper.RaveModBridge")
-                    .GetField("_resolved", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, false);
-            }
+            if (_raveMod == null) { Print("the Illegal Rave mod is not installed (start the host with --rave)"); return; }
             _raveMod.GetType("RaveConfig").GetField("DJLudapimpBooked").SetValue(null, on);
             _raveMod.GetType("RaveEventManager").GetMethod(on ? "StartRave" : "EndRave").Invoke(null, null);
             RunFrames(FrameTime);

@@ -1,4 +1,4 @@
-// The host's start: `dotnet run --project host [-- [--data DIR] [--lobby PORT [--owner]] [script]]` reads the player's commands
+// The host's start: `dotnet run --project host [-- [--data DIR] [--lobby PORT [--owner]] [--rave] [script]]` reads the player's commands
 // from the script file or standard input, one a line, and prints what the player would see.
 using BigPimpinHost;
 
@@ -11,6 +11,7 @@ for (int i = 0; i < args.Length; i++)
     if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
     else if (args[i] == "--lobby" && i + 1 < args.Length) lobbyPort = int.Parse(args[++i]);
     else if (args[i] == "--owner") lobbyOwner = true;
+    else if (args[i] == "--rave") HostSession.InstallRaveMod();
     else script = args[i];
 }
 

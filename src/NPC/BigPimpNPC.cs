@@ -382,12 +382,17 @@ namespace bigpimpin.NPC
             }
         }
 
-        // When the rave mod is installed, route visibility through its state:
-        // hide while the rave wants the Pimp hidden, show otherwise.
+        private static bool _hiddenForRave;
+
+        // When the rave mod is installed, route visibility through its state: hide when the rave
+        // wants the Pimp hidden, show again when it ends. Only a change acts, so the other gates
+        // (before Nelson's call, after he departs) are not undone every frame.
         public static void ApplyVisibilityFromRaveState()
         {
             if (!RaveModBridge.IsRaveModLoaded) return;
             bool hide = RaveModBridge.ShouldHideBigPimpForRave;
+            if (hide == _hiddenForRave) return;
+            _hiddenForRave = hide;
             SetVisible(!hide);
         }
 

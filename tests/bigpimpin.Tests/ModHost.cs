@@ -86,7 +86,9 @@ namespace bigpimpin.Tests
         }
 
         // Starts the host as its own process, as the start command does, with the given preferences file.
-        public static string RunProcess(string preferences, params string[] commands)
+        public static string RunProcess(string preferences, params string[] commands) => RunProcess(preferences, new string[0], commands);
+
+        public static string RunProcess(string preferences, string[] hostArgs, params string[] commands)
         {
             string dir = Path.Combine(Path.GetTempPath(), "bigpimpin-run-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "UserData"));
@@ -100,6 +102,7 @@ namespace bigpimpin.Tests
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
             info.ArgumentList.Add("--data");
             info.ArgumentList.Add(dir);
+            foreach (string arg in hostArgs) info.ArgumentList.Add(arg);
             using var process = Process.Start(info);
             process.StandardInput.Write(string.Join("\n", commands) + "\n");
             process.StandardInput.Close();

@@ -194,8 +194,8 @@ namespace bigpimpin.Tests
         [Fact]
         public void BigPimpHidesWhileBookedAsDjAtAnActiveRave()
         {
-            // Its own process: the rave mod, once loaded, stays loaded.
-            string run = ModHost.RunProcess(null, "wait 3", "npcs", "know salvador_moreno", "wait 12", "answer", "npcs",
+            // Its own process, started with the rave mod installed.
+            string run = ModHost.RunProcess(null, new[] { "--rave" }, "wait 3", "npcs", "know salvador_moreno", "wait 12", "answer", "npcs",
                 "rave on", "npcs", "rave off", "npcs");
             var shown = Regex.Matches(run, @"^npc big_pimp '[^']*' at \S+ \S+ \S+ (\w+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
             Assert.Equal(new[] { "hidden", "visible", "hidden", "visible" }, shown);
