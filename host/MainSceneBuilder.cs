@@ -72,6 +72,7 @@ public static class MainSceneBuilder
         AddDeadDrop();
         AddTattooShop();
         foreach (var extra in Extras) extra();
+        PlayerSingleton<ContactsApp>.Instance.SceneContacts.AddRange(NPCManager.NPCRegistry.Where(n => n != null));
     }
 
     private static void AddItems()

@@ -234,14 +234,20 @@ namespace ScheduleOne.UI.Phone.ContactsApp
 {
     public partial class ContactsApp : App<ContactsApp>
     {
+        // The contact entries laid out in the scene (the game's own NPCs); Start lists them.
+        public List<ScheduleOne.NPCs.NPC> SceneContacts = new List<ScheduleOne.NPCs.NPC>();
         public List<ScheduleOne.NPCs.NPC> ShownContacts = new List<ScheduleOne.NPCs.NPC>();
+
+        public void Start()
+        {
+            ShownContacts.Clear();
+            ShownContacts.AddRange(SceneContacts);
+        }
 
         public void Update()
         {
             if (!isOpen) return;
-            ShownContacts.Clear();
-            foreach (var npc in ScheduleOne.NPCs.NPCManager.NPCRegistry)
-                if (npc != null && npc.RelationData != null && npc.RelationData.Unlocked) ShownContacts.Add(npc);
+            ShownContacts.RemoveAll(npc => npc == null);
         }
     }
 }

@@ -88,6 +88,15 @@ namespace bigpimpin.Tests
             using var member = new Peer(port, owner: false);
             Assert.Matches(@"lobby 127\.0\.0\.1:\d+: member (\d+), members \d+, \1", member.Run());
 
+            // The mod's contacts are on the owner's phone only.
+            string ownerPhonebook = owner.Run("phonebook");
+            Assert.Contains("phonebook Big Pimp (big_pimp)", ownerPhonebook);
+            Assert.Contains("phonebook Shay Shay (bp_escort_midnight_street)", ownerPhonebook);
+            string memberPhonebook = member.Run("phonebook");
+            Assert.Contains("phonebook Uncle Nelson", memberPhonebook);
+            Assert.DoesNotContain("big_pimp", memberPhonebook);
+            Assert.DoesNotContain("bp_escort", memberPhonebook);
+
             // The owner's intro, step by step, on the member's phone and journal.
             owner.Run("know salvador", "wait 15");
             string ringing = member.Run("wait 2", "quests");

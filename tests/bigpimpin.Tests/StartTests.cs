@@ -25,10 +25,14 @@ namespace bigpimpin.Tests
             foreach (string slot in new[] { "street", "madam", "exec", "pres" })
                 Assert.Equal(1, ModHost.Count(run, $"^npc bp_escort_midnight_{slot} "));
 
-            string reloaded = _host.Run("save", "load", "wait 5", "npcs");
+            string reloaded = _host.Run("save", "load", "wait 5", "npcs", "phonebook");
             Assert.Equal(1, ModHost.Count(reloaded, "^npc big_pimp "));
+            Assert.Equal(1, ModHost.Count(reloaded, @"^phonebook Big Pimp \(big_pimp\)"));
             foreach (string slot in new[] { "street", "madam", "exec", "pres" })
+            {
                 Assert.Equal(1, ModHost.Count(reloaded, $"^npc bp_escort_midnight_{slot} "));
+                Assert.Equal(1, ModHost.Count(reloaded, $@"^phonebook .* \(bp_escort_midnight_{slot}\)"));
+            }
         }
 
         [Fact]

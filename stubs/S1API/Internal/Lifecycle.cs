@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using S1API.Internal.Abstraction;
+using S1API.Internal.Patches;
 using S1API.Internal.Utils;
 using S1API.Logging;
 using S1API.Saveables;
@@ -33,6 +34,7 @@ namespace S1API.Internal
                 catch (Exception ex) { Log.Warning($"Creating NPC {type.Name} failed: {(ex.InnerException ?? ex).Message}"); }
             }
             if (_runner == null) _runner = new GameObject("S1API_Lifecycle").AddComponent<LifecycleRunner>();
+            ContactsAppPatches.Apply();
             FlushCreated();
         }
 
