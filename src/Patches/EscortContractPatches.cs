@@ -2960,15 +2960,6 @@ internal static class EscortContractPatches
                 if (contract == null) return true;
                 if (!ContainsEscortProduct(contract.ProductList)) return true;
 
-                float payment = 0f;
-                try
-                {
-                    payment = contract.Payment;
-                }
-                catch
-                {
-                }
-
                 // Report a finalized handover to the caller without showing the screen.
                 if (callback != null)
                 {
