@@ -1,5 +1,4 @@
 // Stand-in for the game's ScheduleOne.DevUtilities singletons, ScheduleOne.GameTime, ScheduleOne.Core.*, ScheduleOne.Calling and ScheduleOne.Misc (Assembly-CSharp).
-using System;
 using UnityEngine;
 
 namespace ScheduleOne.DevUtilities
@@ -21,38 +20,10 @@ namespace ScheduleOne.DevUtilities
         }
     }
 
-    public partial class NetworkSingleton<T> : FishNet.Object.NetworkBehaviour where T : NetworkSingleton<T>
-    {
-        public static T Instance { get; set; }
-        public static bool InstanceExists => Instance != null;
+    // The networked and the per-player (phone, inventory, ...) singletons hold their Instance the same way.
+    public partial class NetworkSingleton<T> : Singleton<T> where T : NetworkSingleton<T> { }
 
-        public virtual void Awake()
-        {
-            Instance = (T)this;
-        }
-
-        public virtual void OnDestroy()
-        {
-            if (ReferenceEquals(Instance, this)) Instance = null;
-        }
-    }
-
-    // One per local player (phone, inventory, ...).
-    public partial class PlayerSingleton<T> : MonoBehaviour where T : PlayerSingleton<T>
-    {
-        public static T Instance { get; set; }
-        public static bool InstanceExists => Instance != null;
-
-        public virtual void Awake()
-        {
-            Instance = (T)this;
-        }
-
-        public virtual void OnDestroy()
-        {
-            if (ReferenceEquals(Instance, this)) Instance = null;
-        }
-    }
+    public partial class PlayerSingleton<T> : Singleton<T> where T : PlayerSingleton<T> { }
 }
 
 namespace ScheduleOne.GameTime
@@ -63,25 +34,12 @@ namespace ScheduleOne.GameTime
         public int CurrentTime = 700;
         public int ElapsedDays;
         // Real seconds per in-game minute.
-        public float SecondsPerMinute = 1f;
-        public float TimeScale = 1f;
-        public bool TimeProgressionEnabled = true;
-
-        public Action onMinutePass;
-        public Action onHourPass;
-        public Action onDayPass;
-        public Action onTimeSet;
-
+        private const float SecondsPerMinute = 1f;
         private float _minuteTimer;
-
-        public int CurrentHour => CurrentTime / 100;
-        public int CurrentMinute => CurrentTime % 100;
-        public bool IsNight => CurrentTime >= 1800 || CurrentTime < 600;
 
         public void Update()
         {
-            if (!TimeProgressionEnabled || SecondsPerMinute <= 0f) return;
-            _minuteTimer += Time.deltaTime * TimeScale;
+            _minuteTimer += Time.deltaTime;
             while (_minuteTimer >= SecondsPerMinute)
             {
                 _minuteTimer -= SecondsPerMinute;
@@ -91,36 +49,22 @@ namespace ScheduleOne.GameTime
 
         public void AdvanceMinute()
         {
-            int h = CurrentHour, m = CurrentMinute + 1;
-            bool hourPassed = false, dayPassed = false;
-            if (m >= 60) { m = 0; h++; hourPassed = true; }
-            if (h >= 24) { h = 0; dayPassed = true; }
+            int h = CurrentTime / 100, m = CurrentTime % 100 + 1;
+            if (m >= 60) { m = 0; h++; }
+            if (h >= 24) { h = 0; ElapsedDays++; }
             CurrentTime = h * 100 + m;
-            if (dayPassed) ElapsedDays++;
-            onMinutePass?.Invoke();
-            if (hourPassed) onHourPass?.Invoke();
-            if (dayPassed) onDayPass?.Invoke();
         }
 
         public void SetTime(int hhmm)
         {
             CurrentTime = Mathf.Clamp(hhmm / 100, 0, 23) * 100 + Mathf.Clamp(hhmm % 100, 0, 59);
             _minuteTimer = 0f;
-            onTimeSet?.Invoke();
         }
 
         // Jumps to the next day at the same clock time.
         public void AdvanceDay()
         {
             ElapsedDays++;
-            onDayPass?.Invoke();
-        }
-
-        public static int GetMinSumFrom24HourTime(int hhmm) => (hhmm / 100) * 60 + hhmm % 100;
-        public static int Get24HourTimeFromMinSum(int minSum)
-        {
-            minSum = ((minSum % 1440) + 1440) % 1440;
-            return (minSum / 60) * 100 + minSum % 60;
         }
 
         // True when hhmm lies in [start, end), wrapping past midnight.
@@ -129,8 +73,6 @@ namespace ScheduleOne.GameTime
             if (start <= end) return hhmm >= start && hhmm < end;
             return hhmm >= start || hhmm < end;
         }
-
-        public bool IsCurrentTimeWithinRange(int start, int end) => IsGivenTimeWithinRange(CurrentTime, start, end);
     }
 }
 
@@ -157,10 +99,8 @@ namespace ScheduleOne.Core.Equipping.Framework
 
 namespace ScheduleOne.Misc
 {
-    public partial class ToggleableLight : MonoBehaviour
-    {
-        public bool isOn;
-    }
+    // Only here so the namespace src imports exists.
+    public partial class ToggleableLight : MonoBehaviour { }
 }
 
 namespace ScheduleOne.Calling
@@ -169,7 +109,6 @@ namespace ScheduleOne.Calling
     public partial class CallManager : ScheduleOne.DevUtilities.PlayerSingleton<CallManager>
     {
         public ScheduleOne.ScriptableObjects.PhoneCallData QueuedCallData { get; set; }
-        public ScheduleOne.ScriptableObjects.PhoneCallData ActiveCallData { get; set; }
 
         public void QueueCall(ScheduleOne.ScriptableObjects.PhoneCallData data)
         {
@@ -184,19 +123,12 @@ namespace ScheduleOne.Calling
 
         public void AnswerCall()
         {
-            if (QueuedCallData == null) return;
-            ActiveCallData = QueuedCallData;
+            var call = QueuedCallData;
+            if (call == null) return;
             QueuedCallData = null;
-            PlayStages(ActiveCallData);
-            EndCall();
-        }
-
-        public void EndCall()
-        {
-            var call = ActiveCallData;
-            ActiveCallData = null;
-            if (call != null) onCallEnded?.Invoke(call);
-            if (call != null && call.onCallCompleted != null) call.onCallCompleted.Invoke();
+            PlayStages(call);
+            onCallEnded?.Invoke(call);
+            call.onCallCompleted?.Invoke();
         }
     }
 }

@@ -52,27 +52,18 @@ namespace ScheduleOne.Economy
     public partial class Customer : MonoBehaviour
     {
         public static List<Customer> UnlockedCustomers = new List<Customer>();
-        public static Action<Customer> onCustomerUnlocked;
 
         private NPC _npc;
-        public NPC NPC
-        {
-            get { if (_npc == null) _npc = GetComponent<NPC>(); return _npc; }
-            set => _npc = value;
-        }
+        public NPC NPC => _npc ?? (_npc = GetComponent<NPC>());
 
         public Contract CurrentContract { get; set; }
         public ContractInfo OfferedContractInfo { get; set; }
         public bool IsAwaitingDelivery { get; protected set; }
-        public bool IsUnlocked { get; protected set; }
         public bool IsAttendingDeal { get; protected set; }
-        public Dealer AssignedDealer;
-
-        public Customer() { }
 
         protected virtual void Awake()
         {
-            SetUnlocked(true);
+            UnlockedCustomers.Add(this);
         }
 
         protected virtual void OnDestroy()
@@ -85,17 +76,6 @@ namespace ScheduleOne.Economy
             UpdateDealAttendance();
         }
 
-        public void SetUnlocked(bool unlocked)
-        {
-            IsUnlocked = unlocked;
-            if (unlocked && !UnlockedCustomers.Contains(this))
-            {
-                UnlockedCustomers.Add(this);
-                onCustomerUnlocked?.Invoke(this);
-            }
-            if (!unlocked) UnlockedCustomers.Remove(this);
-        }
-
         public void SetIsAwaitingDelivery(bool awaiting)
         {
             IsAwaitingDelivery = awaiting;
@@ -105,8 +85,7 @@ namespace ScheduleOne.Economy
         {
             if (info == null) return;
             OfferedContractInfo = info;
-            if (AssignedDealer != null) OfferContractToDealer(info, AssignedDealer);
-            else NotifyPlayerOfContract(info);
+            NotifyPlayerOfContract(info);
         }
 
         public virtual void OfferContractToDealer(ContractInfo info, Dealer dealer)
@@ -122,12 +101,12 @@ namespace ScheduleOne.Economy
             if (conversation == null) return;
             string text = "Looking for " + (contract.Products != null ? contract.Products.GetCommaSeperatedString() : "product") +
                           ", I'll pay $" + Mathf.RoundToInt(contract.Payment);
-            conversation.SendMessage(new Message(text, Message.ESenderType.Other, false, -1), true, false);
+            conversation.SendMessage(new Message(text, Message.ESenderType.Other), true, false);
             conversation.ShowResponses(new List<Response>
             {
-                new Response("Accept", "ACCEPT_CONTRACT", AcceptOfferedContract, true),
-                new Response("Counter-offer", "COUNTEROFFER", CounterOfferClicked, true),
-                new Response("Reject", "REJECT_CONTRACT", ContractRejected, true)
+                new Response("Accept", AcceptOfferedContract),
+                new Response("Counter-offer", CounterOfferClicked),
+                new Response("Reject", ContractRejected)
             }, 0f, true);
         }
 
@@ -158,7 +137,7 @@ namespace ScheduleOne.Economy
 
             GameObject go = new GameObject("Contract_" + (NPC != null ? NPC.ID : name));
             Contract contract = go.AddComponent<Contract>();
-            contract.InitializeContract(info, this, dealer);
+            contract.InitializeContract(info, this);
             contract.SetIsTracked(trackContract);
             CurrentContract = contract;
             SetIsAwaitingDelivery(true);
@@ -170,7 +149,7 @@ namespace ScheduleOne.Economy
         {
             MSGConversation conversation = NPC != null ? NPC.MSGConversation : null;
             if (conversation == null || CurrentContract == null) return;
-            conversation.SendMessage(new Message("Deal. See you there.", Message.ESenderType.Other, false, -1), false, false);
+            conversation.SendMessage(new Message("Deal. See you there.", Message.ESenderType.Other), false, false);
         }
 
         public virtual void CounterOfferClicked()
@@ -213,14 +192,13 @@ namespace ScheduleOne.Economy
 
         public void HandoverClosed(HandoverScreen.EHandoverOutcome outcome, List<ItemInstance> items, float price)
         {
-            if (outcome != HandoverScreen.EHandoverOutcome.Finalized || CurrentContract == null) return;
+            if (CurrentContract == null) return;
             ProcessHandoverServerSide(outcome, items, true, price, CurrentContract.ProductList, 1f, null);
         }
 
         public virtual void ProcessHandoverServerSide(HandoverScreen.EHandoverOutcome outcome, List<ItemInstance> items, bool handoverByPlayer,
             float totalPayment, ProductList expectedProducts, float satisfaction, Dealer dealer = null)
         {
-            if (outcome != HandoverScreen.EHandoverOutcome.Finalized) return;
             Contract contract = CurrentContract;
             if (contract == null || contract.State != EQuestState.Active) return;
             if (totalPayment != 0f && handoverByPlayer)
@@ -230,7 +208,6 @@ namespace ScheduleOne.Economy
             }
             contract.SubmitPayment(totalPayment - contract.Payment);
             contract.Complete();
-            SetIsAwaitingDelivery(false);
             CurrentContractEnded(EQuestState.Completed);
         }
 
@@ -244,11 +221,7 @@ namespace ScheduleOne.Economy
 
     public partial class Dealer : NPC
     {
-        public static List<Dealer> AllDealers = new List<Dealer>();
-        public List<Customer> AssignedCustomers = new List<Customer>();
         public List<ContractInfo> OfferedContracts = new List<ContractInfo>();
-        public List<Contract> ActiveContracts = new List<Contract>();
-        public float Cash;
 
         public void AddOfferedContract(Customer customer, ContractInfo info)
         {
@@ -305,7 +278,7 @@ namespace ScheduleOne.Economy
         public string DeadDropName = "Dead Drop";
         public WorldStorageEntity Storage;
         public ScheduleOne.Map.POI PoI;
-        public Guid GUID { get; protected set; } = Guid.NewGuid();
+        public Guid GUID { get; } = Guid.NewGuid();
 
         protected virtual void Awake()
         {
@@ -315,11 +288,6 @@ namespace ScheduleOne.Economy
         protected virtual void OnDestroy()
         {
             DeadDrops.Remove(this);
-        }
-
-        public void SetGUID(Guid guid)
-        {
-            GUID = guid;
         }
     }
 }

@@ -39,30 +39,24 @@ namespace ScheduleOne.ItemFramework
     {
         public ItemDefinition Definition;
         public int Quantity;
-        public event Action onDataChanged;
 
-        public ItemInstance() { }
         public ItemInstance(ItemDefinition definition, int quantity) { Definition = definition; Quantity = quantity; }
 
         public string ID => Definition != null ? Definition.ID : null;
         public string Name => Definition != null ? Definition.Name : null;
         public int StackLimit => Definition != null ? Definition.StackLimit : 1;
 
-        public void SetQuantity(int quantity) { Quantity = quantity; InvokeDataChange(); }
-        public void ChangeQuantity(int change) => SetQuantity(Quantity + change);
         public virtual ItemInstance GetCopy(int overrideQuantity = -1) => new ItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity);
         public virtual bool CanStackWith(ItemInstance other) => other != null && other.ID == ID && other.GetType() == GetType();
-        protected void InvokeDataChange() => onDataChanged?.Invoke();
     }
 
     public partial class QualityItemInstance : ItemInstance
     {
         public EQuality Quality = EQuality.Standard;
 
-        public QualityItemInstance() { }
         public QualityItemInstance(ItemDefinition definition, int quantity, EQuality quality) : base(definition, quantity) { Quality = quality; }
 
-        public void SetQuality(EQuality quality) { Quality = quality; InvokeDataChange(); }
+        public void SetQuality(EQuality quality) => Quality = quality;
         public override ItemInstance GetCopy(int overrideQuantity = -1) => new QualityItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity, Quality);
         public override bool CanStackWith(ItemInstance other) => base.CanStackWith(other) && ((QualityItemInstance)other).Quality == Quality;
     }
@@ -71,10 +65,9 @@ namespace ScheduleOne.ItemFramework
     {
         public float Balance;
 
-        public CashInstance() { }
         public CashInstance(ItemDefinition definition, int quantity) : base(definition, quantity) { }
 
-        public void SetBalance(float balance) { Balance = balance; InvokeDataChange(); }
+        public void SetBalance(float balance) => Balance = balance;
         public void ChangeBalance(float change) => SetBalance(Balance + change);
         public override ItemInstance GetCopy(int overrideQuantity = -1) => new CashInstance(Definition, 1) { Balance = Balance };
         public override bool CanStackWith(ItemInstance other) => other is CashInstance;
@@ -82,37 +75,23 @@ namespace ScheduleOne.ItemFramework
 
     public partial interface IItemSlotOwner
     {
-        List<ItemSlot> ItemSlots { get; set; }
+        List<ItemSlot> ItemSlots { get; }
     }
 
     public partial class ItemSlot
     {
         public ItemInstance ItemInstance { get; protected set; }
-        public IItemSlotOwner SlotOwner { get; protected set; }
-        public Action onItemDataChanged;
 
-        public ItemSlot() { }
-        public ItemSlot(IItemSlotOwner owner) { SetSlotOwner(owner); }
-
-        public int Quantity => ItemInstance != null ? ItemInstance.Quantity : 0;
-        public bool IsEmpty => ItemInstance == null;
-
-        public void SetSlotOwner(IItemSlotOwner owner)
-        {
-            SlotOwner = owner;
-            if (owner != null && owner.ItemSlots != null && !owner.ItemSlots.Contains(this)) owner.ItemSlots.Add(this);
-        }
+        public ItemSlot(IItemSlotOwner owner) { owner.ItemSlots.Add(this); }
 
         public virtual void SetStoredItem(ItemInstance instance, bool _internal = false)
         {
             ItemInstance = instance;
-            onItemDataChanged?.Invoke();
         }
 
         public virtual void ClearStoredInstance(bool _internal = false)
         {
             ItemInstance = null;
-            onItemDataChanged?.Invoke();
         }
 
         public virtual void ChangeQuantity(int change, bool _internal = false)
@@ -120,11 +99,10 @@ namespace ScheduleOne.ItemFramework
             if (ItemInstance == null) return;
             int quantity = ItemInstance.Quantity + change;
             if (quantity <= 0) { ClearStoredInstance(_internal); return; }
-            ItemInstance.SetQuantity(quantity);
-            onItemDataChanged?.Invoke();
+            ItemInstance.Quantity = quantity;
         }
 
-        public virtual void ReplicateStoredInstance() => onItemDataChanged?.Invoke();
+        public virtual void ReplicateStoredInstance() { }
 
         public int GetCapacityForItem(ItemInstance item)
         {
@@ -143,26 +121,19 @@ namespace ScheduleOne.ItemFramework
 
 namespace ScheduleOne.Effects
 {
-    public partial class Effect : ScriptableObject
-    {
-        public string ID;
-        public string Name;
-    }
+    public partial class Effect : ScriptableObject { }
 
     public partial class Seizure : Effect { }
 }
 
 namespace ScheduleOne.Product.Packaging
 {
-    public partial class PackagingDefinition : StorableItemDefinition
-    {
-        public int Quantity = 1;
-    }
+    public partial class PackagingDefinition : StorableItemDefinition { }
 }
 
 namespace ScheduleOne.Product
 {
-    public enum EDrugType { Marijuana, Methamphetamine, Cocaine, MDMA, Shrooms, Heroin }
+    public enum EDrugType { Marijuana, Methamphetamine, Cocaine, Shrooms, Heroin }
 
     public partial class DrugTypeContainer
     {
@@ -188,13 +159,11 @@ namespace ScheduleOne.Product
     {
         public PackagingDefinition AppliedPackaging;
 
-        public ProductItemInstance() { }
         public ProductItemInstance(ItemDefinition definition, int quantity, EQuality quality, PackagingDefinition packaging) : base(definition, quantity, quality)
         {
             AppliedPackaging = packaging;
         }
 
-        public void SetPackaging(PackagingDefinition packaging) { AppliedPackaging = packaging; InvokeDataChange(); }
         public override ItemInstance GetCopy(int overrideQuantity = -1) => new ProductItemInstance(Definition, overrideQuantity < 0 ? Quantity : overrideQuantity, Quality, AppliedPackaging);
         public override bool CanStackWith(ItemInstance other) => base.CanStackWith(other) && ((ProductItemInstance)other).AppliedPackaging == AppliedPackaging;
     }
@@ -213,8 +182,6 @@ namespace ScheduleOne.Product
 
         public List<Entry> entries = new List<Entry>();
 
-        public ProductList() { }
-
         public string GetCommaSeperatedString()
         {
             var parts = new List<string>();
@@ -224,13 +191,6 @@ namespace ScheduleOne.Product
                 parts.Add(entry.Quantity + "x " + (def != null ? def.Name : entry.ProductID));
             }
             return string.Join(", ", parts);
-        }
-
-        public int GetTotalQuantity()
-        {
-            int total = 0;
-            foreach (var entry in entries) total += entry.Quantity;
-            return total;
         }
     }
 
@@ -245,11 +205,6 @@ namespace ScheduleOne.Product
         public override void Awake()
         {
             base.Awake();
-            ResetProductLists();
-        }
-
-        public void ResetProductLists()
-        {
             DiscoveredProducts = new List<ProductDefinition>();
             ListedProducts = new List<ProductDefinition>();
         }
@@ -337,10 +292,8 @@ namespace ScheduleOne.Storage
         public string StorageEntityName = "Storage";
         public string StorageEntitySubtitle = string.Empty;
         public int SlotCount = 5;
-        public List<ItemSlot> ItemSlots { get; set; } = new List<ItemSlot>();
+        public List<ItemSlot> ItemSlots { get; } = new List<ItemSlot>();
         public bool IsOpened { get; protected set; }
-        public event Action onOpened;
-        public event Action onClosed;
 
         public void EnsureSlots()
         {
@@ -351,13 +304,11 @@ namespace ScheduleOne.Storage
         {
             EnsureSlots();
             IsOpened = true;
-            onOpened?.Invoke();
         }
 
         public virtual void Close()
         {
             IsOpened = false;
-            onClosed?.Invoke();
         }
 
         public bool CanItemFit(ItemInstance item, int quantity = 1)
@@ -381,15 +332,6 @@ namespace ScheduleOne.Storage
                 remaining -= room;
             }
         }
-
-        public List<ItemInstance> GetAllItems()
-        {
-            var items = new List<ItemInstance>();
-            foreach (var slot in ItemSlots) if (slot.ItemInstance != null) items.Add(slot.ItemInstance);
-            return items;
-        }
-
-        public int ItemCount => GetAllItems().Count;
     }
 
     public partial class WorldStorageEntity : StorageEntity { }
@@ -412,11 +354,6 @@ namespace ScheduleOne
         {
             if (item == null || item.ID == null) return;
             ItemDictionary[item.ID] = item;
-        }
-
-        public void RemoveFromRegistry(ItemDefinition item)
-        {
-            if (item != null && item.ID != null) ItemDictionary.Remove(item.ID);
         }
     }
 }

@@ -1,6 +1,5 @@
 // Stand-in for the game's ScheduleOne.Money, ScheduleOne.ScriptableObjects and ScheduleOne.ObjectScripts namespaces (Assembly-CSharp).
 using System;
-using System.Collections.Generic;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.ItemFramework;
 using UnityEngine;
@@ -13,44 +12,35 @@ namespace ScheduleOne.Money
         public string transaction_Name;
         public float unit_Amount;
         public float quantity;
-        public string transaction_Note;
 
-        public Transaction(string name, float unitAmount, float quantity, string note)
+        public Transaction(string name, float unitAmount, float quantity)
         {
             transaction_Name = name;
             unit_Amount = unitAmount;
             this.quantity = quantity;
-            transaction_Note = note;
         }
-
-        public float total_Amount => unit_Amount * quantity;
     }
 
     // The player's cash on hand and online (bank) balance.
     public partial class MoneyManager : NetworkSingleton<MoneyManager>
     {
-        public List<Transaction> ledger = new List<Transaction>();
         public float onlineBalance;
-        private float _cashBalance;
 
         public Action<float> onCashChanged;
         public Action<Transaction> onTransaction;
 
-        public float cashBalance => _cashBalance;
-        public float sumBalance => _cashBalance + onlineBalance;
+        public float cashBalance { get; private set; }
 
         public void ChangeCashBalance(float change, bool visualizeChange = true, bool playCashSound = false)
         {
-            _cashBalance = Mathf.Max(0f, _cashBalance + change);
+            cashBalance = Mathf.Max(0f, cashBalance + change);
             onCashChanged?.Invoke(change);
         }
 
         public void CreateOnlineTransaction(string _transaction_Name, float _unit_Amount, float _quantity, string _transaction_Note)
         {
-            var transaction = new Transaction(_transaction_Name, _unit_Amount, _quantity, _transaction_Note);
-            ledger.Add(transaction);
-            onlineBalance += transaction.total_Amount;
-            onTransaction?.Invoke(transaction);
+            onlineBalance += _unit_Amount * _quantity;
+            onTransaction?.Invoke(new Transaction(_transaction_Name, _unit_Amount, _quantity));
         }
 
         public CashInstance GetCashInstance(float amount)
@@ -62,18 +52,12 @@ namespace ScheduleOne.Money
         }
     }
 
-    public partial class ATM : MonoBehaviour
-    {
-        public bool IsBroken;
-    }
+    public partial class ATM : MonoBehaviour { }
 }
 
 namespace ScheduleOne.ObjectScripts
 {
-    public partial class VendingMachine : MonoBehaviour
-    {
-        public bool IsBroken;
-    }
+    public partial class VendingMachine : MonoBehaviour { }
 }
 
 namespace ScheduleOne.ScriptableObjects

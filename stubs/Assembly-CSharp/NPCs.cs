@@ -1,5 +1,4 @@
 // Stand-in for the game's ScheduleOne.NPCs namespace and its sub-namespaces (Assembly-CSharp).
-using System;
 using System.Collections.Generic;
 using ScheduleOne.Map;
 using ScheduleOne.PlayerScripts;
@@ -8,7 +7,7 @@ using UnityEngine.AI;
 
 namespace ScheduleOne.NPCs
 {
-    public partial class NPC : FishNet.Object.NetworkBehaviour
+    public partial class NPC : MonoBehaviour
     {
         public string ID;
         public NPCData NPCData = new NPCData();
@@ -19,7 +18,6 @@ namespace ScheduleOne.NPCs
         public ScheduleOne.NPCs.Actions.NPCActions Actions;
         public ScheduleOne.NPCs.Behaviour.NPCBehaviour Behaviour;
         public ScheduleOne.NPCs.Responses.NPCResponses Responses;
-        public NPCScheduleManager ScheduleManager;
         public ScheduleOne.NPCs.Relation.NPCRelationData RelationData = new ScheduleOne.NPCs.Relation.NPCRelationData();
         public ScheduleOne.Messaging.MSGConversation MSGConversation;
         public ScheduleOne.AvatarFramework.Avatar Avatar;
@@ -29,8 +27,7 @@ namespace ScheduleOne.NPCs
 
         public string FirstName { get => NPCData.BasicInfo.FirstName; set => NPCData.BasicInfo.FirstName = value; }
         public string LastName { get => NPCData.BasicInfo.LastName; set => NPCData.BasicInfo.LastName = value; }
-        public bool hasLastName => NPCData.BasicInfo.HasLastName && !string.IsNullOrEmpty(NPCData.BasicInfo.LastName);
-        public string FullName => hasLastName ? FirstName + " " + LastName : FirstName;
+        public string FullName => NPCData.BasicInfo.HasLastName && !string.IsNullOrEmpty(LastName) ? FirstName + " " + LastName : FirstName;
         public Sprite MugshotSprite => NPCData.Appearance.Mugshot;
         public NPCInventory Inventory => GetComponent<NPCInventory>();
         public bool IsConscious => Health == null || (!Health.IsDead && !Health.IsKnockedOut);
@@ -43,15 +40,13 @@ namespace ScheduleOne.NPCs
             Actions = Ensure<ScheduleOne.NPCs.Actions.NPCActions>();
             Behaviour = Ensure<ScheduleOne.NPCs.Behaviour.NPCBehaviour>();
             Responses = GetComponent<ScheduleOne.NPCs.Responses.NPCResponses>() ?? gameObject.AddComponent<ScheduleOne.NPCs.Responses.NPCResponses_Civilian>();
-            ScheduleManager = Ensure<NPCScheduleManager>();
+            Ensure<NPCScheduleManager>().npc = this;
             Ensure<NPCInventory>();
             if (GetComponentInChildren<ScheduleOne.Dialogue.DialogueController>(true) == null) gameObject.AddComponent<ScheduleOne.Dialogue.DialogueController>();
-            Movement.npc = this;
             Health.npc = this;
             Actions.npc = this;
             Behaviour.Npc = this;
             Responses.npc = this;
-            ScheduleManager.npc = this;
             Behaviour.Setup();
             if (Avatar == null) Avatar = GetComponentInChildren<ScheduleOne.AvatarFramework.Avatar>(true);
             if (DialogueHandler == null) DialogueHandler = GetComponentInChildren<ScheduleOne.Dialogue.DialogueHandler>(true);
@@ -120,16 +115,14 @@ namespace ScheduleOne.NPCs
     // Walks the NPC with its NavMeshAgent.
     public partial class NPCMovement : MonoBehaviour
     {
-        public enum WalkResult { Failed, Interrupted, Stopped, Partial, Success }
+        public enum WalkResult { }
 
-        public NPC npc;
         public NavMeshAgent Agent;
         public float WalkSpeed = 1.5f;
         public float ArriveDistance = 0.5f;
         public bool IsPaused { get; set; }
         public bool HasDestination { get; set; }
         public Vector3 CurrentDestination { get; set; }
-        private Action<WalkResult> _walkCallback;
 
         public bool IsMoving => HasDestination && !IsPaused && Agent != null && Agent.hasPath && !Agent.isStopped;
 
@@ -139,41 +132,23 @@ namespace ScheduleOne.NPCs
             Agent.speed = WalkSpeed;
         }
 
-        public bool SetDestination(Vector3 pos) => SetDestination(pos, null);
-
-        public bool SetDestination(Vector3 pos, Action<WalkResult> callback)
+        public void SetDestination(Vector3 pos)
         {
-            EndWalk(WalkResult.Interrupted);
             CurrentDestination = pos;
             HasDestination = true;
-            _walkCallback = callback;
-            if (Agent == null || !Agent.enabled) return false;
-            if (!IsPaused) Agent.SetDestination(pos);
-            return true;
+            if (Agent != null && Agent.enabled && !IsPaused) Agent.SetDestination(pos);
         }
 
         public void Update()
         {
             if (!HasDestination || IsPaused || Agent == null || !Agent.enabled) return;
-            if (Vector3.Distance(transform.position, CurrentDestination) <= ArriveDistance)
-            {
-                HasDestination = false;
-                EndWalk(WalkResult.Success);
-            }
-        }
-
-        private void EndWalk(WalkResult result)
-        {
-            var cb = _walkCallback;
-            _walkCallback = null;
-            cb?.Invoke(result);
+            if (Vector3.Distance(transform.position, CurrentDestination) <= ArriveDistance) HasDestination = false;
         }
 
         public void Stop()
         {
             HasDestination = false;
             if (Agent != null && Agent.enabled) Agent.ResetPath();
-            EndWalk(WalkResult.Stopped);
         }
 
         public void PauseMovement()
@@ -208,15 +183,9 @@ namespace ScheduleOne.NPCs
     public partial class NPCHealth : MonoBehaviour
     {
         public NPC npc;
-        public float MaxHealth = 100f;
         public float Health = 100f;
         public bool IsDead { get; set; }
         public bool IsKnockedOut { get; set; }
-
-        public virtual void Awake()
-        {
-            if (npc == null) npc = GetComponent<NPC>();
-        }
 
         // Lethal damage kills at zero health; other damage knocks out.
         public void TakeDamage(float damage, bool isLethal = true)
@@ -244,13 +213,6 @@ namespace ScheduleOne.NPCs
             if (IsDead) return;
             IsDead = true;
             if (npc != null && npc.Movement != null) npc.Movement.Stop();
-        }
-
-        public void Revive()
-        {
-            IsDead = false;
-            IsKnockedOut = false;
-            Health = MaxHealth;
         }
     }
 
@@ -297,17 +259,11 @@ namespace ScheduleOne.NPCs.Relation
         public enum EUnlockType { DirectApproach, Recommendation }
 
         public bool Unlocked { get; set; }
-        public EUnlockType UnlockType { get; set; }
-        public float RelationDelta = 2f;
         public List<NPC> Connections = new List<NPC>();
-        public Action<EUnlockType, bool> onUnlocked;
 
         public void Unlock(EUnlockType type, bool notify = true)
         {
-            if (Unlocked) return;
             Unlocked = true;
-            UnlockType = type;
-            onUnlocked?.Invoke(type, notify);
         }
 
         public bool IsKnown() => Unlocked;
@@ -326,17 +282,9 @@ namespace ScheduleOne.NPCs.Actions
     public partial class NPCActions : MonoBehaviour
     {
         public NPC npc;
-        public int PoliceCallCount { get; set; }
-        public Player LastReportedPlayer { get; set; }
-        public static Action<NPC, Player> onPoliceCalled;
 
         // The network entry point of a police call made by this NPC.
-        public void CallPolice_Networked(Player player)
-        {
-            PoliceCallCount++;
-            LastReportedPlayer = player;
-            onPoliceCalled?.Invoke(npc, player);
-        }
+        public void CallPolice_Networked(Player player) { }
     }
 }
 
@@ -377,7 +325,6 @@ namespace ScheduleOne.NPCs.Behaviour
     public partial class BehaviourBase : MonoBehaviour
     {
         public NPC Npc;
-        public int Priority;
         public bool Active { get; set; }
 
         public virtual void Activate() { Active = true; }
@@ -388,7 +335,6 @@ namespace ScheduleOne.NPCs.Behaviour
     // Stops, phones the police after CallTime seconds, then ends.
     public partial class CallPoliceBehaviour : BehaviourBase
     {
-        public Player Target;
         public float CallTime = 4f;
         public float Timer { get; set; }
 
@@ -396,7 +342,6 @@ namespace ScheduleOne.NPCs.Behaviour
         {
             base.Activate();
             Timer = 0f;
-            if (Target == null) Target = Player.Local;
             if (Npc != null && Npc.Movement != null) Npc.Movement.Stop();
         }
 
@@ -408,7 +353,7 @@ namespace ScheduleOne.NPCs.Behaviour
 
         public void FinalizeCall()
         {
-            if (Npc != null && Npc.Actions != null) Npc.Actions.CallPolice_Networked(Target);
+            if (Npc != null && Npc.Actions != null) Npc.Actions.CallPolice_Networked(Player.Local);
             Deactivate();
         }
     }
@@ -452,27 +397,9 @@ namespace ScheduleOne.NPCs.Responses
 
 namespace ScheduleOne.NPCs.Schedules
 {
-    // Sends the NPC to Destination; WalkCallback runs when the walk ends.
     public partial class NPCSignal_WalkToLocation : MonoBehaviour
     {
-        public NPC npc;
-        public Transform Destination;
-        public bool IsActive { get; set; }
-        public NPCMovement.WalkResult LastResult { get; set; }
-
-        public void StartAction()
-        {
-            if (npc == null) npc = GetComponentInParent<NPC>();
-            if (npc == null || npc.Movement == null || Destination == null) return;
-            IsActive = true;
-            npc.Movement.SetDestination(Destination.position, WalkCallback);
-        }
-
-        public void WalkCallback(NPCMovement.WalkResult result)
-        {
-            LastResult = result;
-            IsActive = false;
-        }
+        public void WalkCallback(NPCMovement.WalkResult result) { }
     }
 
     public partial class ConversationLocation : MonoBehaviour

@@ -1,6 +1,4 @@
 // Stand-in for the game's ScheduleOne.Persistence and ScheduleOne.Persistence.Loaders namespaces (Assembly-CSharp).
-using System;
-using System.Collections.Generic;
 using System.IO;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.Persistence.Loaders;
@@ -11,9 +9,6 @@ namespace ScheduleOne.Persistence
     // Writes the game's own save files into a save folder.
     public partial class SaveManager : Singleton<SaveManager>
     {
-        public string LastSavePath;
-        public Action<string> onSaveComplete;
-
         public void Save(string mainPath)
         {
             Directory.CreateDirectory(mainPath);
@@ -21,27 +16,17 @@ namespace ScheduleOne.Persistence
             if (products != null) File.WriteAllText(Path.Combine(mainPath, ProductManagerLoader.FileName), products.GetSaveString());
             ConversationSaves.Save(mainPath);
             GameSaves.Save(mainPath);
-            LastSavePath = mainPath;
-            onSaveComplete?.Invoke(mainPath);
         }
     }
 
     // Runs the game's loaders over a save folder, in the game's order.
     public partial class LoadManager : Singleton<LoadManager>
     {
-        public string LoadedGameFolderPath;
-        public bool IsLoading { get; protected set; }
-        public Action onLoadComplete;
-
         public void Load(string mainPath)
         {
-            IsLoading = true;
-            LoadedGameFolderPath = mainPath;
             new ProductManagerLoader().Load(mainPath);
             new NPCsLoader().Load(mainPath);
             new QuestsLoader().Load(mainPath);
-            IsLoading = false;
-            onLoadComplete?.Invoke();
         }
     }
 }
@@ -77,31 +62,25 @@ namespace ScheduleOne.Persistence.Loaders
 
     public partial class NPCsLoader : Loader
     {
-        public List<string> LoadedNPCFolders = new List<string>();
-
         public override void Load(string mainPath)
         {
-            LoadedNPCFolders.Clear();
             ConversationSaves.Loaded.Clear();
             if (string.IsNullOrEmpty(mainPath)) return;
             string folder = Path.Combine(mainPath, "NPCs");
             if (!Directory.Exists(folder)) return;
-            LoadedNPCFolders.AddRange(Directory.GetDirectories(folder));
-            ConversationSaves.Load(LoadedNPCFolders);
-            GameSaves.LoadNPCs(LoadedNPCFolders);
+            string[] npcFolders = Directory.GetDirectories(folder);
+            ConversationSaves.Load(npcFolders);
+            GameSaves.LoadNPCs(npcFolders);
         }
     }
 
     public partial class QuestsLoader : Loader
     {
         public const string FileName = "Quests.json";
-        public string LoadedText;
 
         public override void Load(string mainPath)
         {
-            LoadedText = null;
             if (!TryLoadFile(mainPath, FileName, out string contents)) return;
-            LoadedText = contents;
             GameSaves.LoadContracts(contents);
         }
     }

@@ -28,13 +28,12 @@ namespace ScheduleOne.Persistence
 
         public static void Load(IEnumerable<string> npcFolders)
         {
-            Loaded.Clear();
             foreach (string dir in npcFolders)
             {
                 string file = Path.Combine(dir, FileName);
                 if (!File.Exists(file)) continue;
                 Loaded[Path.GetFileName(dir)] = File.ReadAllLines(file).Select(l => l.Split(' '))
-                    .Select(p => new Message(Uri.UnescapeDataString(p[1]), (Message.ESenderType)Enum.Parse(typeof(Message.ESenderType), p[0]), true)).ToList();
+                    .Select(p => new Message(Uri.UnescapeDataString(p[1]), (Message.ESenderType)Enum.Parse(typeof(Message.ESenderType), p[0]))).ToList();
             }
         }
     }

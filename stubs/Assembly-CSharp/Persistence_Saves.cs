@@ -51,7 +51,7 @@ namespace ScheduleOne.Persistence
                     DeliveryWindow = c.DeliveryWindow, ExpiresAfter = c.ExpiresAfter, IsTracked = c.IsTracked,
                 });
             }
-            File.WriteAllText(Path.Combine(mainPath, "Quests.json"), JsonConvert.SerializeObject(quests, Formatting.Indented));
+            File.WriteAllText(Path.Combine(mainPath, Loaders.QuestsLoader.FileName), JsonConvert.SerializeObject(quests, Formatting.Indented));
             foreach (var npc in NPCManager.NPCRegistry)
             {
                 if (npc == null || string.IsNullOrEmpty(npc.ID)) continue;
@@ -76,7 +76,7 @@ namespace ScheduleOne.Persistence
                 };
                 Contract contract = new GameObject("Contract_" + c.CustomerID).AddComponent<Contract>();
                 contract.GUID = c.GUID;
-                contract.InitializeContract(info, customer, null);
+                contract.InitializeContract(info, customer);
                 contract.SetIsTracked(c.IsTracked);
                 customer.CurrentContract = contract;
                 customer.SetIsAwaitingDelivery(true);

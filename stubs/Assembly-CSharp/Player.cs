@@ -5,24 +5,17 @@ using UnityEngine;
 
 namespace ScheduleOne.PlayerScripts
 {
-    public partial class Player : FishNet.Object.NetworkBehaviour
+    public partial class Player : MonoBehaviour
     {
         public static Player Local { get; set; }
-        public static List<Player> PlayerList = new List<Player>();
-
-        public string PlayerName = "Player";
-        public ScheduleOne.PlayerScripts.Health.PlayerHealth Health;
 
         public virtual void Awake()
         {
-            if (!PlayerList.Contains(this)) PlayerList.Add(this);
             if (Local == null) Local = this;
-            Health = GetComponent<ScheduleOne.PlayerScripts.Health.PlayerHealth>() ?? gameObject.AddComponent<ScheduleOne.PlayerScripts.Health.PlayerHealth>();
         }
 
         public virtual void OnDestroy()
         {
-            PlayerList.Remove(this);
             if (ReferenceEquals(Local, this)) Local = null;
         }
     }
@@ -45,15 +38,6 @@ namespace ScheduleOne.PlayerScripts
 
 namespace ScheduleOne.PlayerScripts.Health
 {
-    public partial class PlayerHealth : MonoBehaviour
-    {
-        public float MaxHealth = 100f;
-        public float CurrentHealth = 100f;
-        public bool IsAlive => CurrentHealth > 0f;
-
-        public void TakeDamage(float damage)
-        {
-            CurrentHealth = Mathf.Max(0f, CurrentHealth - damage);
-        }
-    }
+    // Only here so the namespace src imports exists.
+    public partial class PlayerHealth : MonoBehaviour { }
 }

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace ScheduleOne.Quests
 {
-    public enum EQuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+    public enum EQuestState { Inactive, Active, Completed }
 
     public partial class QuestWindowConfig
     {
@@ -32,16 +32,11 @@ namespace ScheduleOne.Quests
 
     public partial class QuestEntry : MonoBehaviour
     {
-        public string EntryTitle = string.Empty;
+        public string Title = string.Empty;
         public EQuestState State = EQuestState.Inactive;
-        public Quest ParentQuest;
         public Transform PoILocation;
         public CompassManager.Element compassElement;
         public event Action onStateChanged;
-
-        public string Title => EntryTitle;
-
-        public void SetEntryTitle(string title) { EntryTitle = title; }
 
         public void SetState(EQuestState state, bool network = true)
         {
@@ -56,17 +51,13 @@ namespace ScheduleOne.Quests
     public partial class Quest : MonoBehaviour
     {
         public static List<Quest> Quests = new List<Quest>();
-        public static List<Quest> ActiveQuests = new List<Quest>();
 
         public string GUID = Guid.NewGuid().ToString();
         public string title = string.Empty;
         public string Description = string.Empty;
         public List<QuestEntry> Entries = new List<QuestEntry>();
-        public Sprite IconPrefab;
         public EQuestState State { get; protected set; } = EQuestState.Inactive;
         public bool IsTracked { get; protected set; }
-        public Action onQuestBegin;
-        public Action<EQuestState> onQuestEnd;
 
         public string GetQuestTitle() => title;
 
@@ -78,7 +69,6 @@ namespace ScheduleOne.Quests
         protected virtual void OnDestroy()
         {
             Quests.Remove(this);
-            ActiveQuests.Remove(this);
         }
 
         public QuestEntry AddEntry(string entryTitle)
@@ -86,34 +76,17 @@ namespace ScheduleOne.Quests
             GameObject go = new GameObject(entryTitle);
             go.transform.SetParent(transform, false);
             QuestEntry entry = go.AddComponent<QuestEntry>();
-            entry.EntryTitle = entryTitle;
-            entry.ParentQuest = this;
+            entry.Title = entryTitle;
             Entries.Add(entry);
             return entry;
         }
 
-        public virtual void Begin()
-        {
-            SetQuestState(EQuestState.Active);
-            onQuestBegin?.Invoke();
-        }
-
-        public virtual void Complete() => End(EQuestState.Completed);
-        public virtual void Fail() => End(EQuestState.Failed);
-        public virtual void Expire() => End(EQuestState.Expired);
-        public virtual void Cancel() => End(EQuestState.Cancelled);
-
-        public virtual void End(EQuestState outcome)
-        {
-            SetQuestState(outcome);
-            onQuestEnd?.Invoke(outcome);
-        }
+        public virtual void Begin() => SetQuestState(EQuestState.Active);
+        public virtual void Complete() => SetQuestState(EQuestState.Completed);
 
         public virtual void SetQuestState(EQuestState state, bool network = true)
         {
             State = state;
-            if (state == EQuestState.Active) { if (!ActiveQuests.Contains(this)) ActiveQuests.Add(this); }
-            else ActiveQuests.Remove(this);
         }
 
         public virtual void SetIsTracked(bool tracked)
@@ -128,13 +101,9 @@ namespace ScheduleOne.Quests
         public ProductList Products;
         public string DeliveryLocationGUID;
         public QuestWindowConfig DeliveryWindow;
-        public bool Expires;
         public int ExpiresAfter;
-        public int PickupScheduleIndex;
         public bool IsCounterOffer;
         public DeliveryLocation DeliveryLocation { get; set; }
-
-        public ContractInfo() { }
 
         public ContractInfo(float payment, ProductList products, string deliveryLocationGUID, QuestWindowConfig deliveryWindow,
             bool expires, int expiresAfter, int pickupScheduleIndex, bool isCounterOffer)
@@ -143,9 +112,7 @@ namespace ScheduleOne.Quests
             Products = products;
             DeliveryLocationGUID = deliveryLocationGUID;
             DeliveryWindow = deliveryWindow;
-            Expires = expires;
             ExpiresAfter = expiresAfter;
-            PickupScheduleIndex = pickupScheduleIndex;
             IsCounterOffer = isCounterOffer;
         }
     }
@@ -155,13 +122,11 @@ namespace ScheduleOne.Quests
         public static List<Contract> Contracts = new List<Contract>();
 
         public Customer Customer;
-        public Dealer Dealer;
         public ProductList ProductList = new ProductList();
         public float Payment;
         public DeliveryLocation DeliveryLocation;
         public QuestWindowConfig DeliveryWindow = new QuestWindowConfig();
         public int ExpiresAfter;
-        public float SubmittedPayment { get; protected set; }
 
         protected override void Awake()
         {
@@ -175,10 +140,9 @@ namespace ScheduleOne.Quests
             Contracts.Remove(this);
         }
 
-        public void InitializeContract(ContractInfo info, Customer customer, Dealer dealer)
+        public void InitializeContract(ContractInfo info, Customer customer)
         {
             Customer = customer;
-            Dealer = dealer;
             ProductList = info.Products ?? new ProductList();
             Payment = info.Payment;
             DeliveryLocation = info.DeliveryLocation;
@@ -188,23 +152,8 @@ namespace ScheduleOne.Quests
             Description = ProductList.GetCommaSeperatedString();
         }
 
-        public void SubmitPayment(float bonusTotal)
-        {
-            SubmittedPayment = Payment + bonusTotal;
-        }
+        public void SubmitPayment(float bonusTotal) { }
     }
 
-    public partial class QuestManager : NetworkSingleton<QuestManager>
-    {
-        public List<Quest> DefaultQuests = new List<Quest>();
-
-        public List<Quest> AllQuests => Quest.Quests;
-        public List<Contract> Contracts => Contract.Contracts;
-
-        public Quest GetQuest(string guid)
-        {
-            foreach (var quest in Quest.Quests) if (quest != null && quest.GUID == guid) return quest;
-            return null;
-        }
-    }
+    public partial class QuestManager : NetworkSingleton<QuestManager> { }
 }

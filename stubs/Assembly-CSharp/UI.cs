@@ -13,14 +13,23 @@ using UnityEngine.UI;
 
 namespace ScheduleOne.UI
 {
+    // Builds the stand-in's UI objects: a named RectTransform under a parent.
+    internal static class UIObjects
+    {
+        internal static RectTransform NewRect(string name, Transform parent)
+        {
+            GameObject go = new GameObject(name, typeof(RectTransform));
+            if (parent != null) go.transform.SetParent(parent, false);
+            return (RectTransform)go.transform;
+        }
+    }
+
     public partial class NotificationsManager : Singleton<NotificationsManager>
     {
         public partial class Notification
         {
             public string Title;
             public string Subtitle;
-            public Sprite Icon;
-            public float Duration;
         }
 
         public List<Notification> Notifications = new List<Notification>();
@@ -28,7 +37,7 @@ namespace ScheduleOne.UI
 
         public void SendNotification(string title, string subtitle, Sprite icon, float duration = 5f, bool playSound = true)
         {
-            var notification = new Notification { Title = title, Subtitle = subtitle, Icon = icon, Duration = duration };
+            var notification = new Notification { Title = title, Subtitle = subtitle };
             Notifications.Add(notification);
             onNotification?.Invoke(notification);
         }
@@ -41,7 +50,6 @@ namespace ScheduleOne.UI
         public StorageEntity OpenedStorageEntity { get; protected set; }
         public string TitleLabel;
         public string SubtitleLabel;
-        public Action onClosed;
 
         public void Open(IItemSlotOwner owner, string title, string subtitle, StorageEntity entity = null)
         {
@@ -65,7 +73,6 @@ namespace ScheduleOne.UI
             IsOpen = false;
             OpenedOwner = null;
             OpenedStorageEntity = null;
-            onClosed?.Invoke();
         }
     }
 
@@ -74,7 +81,6 @@ namespace ScheduleOne.UI
     {
         public ScheduleOne.NPCs.NPC CurrentOfficer;
         public bool IsOpen { get; protected set; }
-        public Action<bool> onSearchEnded;
 
         public void StartSearch(ScheduleOne.NPCs.NPC officer)
         {
@@ -88,7 +94,6 @@ namespace ScheduleOne.UI
         {
             IsOpen = false;
             CurrentOfficer = null;
-            onSearchEnded?.Invoke(clear);
         }
     }
 
@@ -96,19 +101,11 @@ namespace ScheduleOne.UI
     public partial class PawnShopInterface : MonoBehaviour
     {
         public float ValueMultiplier = 0.5f;
-        public List<ItemInstance> SelectedItems = new List<ItemInstance>();
 
         public float GetItemValue(ItemInstance item)
         {
             if (item == null || item.Definition == null) return 0f;
             return item.Definition.BasePurchasePrice * item.Quantity * ValueMultiplier;
-        }
-
-        public float GetOfferTotal()
-        {
-            float total = 0f;
-            foreach (var item in SelectedItems) total += GetItemValue(item);
-            return total;
         }
     }
 }
@@ -119,9 +116,8 @@ namespace ScheduleOne.UI.Shop
     {
         public string name;
         public ItemDefinition Item;
-        public float OverridePrice = -1f;
 
-        public float Price => OverridePrice >= 0f ? OverridePrice : (Item != null ? Item.BasePurchasePrice : 0f);
+        public float Price => Item != null ? Item.BasePurchasePrice : 0f;
     }
 
     public partial class ShopInterface : MonoBehaviour
@@ -132,7 +128,6 @@ namespace ScheduleOne.UI.Shop
         public string ShopCode = "shop";
         public List<ShopListing> Listings = new List<ShopListing>();
         public Cart Cart;
-        public bool IsOpen { get; protected set; }
 
         public virtual void Awake()
         {
@@ -144,14 +139,6 @@ namespace ScheduleOne.UI.Shop
         public virtual void OnDestroy()
         {
             AllShops.Remove(this);
-        }
-
-        public void SetIsOpen(bool open) { IsOpen = open; }
-
-        public static ShopInterface Find(string shopCode)
-        {
-            foreach (var shop in AllShops) if (shop != null && shop.ShopCode == shopCode) return shop;
-            return null;
         }
     }
 
@@ -204,21 +191,12 @@ namespace ScheduleOne.UI.Phone
     {
         public static GameObject ActiveApp { get; set; }
         public bool IsOpen { get; protected set; }
-        public Action onPhoneOpened;
-        public Action onPhoneClosed;
 
-        public void SetIsOpen(bool open)
-        {
-            if (IsOpen == open) return;
-            IsOpen = open;
-            if (open) onPhoneOpened?.Invoke();
-            else onPhoneClosed?.Invoke();
-        }
+        public void SetIsOpen(bool open) => IsOpen = open;
     }
 
     public partial class App<T> : PlayerSingleton<T> where T : PlayerSingleton<T>
     {
-        public string AppName = typeof(T).Name;
         public bool isOpen { get; protected set; }
 
         public virtual void SetOpen(bool open)
@@ -257,14 +235,11 @@ namespace ScheduleOne.UI.Phone.ProductManagerApp
     public partial class ProductEntry : MonoBehaviour
     {
         public ProductDefinition Definition { get; protected set; }
-        public Text NameLabel;
         public Image Icon;
 
         public void Initialize(ProductDefinition definition)
         {
             Definition = definition;
-            if (NameLabel == null) NameLabel = gameObject.AddComponent<Text>();
-            NameLabel.text = definition != null ? definition.Name : string.Empty;
             if (Icon == null) Icon = gameObject.AddComponent<Image>();
             Icon.sprite = definition != null ? Singleton<ProductIconManager>.Instance?.GetIcon(definition.ID) : null;
         }
@@ -333,49 +308,33 @@ namespace ScheduleOne.UI.Phone.ProductManagerApp
     public partial class ProductManagerApp : App<ProductManagerApp>
     {
         public List<ProductTypeContainer> ProductTypeContainers = new List<ProductTypeContainer>();
-        public List<ProductEntry> Entries = new List<ProductEntry>();
         public ProductAppDetailPanel DetailPanel;
         public RectTransform Content;
 
         public override void Awake()
         {
             base.Awake();
-            if (Content == null)
-            {
-                GameObject content = new GameObject("Content", typeof(RectTransform));
-                content.transform.SetParent(transform, false);
-                Content = (RectTransform)content.transform;
-            }
+            if (Content == null) Content = UIObjects.NewRect("Content", transform);
             if (ProductTypeContainers.Count == 0)
             {
                 foreach (EDrugType type in new[] { EDrugType.Marijuana, EDrugType.Methamphetamine, EDrugType.Cocaine, EDrugType.Shrooms })
                     ProductTypeContainers.Add(CreateSection(type));
             }
-            if (DetailPanel == null)
-            {
-                GameObject panel = new GameObject("DetailPanel", typeof(RectTransform));
-                panel.transform.SetParent(transform, false);
-                DetailPanel = panel.AddComponent<ProductAppDetailPanel>();
-            }
+            if (DetailPanel == null) DetailPanel = UIObjects.NewRect("DetailPanel", transform).gameObject.AddComponent<ProductAppDetailPanel>();
         }
 
         private ProductTypeContainer CreateSection(EDrugType type)
         {
-            GameObject section = new GameObject(type + "Section", typeof(RectTransform));
-            section.transform.SetParent(Content, false);
-            GameObject title = new GameObject("Title", typeof(RectTransform));
-            title.transform.SetParent(section.transform, false);
-            title.AddComponent<TextMeshProUGUI>().text = type.ToString();
-            GameObject entries = new GameObject("Entries", typeof(RectTransform));
-            entries.transform.SetParent(section.transform, false);
-            entries.AddComponent<GridLayoutGroup>();
-            GameObject none = new GameObject("None", typeof(RectTransform));
-            none.transform.SetParent(section.transform, false);
-            none.AddComponent<Text>().text = "None";
-            ProductTypeContainer container = section.AddComponent<ProductTypeContainer>();
+            RectTransform section = UIObjects.NewRect(type + "Section", Content);
+            UIObjects.NewRect("Title", section).gameObject.AddComponent<TextMeshProUGUI>().text = type.ToString();
+            RectTransform entries = UIObjects.NewRect("Entries", section);
+            entries.gameObject.AddComponent<GridLayoutGroup>();
+            RectTransform none = UIObjects.NewRect("None", section);
+            none.gameObject.AddComponent<Text>().text = "None";
+            ProductTypeContainer container = section.gameObject.AddComponent<ProductTypeContainer>();
             container._drugType = type;
-            container._enteries = (RectTransform)entries.transform;
-            container._noneDisplay = (RectTransform)none.transform;
+            container._enteries = entries;
+            container._noneDisplay = none;
             return container;
         }
 
@@ -390,11 +349,8 @@ namespace ScheduleOne.UI.Phone.ProductManagerApp
             ProductTypeContainer container = null;
             foreach (var c in ProductTypeContainers) if (c != null && c.DrugType == definition.DrugType) { container = c; break; }
             if (container == null || container.Enteries == null) return;
-            GameObject row = new GameObject("ProductEntry_" + definition.ID, typeof(RectTransform));
-            row.transform.SetParent(container.Enteries, false);
-            ProductEntry entry = row.AddComponent<ProductEntry>();
+            ProductEntry entry = UIObjects.NewRect("ProductEntry_" + definition.ID, container.Enteries).gameObject.AddComponent<ProductEntry>();
             entry.Initialize(definition);
-            Entries.Add(entry);
             container.RefreshNoneDisplay();
         }
 
@@ -419,7 +375,6 @@ namespace ScheduleOne.UI.Compass
         }
 
         public Transform cam;
-        public RectTransform ElementContainer;
         public float FullAlphaRange = 40f;
         public float CompassWidth = 800f;
         public float FieldOfView = 180f;
@@ -427,19 +382,16 @@ namespace ScheduleOne.UI.Compass
 
         public Element AddElement(Transform transform, RectTransform contentPrefab, bool visible = true)
         {
-            GameObject go = new GameObject("CompassElement", typeof(RectTransform));
-            if (ElementContainer != null) go.transform.SetParent(ElementContainer, false);
+            RectTransform rect = UIObjects.NewRect("CompassElement", null);
             var element = new Element
             {
                 Visible = visible,
-                Rect = (RectTransform)go.transform,
-                Group = go.AddComponent<CanvasGroup>(),
+                Rect = rect,
+                Group = rect.gameObject.AddComponent<CanvasGroup>(),
                 TargetTransform = transform
             };
-            if (contentPrefab != null) contentPrefab.SetParent(element.Rect, false);
-            GameObject label = new GameObject("Distance", typeof(RectTransform));
-            label.transform.SetParent(go.transform, false);
-            element.DistanceLabel = label.AddComponent<TextMeshProUGUI>();
+            if (contentPrefab != null) contentPrefab.SetParent(rect, false);
+            element.DistanceLabel = UIObjects.NewRect("Distance", rect).gameObject.AddComponent<TextMeshProUGUI>();
             elements.Add(element);
             return element;
         }
@@ -489,38 +441,18 @@ namespace ScheduleOne.UI.Handover
 {
     public partial class HandoverScreen : Singleton<HandoverScreen>
     {
-        public enum EMode { Contract, Sample, Offer }
-        public enum EHandoverOutcome { Cancelled, Finalized }
+        public enum EMode { Contract }
+        public enum EHandoverOutcome { Finalized }
 
         public bool IsOpen { get; protected set; }
-        public EMode Mode { get; protected set; }
         public Contract CurrentContract { get; protected set; }
-        public Customer CurrentCustomer { get; protected set; }
-        public List<ItemInstance> ItemsToGive = new List<ItemInstance>();
         public float Price;
-        private Action<EHandoverOutcome, List<ItemInstance>, float> _callback;
 
         public void Open(Contract contract, Customer customer, EMode mode, Action<EHandoverOutcome, List<ItemInstance>, float> callback)
         {
             CurrentContract = contract;
-            CurrentCustomer = customer;
-            Mode = mode;
-            _callback = callback;
-            ItemsToGive = new List<ItemInstance>();
             Price = contract != null ? contract.Payment : 0f;
             IsOpen = true;
-        }
-
-        public void DoneClicked() => Close(EHandoverOutcome.Finalized);
-        public void CancelClicked() => Close(EHandoverOutcome.Cancelled);
-
-        public void Close(EHandoverOutcome outcome)
-        {
-            if (!IsOpen) return;
-            IsOpen = false;
-            var callback = _callback;
-            _callback = null;
-            callback?.Invoke(outcome, ItemsToGive, Price);
         }
     }
 }

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using ScheduleOne.DevUtilities;
 using ScheduleOne.Messaging;
 using ScheduleOne.NPCs;
+using ScheduleOne.UI;
 using ScheduleOne.UI.Phone;
 using ScheduleOne.UI.Phone.Messages;
 using UnityEngine;
@@ -11,7 +12,7 @@ using UnityEngine.UI;
 
 namespace ScheduleOne.Messaging
 {
-    public enum EConversationCategory { Customer, Dealer, Supplier, Other }
+    public enum EConversationCategory { Customer, Dealer, Supplier }
 
     public partial class Message
     {
@@ -19,17 +20,11 @@ namespace ScheduleOne.Messaging
 
         public string text;
         public ESenderType sender;
-        public bool endOfGroup;
-        public int messageId;
-
-        public Message() { }
 
         public Message(string _text, ESenderType _type, bool _endOfChain = false, int _messageId = -1)
         {
             text = _text;
             sender = _type;
-            endOfGroup = _endOfChain;
-            messageId = _messageId;
         }
     }
 
@@ -42,7 +37,7 @@ namespace ScheduleOne.Messaging
 
         public void Send()
         {
-            if (conversation != null) conversation.SendMessage(new Message(Text, Message.ESenderType.Player, true, -1), false, true);
+            if (conversation != null) conversation.SendMessage(new Message(Text, Message.ESenderType.Player), false, true);
             onSent?.Invoke();
         }
     }
@@ -51,18 +46,12 @@ namespace ScheduleOne.Messaging
     public partial class Response
     {
         public string text;
-        public string label;
         public Action callback;
-        public bool disableDefaultResponseBehaviour;
 
-        public Response() { }
-
-        public Response(string _text, string _label, Action _callback = null, bool _disableDefaultResponseBehaviour = false)
+        public Response(string _text, Action _callback)
         {
             text = _text;
-            label = _label;
             callback = _callback;
-            disableDefaultResponseBehaviour = _disableDefaultResponseBehaviour;
         }
     }
 
@@ -75,7 +64,6 @@ namespace ScheduleOne.Messaging
         public List<Response> currentResponses = new List<Response>();
         public List<EConversationCategory> Categories = new List<EConversationCategory>();
         public List<RectTransform> responseRects = new List<RectTransform>();
-        public List<RectTransform> messageBubbles = new List<RectTransform>();
 
         public RectTransform entry;
         public RectTransform container;
@@ -84,15 +72,9 @@ namespace ScheduleOne.Messaging
         public MessageSenderInterface senderInterface;
         public Text entryPreviewText;
 
-        public bool IsSenderKnown { get; protected set; } = true;
         public bool EntryVisible { get; protected set; } = true;
-        public bool HasChanged;
         public bool read = true;
         public bool isOpen;
-        public string PreviewText { get; protected set; } = string.Empty;
-
-        public Action<Message> onMessageRendered;
-        public Action onResponsesShown;
 
         public MSGConversation(NPC _npc, string _contactName)
         {
@@ -109,21 +91,21 @@ namespace ScheduleOne.Messaging
 
         protected void CreateUI()
         {
-            entry = NewRect("MessagingEntry", null);
-            RectTransform iconMask = NewRect("IconMask", entry);
-            NewRect("Icon", iconMask).gameObject.AddComponent<Image>();
-            RectTransform badge = NewRect("Category", entry);
+            entry = UIObjects.NewRect("MessagingEntry", null);
+            RectTransform iconMask = UIObjects.NewRect("IconMask", entry);
+            UIObjects.NewRect("Icon", iconMask).gameObject.AddComponent<Image>();
+            RectTransform badge = UIObjects.NewRect("Category", entry);
             badge.gameObject.AddComponent<Image>();
-            NewRect("Label", badge).gameObject.AddComponent<Text>().text = CategoryLetter();
-            NewRect("Name", entry).gameObject.AddComponent<Text>().text = contactName;
-            entryPreviewText = NewRect("Preview", entry).gameObject.AddComponent<Text>();
+            UIObjects.NewRect("Label", badge).gameObject.AddComponent<Text>().text = CategoryLetter();
+            UIObjects.NewRect("Name", entry).gameObject.AddComponent<Text>().text = contactName;
+            entryPreviewText = UIObjects.NewRect("Preview", entry).gameObject.AddComponent<Text>();
 
-            container = NewRect("MessageApp_Template_(Clone)", null);
-            RectTransform containerMask = NewRect("IconMask", container);
-            NewRect("Icon", containerMask).gameObject.AddComponent<Image>();
-            bubbleContainer = NewRect("Bubbles", container);
-            responseContainer = NewRect("Responses", container);
-            senderInterface = NewRect("SenderInterface", container).gameObject.AddComponent<MessageSenderInterface>();
+            container = UIObjects.NewRect("MessageApp_Template_(Clone)", null);
+            RectTransform containerMask = UIObjects.NewRect("IconMask", container);
+            UIObjects.NewRect("Icon", containerMask).gameObject.AddComponent<Image>();
+            bubbleContainer = UIObjects.NewRect("Bubbles", container);
+            responseContainer = UIObjects.NewRect("Responses", container);
+            senderInterface = UIObjects.NewRect("SenderInterface", container).gameObject.AddComponent<MessageSenderInterface>();
             senderInterface.conversation = this;
 
             MessagesApp app = PlayerSingleton<MessagesApp>.Instance ?? UnityEngine.Object.FindObjectOfType<MessagesApp>();
@@ -131,13 +113,6 @@ namespace ScheduleOne.Messaging
             foreach (var message in messageHistory) RenderMessage(message);
             senderInterface.UpdateSendables();
             RefreshPreviewText();
-        }
-
-        private static RectTransform NewRect(string name, Transform parent)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            if (parent != null) go.transform.SetParent(parent, false);
-            return (RectTransform)go.transform;
         }
 
         private string CategoryLetter()
@@ -155,10 +130,7 @@ namespace ScheduleOne.Messaging
             if (label != null) label.text = CategoryLetter();
         }
 
-        public void SetIsKnown(bool known)
-        {
-            IsSenderKnown = known;
-        }
+        public void SetIsKnown(bool known) { }
 
         public void SetEntryVisibility(bool visible)
         {
@@ -175,8 +147,7 @@ namespace ScheduleOne.Messaging
 
         public void RefreshPreviewText()
         {
-            PreviewText = messageHistory.Count > 0 ? messageHistory[messageHistory.Count - 1].text : string.Empty;
-            if (entryPreviewText != null) entryPreviewText.text = PreviewText;
+            if (entryPreviewText != null) entryPreviewText.text = messageHistory.Count > 0 ? messageHistory[messageHistory.Count - 1].text : string.Empty;
         }
 
         public void SendMessage(Message message, bool notify = true, bool network = true)
@@ -184,7 +155,6 @@ namespace ScheduleOne.Messaging
             if (message == null) return;
             EnsureUIExists();
             messageHistory.Add(message);
-            HasChanged = true;
             if (message.sender == Message.ESenderType.Other && !isOpen) read = false;
             RenderMessage(message);
             RefreshPreviewText();
@@ -199,11 +169,7 @@ namespace ScheduleOne.Messaging
         public void RenderMessage(Message message)
         {
             if (bubbleContainer == null) return;
-            GameObject bubble = new GameObject("Bubble_" + message.sender, typeof(RectTransform));
-            bubble.transform.SetParent(bubbleContainer, false);
-            bubble.AddComponent<Text>().text = message.text;
-            messageBubbles.Add((RectTransform)bubble.transform);
-            onMessageRendered?.Invoke(message);
+            UIObjects.NewRect("Bubble_" + message.sender, bubbleContainer).gameObject.AddComponent<Text>().text = message.text;
         }
 
         public SendableMessage CreateSendableMessage(string text)
@@ -230,21 +196,17 @@ namespace ScheduleOne.Messaging
             {
                 foreach (var response in currentResponses)
                 {
-                    GameObject go = new GameObject("Response_" + response.label, typeof(RectTransform));
-                    go.transform.SetParent(responseContainer, false);
-                    go.AddComponent<Text>().text = response.text;
-                    responseRects.Add((RectTransform)go.transform);
+                    RectTransform rect = UIObjects.NewRect("Response", responseContainer);
+                    rect.gameObject.AddComponent<Text>().text = response.text;
+                    responseRects.Add(rect);
                 }
             }
             SetResponseContainerVisible(currentResponses.Count > 0);
-            onResponsesShown?.Invoke();
         }
 
         public void ResponseChosen(Response response, bool network = true)
         {
             if (response == null || !currentResponses.Contains(response)) return;
-            if (!response.disableDefaultResponseBehaviour)
-                SendMessage(new Message(response.text, Message.ESenderType.Player, true, -1), false, network);
             ClearResponses(network);
             response.callback?.Invoke();
         }
@@ -295,9 +257,7 @@ namespace ScheduleOne.UI.Phone.Messages
             if (conversation == null) return;
             foreach (var sendable in conversation.Sendables)
             {
-                GameObject go = new GameObject("Sendable", typeof(RectTransform));
-                go.transform.SetParent(transform, false);
-                MessageBubble bubble = go.AddComponent<MessageBubble>();
+                MessageBubble bubble = UIObjects.NewRect("Sendable", transform).gameObject.AddComponent<MessageBubble>();
                 bubble.text = sendable.Text;
                 sendableBubbles.Add(bubble);
                 sendableMap[bubble] = sendable;
@@ -311,7 +271,6 @@ namespace ScheduleOne.UI.Phone.Messages
         public partial class CategoryInfo
         {
             public EConversationCategory Category;
-            public string Name;
             public Color Color;
         }
 
@@ -319,10 +278,9 @@ namespace ScheduleOne.UI.Phone.Messages
 
         public List<CategoryInfo> categoryInfos = new List<CategoryInfo>
         {
-            new CategoryInfo { Category = EConversationCategory.Customer, Name = "Customer", Color = new Color(0.3f, 0.6f, 1f) },
-            new CategoryInfo { Category = EConversationCategory.Dealer, Name = "Dealer", Color = new Color(0.4f, 0.8f, 0.4f) },
-            new CategoryInfo { Category = EConversationCategory.Supplier, Name = "Supplier", Color = new Color(0.9f, 0.4f, 0.3f) },
-            new CategoryInfo { Category = EConversationCategory.Other, Name = "Other", Color = Color.white }
+            new CategoryInfo { Category = EConversationCategory.Customer, Color = new Color(0.3f, 0.6f, 1f) },
+            new CategoryInfo { Category = EConversationCategory.Dealer, Color = new Color(0.4f, 0.8f, 0.4f) },
+            new CategoryInfo { Category = EConversationCategory.Supplier, Color = new Color(0.9f, 0.4f, 0.3f) }
         };
 
         public RectTransform conversationEntryContainer;
@@ -335,21 +293,14 @@ namespace ScheduleOne.UI.Phone.Messages
         {
             base.Awake();
             Conversations.Clear();
-            if (conversationEntryContainer == null) conversationEntryContainer = NewChild("EntryContainer");
-            if (conversationContainer == null) conversationContainer = NewChild("ConversationContainer");
-            if (iconContainerRect == null) iconContainerRect = NewChild("IconContainer");
+            if (conversationEntryContainer == null) conversationEntryContainer = UIObjects.NewRect("EntryContainer", transform);
+            if (conversationContainer == null) conversationContainer = UIObjects.NewRect("ConversationContainer", transform);
+            if (iconContainerRect == null) iconContainerRect = UIObjects.NewRect("IconContainer", transform);
             if (iconImage == null)
             {
-                RectTransform mask = NewChild("IconMask", iconContainerRect);
-                iconImage = NewChild("Icon", mask).gameObject.AddComponent<Image>();
+                RectTransform mask = UIObjects.NewRect("IconMask", iconContainerRect);
+                iconImage = UIObjects.NewRect("Icon", mask).gameObject.AddComponent<Image>();
             }
-        }
-
-        private RectTransform NewChild(string name, Transform parent = null)
-        {
-            GameObject go = new GameObject(name, typeof(RectTransform));
-            go.transform.SetParent(parent != null ? parent : transform, false);
-            return (RectTransform)go.transform;
         }
 
         public CategoryInfo GetCategoryInfo(EConversationCategory category)

@@ -55,29 +55,17 @@ namespace ScheduleOne.Doors
 {
     public enum EDoorSide { Interior, Exterior }
 
-    // A door that opens while NPCs are near and closes after CloseDelay seconds.
+    // A door an NPC near it opens; it closes CloseDelay seconds later.
     public partial class DoorController : MonoBehaviour
     {
         public bool IsOpen { get; set; }
-        public EDoorSide OpenSide { get; set; }
         public float CloseDelay = 2f;
         private float _closeTimer;
 
         public void NPCVicinityEnter(EDoorSide side)
         {
-            SetIsOpen(true, side);
-        }
-
-        public void NPCVicinityExit(EDoorSide side)
-        {
+            IsOpen = true;
             _closeTimer = CloseDelay;
-        }
-
-        public void SetIsOpen(bool open, EDoorSide side)
-        {
-            IsOpen = open;
-            OpenSide = side;
-            _closeTimer = open ? CloseDelay : 0f;
         }
 
         public void Update()
@@ -98,15 +86,14 @@ namespace ScheduleOne.Interaction
 {
     public partial class InteractableObject : MonoBehaviour
     {
-        public enum EInteractableState { Default, Invalid, Disabled, Label }
-        public enum EInteractionType { Default, Key_Press, LeftMouse_Click }
+        public enum EInteractableState { Default, Disabled }
+        public enum EInteractionType { Default, Key_Press }
 
         public string Message = "Interact";
         public EInteractableState State { get; set; }
         public EInteractionType InteractionType { get; set; } = EInteractionType.Key_Press;
         public UnityEvent onHovered = new UnityEvent();
         public UnityEvent onInteractStart = new UnityEvent();
-        public UnityEvent onInteractEnd = new UnityEvent();
 
         public void SetMessage(string message) { Message = message; }
         public void SetInteractableState(EInteractableState state) { State = state; }
@@ -122,11 +109,6 @@ namespace ScheduleOne.Interaction
         {
             if (State == EInteractableState.Default) onInteractStart.Invoke();
         }
-
-        public void EndInteract()
-        {
-            onInteractEnd.Invoke();
-        }
     }
 }
 
@@ -134,10 +116,7 @@ namespace ScheduleOne.Dialogue
 {
     public partial class DialogueHandler : MonoBehaviour
     {
-        public bool IsPlaying { get; set; }
-
-        public void StartDialogue() { IsPlaying = true; }
-        public void EndDialogue() { IsPlaying = false; }
+        public void EndDialogue() { }
     }
 
     // Talking to an NPC starts through its interactable.
@@ -154,10 +133,7 @@ namespace ScheduleOne.Dialogue
 
 namespace ScheduleOne.Vision
 {
-    public partial class VisionCone : MonoBehaviour
-    {
-        public float Range = 20f;
-    }
+    public partial class VisionCone : MonoBehaviour { }
 }
 
 namespace ScheduleOne.Combat
@@ -284,7 +260,6 @@ namespace ScheduleOne.Law
         {
             CheckpointInstance instance = GetCheckpoint(checkpoint);
             if (instance == null) return;
-            instance.RequestedOfficers = requestedOfficers;
             if (enabled) instance.EnableCheckpoint();
             else instance.DisableCheckpoint();
         }
@@ -295,7 +270,6 @@ namespace ScheduleOne.Law
     {
         public CheckpointManager.ECheckpointLocation Location;
         public bool Enabled { get; set; }
-        public int RequestedOfficers { get; set; }
         public float Radius = 5f;
         public bool PlayerInCheckpoint { get; set; }
 
@@ -370,8 +344,5 @@ namespace ScheduleOne.AvatarFramework.Animation
 
 namespace ScheduleOne.AvatarFramework.Equipping
 {
-    public partial class AvatarEquippable : MonoBehaviour
-    {
-        public string AssetPath;
-    }
+    public partial class AvatarEquippable : MonoBehaviour { }
 }

@@ -21,7 +21,7 @@ namespace MelonLoader
             }
             var mod = (MelonMod)Activator.CreateInstance(info.SystemType);
             mod.Info = info;
-            mod.HarmonyInstance = new HarmonyLib.Harmony(asm.GetName().Name);
+            var harmony = new HarmonyLib.Harmony(asm.GetName().Name);
             Mods.Add(mod);
 
             Type[] types;
@@ -32,7 +32,7 @@ namespace MelonLoader
             {
                 try
                 {
-                    mod.HarmonyInstance.CreateClassProcessor(type).Patch();
+                    harmony.CreateClassProcessor(type).Patch();
                     applied++;
                 }
                 catch (Exception ex)
@@ -50,11 +50,7 @@ namespace MelonLoader
 
         public static void SceneLoaded(int buildIndex, string sceneName)
         {
-            foreach (var mod in Mods.ToArray())
-            {
-                Call(mod, m => m.OnSceneWasLoaded(buildIndex, sceneName), "OnSceneWasLoaded");
-                Call(mod, m => m.OnSceneWasInitialized(buildIndex, sceneName), "OnSceneWasInitialized");
-            }
+            foreach (var mod in Mods.ToArray()) Call(mod, m => m.OnSceneWasLoaded(buildIndex, sceneName), "OnSceneWasLoaded");
         }
 
         public static void Update()
@@ -62,17 +58,8 @@ namespace MelonLoader
             foreach (var mod in Mods.ToArray()) Call(mod, m => m.OnUpdate(), "OnUpdate");
         }
 
-        public static void LateUpdate()
-        {
-            foreach (var mod in Mods.ToArray()) Call(mod, m => m.OnLateUpdate(), "OnLateUpdate");
-        }
-
-        // Application quit: OnApplicationQuit, then the preferences are saved (as MelonLoader does on exit).
-        public static void Quit()
-        {
-            foreach (var mod in Mods.ToArray()) Call(mod, m => m.OnApplicationQuit(), "OnApplicationQuit");
-            MelonPreferences.Save();
-        }
+        // Application quit: the preferences are saved (as MelonLoader does on exit).
+        public static void Quit() => MelonPreferences.Save();
 
         // An exception in a mod callback is logged, as MelonLoader does, and does not stop the host.
         private static void Call(MelonMod mod, Action<MelonMod> callback, string what)

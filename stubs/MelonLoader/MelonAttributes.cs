@@ -1,4 +1,4 @@
-// Stand-in for MelonLoader's MelonInfo and MelonGame assembly attributes (MelonLoader.dll).
+// Stand-in for MelonLoader's MelonInfo assembly attribute (MelonLoader.dll).
 using System;
 
 namespace MelonLoader
@@ -8,29 +8,10 @@ namespace MelonLoader
     {
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
-        public string DownloadLink { get; }
 
-        public MelonInfoAttribute(Type type, string name, string version, string author, string downloadLink = null)
+        public MelonInfoAttribute(Type type, string name, string version, string author)
         {
             SystemType = type;
-            Name = name;
-            Version = version;
-            Author = author;
-            DownloadLink = downloadLink;
-        }
-    }
-
-    [AttributeUsage(AttributeTargets.Assembly, AllowMultiple = true)]
-    public partial class MelonGameAttribute : Attribute
-    {
-        public string Developer { get; }
-        public string Name { get; }
-
-        public MelonGameAttribute(string developer = null, string name = null)
-        {
-            Developer = developer;
             Name = name;
         }
     }

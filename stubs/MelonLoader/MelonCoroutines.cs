@@ -6,7 +6,5 @@ namespace MelonLoader
     public static partial class MelonCoroutines
     {
         public static object Start(IEnumerator routine) => UnityEngine.Engine.StartCoroutine(routine);
-
-        public static void Stop(object coroutineToken) => UnityEngine.Engine.StopCoroutine(coroutineToken);
     }
 }

@@ -7,9 +7,6 @@ namespace MelonLoader
 {
     public static partial class MelonLogger
     {
-        // Every printed line also goes to this event (host/tests can collect the mod's log).
-        public static event Action<string> LineWritten;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Msg(string txt) => Write(Assembly.GetCallingAssembly(), "", txt);
 
@@ -22,9 +19,7 @@ namespace MelonLoader
         internal static void Write(Assembly caller, string mark, string txt)
         {
             string name = Loader.NameFor(caller);
-            string line = (name != null ? "[" + name + "] " : "") + mark + txt;
-            Console.Out.WriteLine(line);
-            LineWritten?.Invoke(line);
+            Console.Out.WriteLine((name != null ? "[" + name + "] " : "") + mark + txt);
         }
     }
 }

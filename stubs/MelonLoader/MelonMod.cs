@@ -1,18 +1,12 @@
 // Stand-in for MelonLoader's MelonMod base class (MelonLoader.dll).
-using HarmonyLib;
-
 namespace MelonLoader
 {
     public abstract partial class MelonMod
     {
         public MelonInfoAttribute Info { get; internal set; }
-        public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
 
         public virtual void OnInitializeMelon() { }
         public virtual void OnSceneWasLoaded(int buildIndex, string sceneName) { }
-        public virtual void OnSceneWasInitialized(int buildIndex, string sceneName) { }
         public virtual void OnUpdate() { }
-        public virtual void OnLateUpdate() { }
-        public virtual void OnApplicationQuit() { }
     }
 }

@@ -26,7 +26,7 @@ namespace MelonLoader
             EnsureLoaded();
             var cat = GetCategory(identifier);
             if (cat != null) return cat;
-            cat = new MelonPreferences_Category(identifier, display_name ?? identifier);
+            cat = new MelonPreferences_Category(identifier);
             Categories.Add(cat);
             return cat;
         }
@@ -99,20 +99,15 @@ namespace MelonLoader
     public partial class MelonPreferences_Category
     {
         public string Identifier { get; }
-        public string DisplayName { get; }
         public List<MelonPreferences_Entry> Entries { get; } = new List<MelonPreferences_Entry>();
 
-        public MelonPreferences_Category(string identifier, string displayName)
-        {
-            Identifier = identifier;
-            DisplayName = displayName;
-        }
+        public MelonPreferences_Category(string identifier) { Identifier = identifier; }
 
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string display_name = null, string description = null)
         {
             if (GetEntry(identifier) is MelonPreferences_Entry<T> existing) return existing;
             Entries.RemoveAll(e => e.Identifier == identifier);
-            var entry = new MelonPreferences_Entry<T>(this, identifier, default_value, display_name ?? identifier, description);
+            var entry = new MelonPreferences_Entry<T>(identifier, default_value);
             Entries.Add(entry);
             MelonPreferences.EnsureLoaded();
             if (MelonPreferences.RawCategory(Identifier).TryGetValue(identifier, out var stored))
@@ -121,8 +116,6 @@ namespace MelonLoader
         }
 
         public MelonPreferences_Entry GetEntry(string identifier) => Entries.Find(e => e.Identifier == identifier);
-
-        public MelonPreferences_Entry<T> GetEntry<T>(string identifier) => GetEntry(identifier) as MelonPreferences_Entry<T>;
 
         public bool DeleteEntry(string identifier)
         {
@@ -133,18 +126,9 @@ namespace MelonLoader
 
     public abstract partial class MelonPreferences_Entry
     {
-        public MelonPreferences_Category Category { get; }
         public string Identifier { get; }
-        public string DisplayName { get; }
-        public string Description { get; }
 
-        protected MelonPreferences_Entry(MelonPreferences_Category category, string identifier, string displayName, string description)
-        {
-            Category = category;
-            Identifier = identifier;
-            DisplayName = displayName;
-            Description = description;
-        }
+        protected MelonPreferences_Entry(string identifier) { Identifier = identifier; }
 
         public abstract object BoxedValue { get; set; }
 
@@ -171,14 +155,8 @@ namespace MelonLoader
     public partial class MelonPreferences_Entry<T> : MelonPreferences_Entry
     {
         public T Value { get; set; }
-        public T DefaultValue { get; }
 
-        public MelonPreferences_Entry(MelonPreferences_Category category, string identifier, T defaultValue, string displayName, string description)
-            : base(category, identifier, displayName, description)
-        {
-            DefaultValue = defaultValue;
-            Value = defaultValue;
-        }
+        public MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier) { Value = defaultValue; }
 
         public override object BoxedValue { get => Value; set => Value = (T)value; }
         public override Type ValueType => typeof(T);

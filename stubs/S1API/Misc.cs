@@ -23,7 +23,6 @@ namespace S1API.Logging
 {
     public static partial class Log
     {
-        public static void Msg(string message) => Console.WriteLine("[S1API] " + message);
         public static void Warning(string message) => Console.WriteLine("[S1API] [Warning] " + message);
     }
 }
@@ -50,17 +49,10 @@ namespace S1API.Utils
 
 namespace S1API.Map
 {
+    // One wrapper per game delivery location (src only calls GetAll, and reads nothing from the wrappers).
     public partial class DeliveryLocation
     {
-        public ScheduleOne.Economy.DeliveryLocation S1DeliveryLocation { get; }
-        internal DeliveryLocation(ScheduleOne.Economy.DeliveryLocation location) { S1DeliveryLocation = location; }
-
-        public static DeliveryLocation[] GetAll()
-        {
-            var found = UnityEngine.Object.FindObjectsOfType<ScheduleOne.Economy.DeliveryLocation>();
-            var result = new DeliveryLocation[found.Length];
-            for (int i = 0; i < found.Length; i++) result[i] = new DeliveryLocation(found[i]);
-            return result;
-        }
+        public static DeliveryLocation[] GetAll() =>
+            Array.ConvertAll(UnityEngine.Object.FindObjectsOfType<ScheduleOne.Economy.DeliveryLocation>(), _ => new DeliveryLocation());
     }
 }

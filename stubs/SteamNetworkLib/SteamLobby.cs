@@ -13,8 +13,6 @@ namespace SteamNetworkLib
 {
     public static partial class SteamLobby
     {
-        public const ulong FirstSteamId = 76561197960265729UL;
-
         public static bool InLobby { get; private set; }
         public static bool IsOwner { get; private set; }
         public static int Port { get; private set; }
@@ -23,7 +21,7 @@ namespace SteamNetworkLib
         // Owner: the lobby's data and each member's data, in joining order.
         private static readonly Dictionary<string, string> Data = new Dictionary<string, string>();
         private static readonly List<KeyValuePair<CSteamID, Dictionary<string, string>>> Members = new List<KeyValuePair<CSteamID, Dictionary<string, string>>>();
-        private static ulong _nextId = FirstSteamId;
+        private static ulong _nextId = 76561197960265729UL;  // the first individual Steam ID
         private static readonly object Gate = new object();
         // Member: the connection to the owner.
         private static StreamReader _reader;

@@ -10,7 +10,6 @@ namespace SteamNetworkLib
     {
         public bool IsInLobby => SteamLobby.InLobby;
         public bool IsHost => SteamLobby.InLobby && SteamLobby.IsOwner;
-        public CSteamID LocalPlayerId => SteamLobby.LocalId;
         public SteamMemberData MemberData { get; } = new SteamMemberData();
 
         public bool TryInitialize() => true;

@@ -14,11 +14,9 @@ namespace UnityEngine
         static readonly Dictionary<(Type, string), MethodInfo> methodCache = new Dictionary<(Type, string), MethodInfo>();
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> routines = new List<Coroutine>();
-        static readonly List<(Object obj, float at)> pendingDestroy = new List<(Object, float)>();
-        public static event Action<float> BeforeUpdate;
-        public static event Action<float> AfterLateUpdate;
+        static readonly List<Object> pendingDestroy = new List<Object>();
 
-        internal static MethodInfo FindMethod(Type t, string name)
+        static MethodInfo FindMethod(Type t, string name)
         {
             if (methodCache.TryGetValue((t, name), out var m)) return m;
             for (var c = t; c != null && c != typeof(MonoBehaviour); c = c.BaseType)
@@ -26,25 +24,20 @@ namespace UnityEngine
                 m = c.GetMethods(All).Where(x => x.Name == name && x.GetParameters().Length <= 1 && !x.IsGenericMethodDefinition).OrderBy(x => x.GetParameters().Length).FirstOrDefault();
                 if (m != null) break;
             }
-            methodCache[(t, name)] = m;
-            if (m != null) paramCount[m] = m.GetParameters().Length;
-            return m;
+            // A message taking a value-type argument gets no call (there is no argument to give).
+            if (m != null && m.GetParameters().Length == 1 && m.GetParameters()[0].ParameterType.IsValueType) m = null;
+            return methodCache[(t, name)] = m;
         }
-        static readonly Dictionary<MethodInfo, int> paramCount = new Dictionary<MethodInfo, int>();
-        internal static object[] ArgsFor(MethodInfo m, object value) => paramCount[m] == 0 ? null : new[] { value };
 
-        internal static object CallMessage(MonoBehaviour b, string name, object value = null)
+        internal static void CallMessage(MonoBehaviour b, string name)
         {
             var m = FindMethod(b.GetType(), name);
-            if (m == null || (paramCount[m] == 1 && value == null && m.GetParameters()[0].ParameterType.IsValueType)) return null;
+            if (m == null) return;
             try
             {
-                var r = m.Invoke(b, ArgsFor(m, value));
-                if (r is IEnumerator e && (name == "Start")) b.StartCoroutine(e);
-                return r;
+                if (m.Invoke(b, new object[m.GetParameters().Length]) is IEnumerator e && name == "Start") b.StartCoroutine(e);
             }
             catch (TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
-            return null;
         }
 
         // lifecycle
@@ -98,71 +91,57 @@ namespace UnityEngine
         public static void Step(float dt)
         {
             Time.Advance(dt);
-            BeforeUpdate?.Invoke(dt);
             var snap = behaviours.ToArray();
             foreach (var b in snap)
                 if (!b.started && b.isActiveAndEnabled) { b.started = true; CallMessage(b, "Start"); }
             foreach (var b in snap)
                 if (b.started && b.isActiveAndEnabled) CallMessage(b, "Update");
             UnityEngine.AI.NavMeshAgent.TickAll(Time.deltaTime);
-            RunRoutines(false);
+            RunRoutines();
             foreach (var b in snap)
                 if (b.started && b.isActiveAndEnabled) CallMessage(b, "LateUpdate");
-            AfterLateUpdate?.Invoke(dt);
-            RunRoutines(true);
             FlushDestroy();
         }
-        public static void Run(float seconds, float dt)
-        {
-            int n = Mathf.Max(1, Mathf.RoundToInt(seconds / dt));
-            for (int i = 0; i < n; i++) Step(dt);
-        }
 
-        internal static void ScheduleDestroy(Object o, float t)
+        internal static void ScheduleDestroy(Object o)
         {
-            if (!pendingDestroy.Any(p => ReferenceEquals(p.obj, o))) pendingDestroy.Add((o, Time.time + t));
+            if (!pendingDestroy.Any(p => ReferenceEquals(p, o))) pendingDestroy.Add(o);
         }
         public static void FlushDestroy()
         {
-            foreach (var p in pendingDestroy.ToArray())
-                if (p.at <= Time.time) { pendingDestroy.Remove(p); if (p.obj) p.obj.DestroyNow(); }
+            foreach (var o in pendingDestroy.ToArray()) { pendingDestroy.Remove(o); if (o) o.DestroyNow(); }
         }
 
         // scenes
-        public static void LoadScene(string name, int buildIndex)
+        public static void LoadScene(string name)
         {
             foreach (var g in Object.Live.OfType<GameObject>().Where(g => !g.destroyed && g.transform.parent == null && !g.dontDestroy).ToArray())
                 g.DestroyNow();
-            var old = SceneManager.activeScene;
-            var s = new Scene(name, buildIndex);
-            SceneManager.SetLoaded(s);
+            SceneManager.activeScene = new Scene(name);
             Time.timeSinceLevelLoad = 0f;
-            SceneManager.RaiseLoaded(old, s);
         }
 
         // coroutines
         public static object StartCoroutine(IEnumerator routine) => StartRoutine(routine, null);
-        public static void StopCoroutine(object token) { if (token is Coroutine c) StopRoutine(c); else if (token is IEnumerator e) StopRoutine(e); }
 
         internal static Coroutine StartRoutine(IEnumerator routine, MonoBehaviour owner)
         {
-            var c = new Coroutine { owner = owner, root = routine };
+            var c = new Coroutine { owner = owner };
             c.stack.Push(routine);
             routines.Add(c);
             Advance(c);
             return c;
         }
         internal static void StopRoutine(Coroutine c) { if (c == null) return; c.done = true; routines.Remove(c); }
-        internal static void StopRoutine(IEnumerator e) { foreach (var c in routines.Where(r => r.root == e).ToArray()) StopRoutine(c); }
         internal static void StopAllRoutines(MonoBehaviour owner) { foreach (var c in routines.Where(r => r.owner == owner).ToArray()) StopRoutine(c); }
 
-        static void RunRoutines(bool endOfFrame)
+        static void RunRoutines()
         {
             foreach (var c in routines.ToArray())
             {
                 if (c.done) continue;
                 if (c.owner is object && (c.owner.destroyed || !c.owner.gameObject.activeInHierarchy)) { StopRoutine(c); continue; }
-                if (c.Ready(endOfFrame)) Advance(c);
+                if (c.Ready()) Advance(c);
             }
         }
         static void Advance(Coroutine c)
@@ -180,113 +159,37 @@ namespace UnityEngine
                     continue;
                 }
                 var y = top.Current;
-                if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { c.stack.Push(nested); continue; }
+                if (y is IEnumerator nested) { c.stack.Push(nested); continue; }
                 c.Wait(y);
                 return;
             }
         }
-
-        // Invoke
-        internal static void ScheduleInvoke(MonoBehaviour b, string name, float delay, float repeat)
-        {
-            var c = StartRoutine(InvokeRoutine(b, name, delay, repeat), b);
-            c.invokeName = name;
-        }
-        static IEnumerator InvokeRoutine(MonoBehaviour b, string name, float delay, float repeat)
-        {
-            yield return new WaitForSeconds(delay);
-            while (true)
-            {
-                CallMessage(b, name);
-                if (repeat < 0f) yield break;
-                yield return new WaitForSeconds(repeat);
-            }
-        }
-        internal static void CancelInvoke(MonoBehaviour b, string name)
-        {
-            foreach (var c in routines.Where(r => r.owner == b && r.invokeName != null && (name == null || r.invokeName == name)).ToArray()) StopRoutine(c);
-        }
-        internal static bool IsInvoking(MonoBehaviour b, string name)
-            => routines.Any(r => r.owner == b && r.invokeName != null && (name == null || r.invokeName == name));
     }
 
-    public partial class YieldInstruction { }
-    public sealed partial class WaitForSeconds : YieldInstruction { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-    public sealed partial class WaitForSecondsRealtime : CustomYieldInstruction
-    {
-        float until = -1f;
-        public float waitTime { get; set; }
-        public WaitForSecondsRealtime(float time) { waitTime = time; }
-        public override bool keepWaiting
-        {
-            get
-            {
-                if (until < 0f) until = Time.realtimeSinceStartup + waitTime;
-                if (Time.realtimeSinceStartup < until) return true;
-                until = -1f; return false;
-            }
-        }
-    }
-    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
-    public sealed partial class WaitForFixedUpdate : YieldInstruction { }
-    public abstract partial class CustomYieldInstruction : IEnumerator
-    {
-        public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
-    }
-    public sealed partial class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitUntil(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => !predicate();
-    }
-    public sealed partial class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> predicate;
-        public WaitWhile(Func<bool> predicate) { this.predicate = predicate; }
-        public override bool keepWaiting => predicate();
-    }
-    public partial class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed;
-    }
+    public sealed partial class WaitForSeconds { internal float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
 
-    public sealed partial class Coroutine : YieldInstruction
+    public sealed partial class Coroutine
     {
         internal MonoBehaviour owner;
-        internal IEnumerator root;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
-        internal string invokeName;
         object waitOn;
         int resumeFrame;
         float resumeTime;
-        bool endOfFrame;
 
         internal void Wait(object y)
         {
-            waitOn = y; endOfFrame = false;
+            waitOn = y;
             resumeFrame = Time.frameCount + 1;
             if (y is WaitForSeconds w) resumeTime = Time.time + w.seconds;
-            else if (y is WaitForEndOfFrame) { endOfFrame = true; resumeFrame = Time.frameCount; }
-            else if (y is WaitForSecondsRealtime r) { var _ = r.keepWaiting; }
         }
-        internal bool Ready(bool endPhase)
+        internal bool Ready()
         {
-            if (endPhase != endOfFrame) return false;
             if (Time.frameCount < resumeFrame) return false;
             switch (waitOn)
             {
                 case WaitForSeconds _: return Time.time >= resumeTime;
-                case CustomYieldInstruction cy: return !cy.keepWaiting;
                 case Coroutine co: return co.done;
-                case AsyncOperation op: return op.isDone;
                 default: return true;
             }
         }

@@ -15,8 +15,6 @@ namespace S1API.Entities
 
         public GameNPC S1NPC { get; }
         public string ID { get; }
-        public string FirstName { get; }
-        public string LastName { get; }
         public GameObject gameObject => S1NPC != null ? S1NPC.gameObject : null;
         public virtual bool IsPhysical => false;
         public virtual bool IsDealer => false;
@@ -25,7 +23,6 @@ namespace S1API.Entities
         public NPCSmoking Smoking { get; } = new NPCSmoking();
         public NPCDrinking Drinking { get; } = new NPCDrinking();
         public NPCItemHolding ItemHolding { get; } = new NPCItemHolding();
-        internal bool Created;
 
         private Sprite _icon;
         public Sprite Icon
@@ -39,19 +36,16 @@ namespace S1API.Entities
             var builder = new NPCPrefabBuilder();
             ConfigurePrefab(builder);
             ID = builder.Id;
-            FirstName = builder.FirstName;
-            LastName = builder.LastName;
             _icon = builder.Icon;
             Drinking.Available = builder.Drinking;
             ItemHolding.Available = builder.ItemHolding;
-            Smoking.Owner = this; Drinking.Owner = this; ItemHolding.Owner = this;
+            Smoking.Owner = this;
             S1NPC = Lifecycle.SpawnGameNpc(builder, out bool isNew);
             Appearance = new NPCAppearance(this);
             Inventory = new NPCInventory(this);
             ApplyMugshot();
             All.Add(this);
             if (isNew) Lifecycle.QueueCreated(this);
-            else Created = true;
         }
 
         protected virtual void ConfigurePrefab(NPCPrefabBuilder builder) { }
@@ -115,7 +109,6 @@ namespace S1API.Entities.Actions
     public abstract partial class NPCAction
     {
         // Set by the prefab builder; an action that was never set up does nothing.
-        public NPC Owner { get; internal set; }
         public bool Available { get; internal set; }
         public virtual bool IsActive { get; private set; }
         public virtual void Begin() { if (Available) IsActive = true; }

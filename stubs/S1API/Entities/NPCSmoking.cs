@@ -5,7 +5,9 @@ namespace S1API.Entities.Actions
 {
     public partial class NPCSmoking
     {
-        private SmokeCigarette Cigarette => Owner != null && Owner.S1NPC != null ? Owner.S1NPC.GetComponentInChildren<SmokeCigarette>(true) : null;
+        public NPC Owner { get; internal set; }
+
+        private SmokeCigarette Cigarette => Owner.S1NPC != null ? Owner.S1NPC.GetComponentInChildren<SmokeCigarette>(true) : null;
 
         public override bool IsActive => Cigarette != null && Cigarette.IsSmoking;
 

@@ -17,6 +17,11 @@ namespace S1API.Internal.Patches
                 postfix: new HarmonyMethod(typeof(ContactsAppPatches), nameof(Start_Postfix)));
         }
 
+        public static bool HasCustomNpcTypes()
+        {
+            return Lifecycle.CustomNpcTypes().Count > 0;
+        }
+
         public static void Start_Postfix(ContactsApp __instance)
         {
             if (!HasCustomNpcTypes()) return;

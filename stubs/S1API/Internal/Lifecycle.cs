@@ -26,7 +26,6 @@ namespace S1API.Internal
         public static void OnMainSceneLoaded()
         {
             S1NPC.All.RemoveAll(n => n.S1NPC == null);
-            PendingCreated.RemoveAll(n => n.S1NPC == null);
             foreach (var type in CustomNpcTypes())
             {
                 if (S1NPC.All.Any(n => n.GetType() == type)) continue;
@@ -72,8 +71,7 @@ namespace S1API.Internal
             {
                 var npc = PendingCreated[0];
                 PendingCreated.RemoveAt(0);
-                if (npc.Created || npc.S1NPC == null) continue;
-                npc.Created = true;
+                if (npc.S1NPC == null) continue;
                 try { npc.RaiseCreated(); }
                 catch (Exception ex) { Log.Warning($"OnCreated of {npc.ID} failed: {ex.Message}"); }
             }
@@ -153,17 +151,6 @@ namespace S1API.Internal.Utils
                     if (type != null && type.IsClass && !type.IsAbstract && typeof(T).IsAssignableFrom(type)) result.Add(type);
             }
             return result;
-        }
-    }
-}
-
-namespace S1API.Internal.Patches
-{
-    public static partial class ContactsAppPatches
-    {
-        public static bool HasCustomNpcTypes()
-        {
-            return Lifecycle.CustomNpcTypes().Count > 0;
         }
     }
 }

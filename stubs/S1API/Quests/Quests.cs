@@ -12,7 +12,8 @@ using EQuestState = ScheduleOne.Quests.EQuestState;
 
 namespace S1API.Quests.Constants
 {
-    public enum QuestState { Inactive, Active, Completed, Failed, Expired, Cancelled }
+    // Same order as the game's EQuestState (QuestEntry.State casts it).
+    public enum QuestState { Inactive, Active, Completed }
 }
 
 namespace S1API.Quests.Identifiers
@@ -22,8 +23,7 @@ namespace S1API.Quests.Identifiers
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class QuestNameAttribute : Attribute
     {
-        public string Name { get; }
-        public QuestNameAttribute(string name) { Name = name; }
+        public QuestNameAttribute(string name) { }
     }
 }
 
@@ -46,8 +46,6 @@ namespace S1API.Quests
         {
             S1Quest = new GameObject("Quest " + Title).AddComponent<GameQuest>();
             S1Quest.title = Title;
-            S1Quest.Description = Description;
-            S1Quest.IconPrefab = QuestIcon;
         }
 
         protected QuestEntry AddEntry(string title)
@@ -71,7 +69,6 @@ namespace S1API.Quests
             entry.onStateChanged += () => { if (entry.State == EQuestState.Completed) OnComplete?.Invoke(); };
         }
 
-        public string Title => S1QuestEntry.Title;
         public QuestState State => (QuestState)(int)S1QuestEntry.State;
 
         public Vector3 POIPosition
@@ -145,7 +142,6 @@ namespace S1API.Quests
 
         internal static void LoadAll(string dir)
         {
-            Quests.RemoveAll(q => q.S1Quest == null);
             if (!Directory.Exists(dir)) return;
             foreach (var file in Directory.GetFiles(dir, "*.json"))
             {
