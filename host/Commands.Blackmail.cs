@@ -16,7 +16,6 @@ namespace BigPimpinHost;
 public partial class HostSession
 {
     public static readonly Vector3 OfficerPost = new(40f, 0f, -20f);
-    public static readonly Vector3 CheckpointPosition = new(-60f, 0f, 20f);
 
     private void RegisterBlackmail()
     {
@@ -85,12 +84,10 @@ public partial class HostSession
         AddShop("Bleuballs Boutique", "bleuballs_boutique", new Vector3(-105f, -3f, 95f), ("Collar Jacket", 120f), ("Sunglasses", 40f));
 
         var checkpoints = NetworkSingleton<CheckpointManager>.Instance;
-        var positions = new[] { CheckpointPosition, new Vector3(60f, 0f, 10f), new Vector3(-40f, 0f, -40f), new Vector3(90f, 0f, 40f) };
+        var positions = new[] { new Vector3(-60f, 0f, 20f), new Vector3(60f, 0f, 10f), new Vector3(-40f, 0f, -40f), new Vector3(90f, 0f, 40f) };
         for (int i = 0; i < positions.Length; i++)
         {
-            var go = new GameObject("Checkpoint" + (i + 1));
-            go.transform.position = positions[i];
-            var checkpoint = go.AddComponent<CheckpointInstance>();
+            var checkpoint = MainSceneBuilder.Place("Checkpoint" + (i + 1), positions[i]).AddComponent<CheckpointInstance>();
             checkpoint.Location = (CheckpointManager.ECheckpointLocation)i;
             checkpoints.Checkpoints.Add(checkpoint);
         }
@@ -100,9 +97,7 @@ public partial class HostSession
 
     private static void AddShop(string name, string code, Vector3 position, params (string item, float price)[] items)
     {
-        var go = new GameObject(name);
-        go.transform.position = position;
-        var shop = go.AddComponent<ShopInterface>();
+        var shop = MainSceneBuilder.Place(name, position).AddComponent<ShopInterface>();
         shop.ShopName = name;
         shop.ShopCode = code;
         foreach (var (item, price) in items)

@@ -12,7 +12,6 @@ public partial class HostSession
     {
         if (!SteamLobby.Join(port, owner)) { Print($"lobby: nobody owns a lobby on port {port}, playing alone"); return; }
         InstanceFinder.IsServer = owner;
-        InstanceFinder.IsClient = true;
         var net = new GameObject("NetworkManager");
         UnityEngine.Object.DontDestroyOnLoad(net);
         net.AddComponent<FishNet.Managing.NetworkManager>();

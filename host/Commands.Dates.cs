@@ -41,7 +41,7 @@ public partial class HostSession
         // The player hands a customer her delivery (the game opens the handover screen).
         Register("handover", a =>
         {
-            var customer = FindDateNpc(a[0]).GetComponent<Customer>();
+            var customer = NpcNamed(a[0]).GetComponent<Customer>();
             if (customer?.CurrentContract == null) { Print("no contract to hand over"); return; }
             customer.OpenHandover();
             var screen = Singleton<HandoverScreen>.Instance;
@@ -54,13 +54,13 @@ public partial class HostSession
             string name;
             if (a[0].Equals("deaddrop", StringComparison.OrdinalIgnoreCase))
             {
-                var drop = DeadDrop.DeadDrops.First(d => d != null);
+                var drop = TheDeadDrop;
                 slots = drop.Storage.ItemSlots;
                 name = drop.DeadDropName;
             }
             else
             {
-                NPC npc = FindDateNpc(a[0]);
+                NPC npc = NpcNamed(a[0]);
                 slots = npc.Inventory != null ? npc.Inventory.ItemSlots : new List<ItemSlot>();
                 name = npc.FullName;
             }
@@ -69,7 +69,4 @@ public partial class HostSession
             Print($"inventory {name}: {(items.Count > 0 ? string.Join(", ", items) : "empty")}");
         });
     }
-
-    private static NPC FindDateNpc(string name) => NPCManager.GetNPC(name) ?? NPCManager.NPCRegistry.First(n => n != null
-        && (n.ID.StartsWith(name, StringComparison.OrdinalIgnoreCase) || n.FullName.StartsWith(name, StringComparison.OrdinalIgnoreCase)));
 }

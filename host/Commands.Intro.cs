@@ -68,8 +68,7 @@ public partial class HostSession
         });
         Register("know", a =>
         {
-            NPC npc = NPCManager.GetNPC(a[0]) ?? NPCManager.NPCRegistry.FirstOrDefault(n => n != null
-                && (n.ID.StartsWith(a[0], StringComparison.OrdinalIgnoreCase) || n.FullName.StartsWith(a[0], StringComparison.OrdinalIgnoreCase)));
+            NPC npc = FindNpc(a[0]);
             if (npc == null) { Print("no NPC " + a[0]); return; }
             npc.RelationData.Unlock(ScheduleOne.NPCs.Relation.NPCRelationData.EUnlockType.DirectApproach);
             Print($"you know {npc.FullName}");

@@ -35,17 +35,18 @@ public partial class HostSession
             var menu = Singleton<StorageMenu>.Instance;
             if (target.Equals("deaddrop", StringComparison.OrdinalIgnoreCase))
             {
-                var storage = DeadDrop.DeadDrops.First(d => d != null).Storage;
+                var storage = TheDeadDrop.Storage;
                 if (!storage.IsOpened) menu.Open(storage);
                 if (!storage.CanItemFit(item, qty)) { Print("no room in the dead drop"); return; }
                 storage.InsertItem(item);
             }
             else
             {
-                NPC npc = SupplyNpc(target);
+                NPC npc = NpcNamed(target);
                 // An NPC's stash is reached by talking to her; it is whatever the storage menu then shows.
-                if (!menu.IsOpen || !ReferenceEquals(menu.OpenedOwner, npc.Inventory)) TalkTo(npc);
-                if (!menu.IsOpen || !ReferenceEquals(menu.OpenedOwner, npc.Inventory)) { Print($"{npc.FullName}'s stash is not open"); return; }
+                bool StashOpen() => menu.IsOpen && ReferenceEquals(menu.OpenedOwner, npc.Inventory);
+                if (!StashOpen()) TalkTo(npc);
+                if (!StashOpen()) { Print($"{npc.FullName}'s stash is not open"); return; }
                 int left = qty;
                 foreach (var slot in npc.Inventory.ItemSlots)
                 {
@@ -60,7 +61,7 @@ public partial class HostSession
         });
         Register("open", a =>
         {
-            var storage = DeadDrop.DeadDrops.First(d => d != null).Storage;
+            var storage = TheDeadDrop.Storage;
             Singleton<StorageMenu>.Instance.Open(storage);
             PrintStorageMenu();
         });
@@ -74,13 +75,13 @@ public partial class HostSession
         });
         Register("talk", a =>
         {
-            TalkTo(SupplyNpc(a[0]));
+            TalkTo(NpcNamed(a[0]));
             PrintStorageMenu();
         });
         // punch NPC [N]: N fist hits in a row, one a frame.
         Register("punch", a =>
         {
-            NPC npc = SupplyNpc(a[0]);
+            NPC npc = NpcNamed(a[0]);
             var fist = UnityEngine.Object.FindObjectOfType<PunchController>();
             int n = a.Length > 1 ? int.Parse(a[1]) : 1;
             for (int i = 0; i < n; i++)
@@ -103,11 +104,6 @@ public partial class HostSession
             }
         });
     }
-
-    private static NPC SupplyNpc(string who) => NPCManager.GetNPC(who) ?? NPCManager.NPCRegistry.FirstOrDefault(n => n != null
-        && (n.ID.StartsWith(who, StringComparison.OrdinalIgnoreCase) || n.ID.EndsWith("_" + who, StringComparison.OrdinalIgnoreCase)
-            || n.FullName.StartsWith(who, StringComparison.OrdinalIgnoreCase)))
-        ?? throw new InvalidOperationException("no NPC " + who);
 
     // The player presses the interact key while looking at the NPC.
     private void TalkTo(NPC npc)

@@ -29,10 +29,10 @@ public partial class HostSession
             cigarette.AssetPath = "Avatar/Equippables/Cigarette";
             foreach (var npc in NPCManager.NPCRegistry.Where(n => n != null && S1API.Entities.NPC.Get(n.ID) == null))
                 npc.GetComponentInChildren<SmokeCigarette>(true)._cigarette = cigarette;
-            Place<ATM>("ATM Westville", new Vector3(-145f, -3f, 62f));
-            Place<VendingMachine>("Vending Machine Westville", new Vector3(-118f, -3f, 84f));
-            Place<ConversationLocation>("Conversation Westville", new Vector3(-138f, -3f, 92f));
-            Place<ATM>("ATM Downtown", new Vector3(30f, 0f, 0f));
+            MainSceneBuilder.Place("ATM Westville", new Vector3(-145f, -3f, 62f)).AddComponent<ATM>();
+            MainSceneBuilder.Place("Vending Machine Westville", new Vector3(-118f, -3f, 84f)).AddComponent<VendingMachine>();
+            MainSceneBuilder.Place("Conversation Westville", new Vector3(-138f, -3f, 92f)).AddComponent<ConversationLocation>();
+            MainSceneBuilder.Place("ATM Downtown", new Vector3(30f, 0f, 0f)).AddComponent<ATM>();
         });
         NpcDetails.Add(npc =>
         {
@@ -53,13 +53,6 @@ public partial class HostSession
             RunFrames(FrameTime);
             Print(on ? "rave on: Big Pimp booked as DJ" : "rave over");
         });
-    }
-
-    private static void Place<T>(string name, Vector3 position) where T : Component
-    {
-        var go = new GameObject(name);
-        go.transform.position = position;
-        go.AddComponent<T>();
     }
 
     // What the player sees of an NPC's body: the model a mod put in its place, else its avatar.

@@ -5,6 +5,7 @@ using System.Reflection;
 using MelonLoader;
 using S1API.Internal;
 using ScheduleOne.DevUtilities;
+using ScheduleOne.Economy;
 using ScheduleOne.GameTime;
 using ScheduleOne.Money;
 using ScheduleOne.NPCs;
@@ -19,17 +20,15 @@ public partial class HostSession
     public const float FrameTime = 0.1f;
     public const string MainScene = "Main";
 
-    public string DataDir { get; }
     public string SaveDir { get; }
-    public bool InMain { get; private set; }
 
     private readonly Dictionary<string, Action<string[]>> _commands = new(StringComparer.OrdinalIgnoreCase);
 
     public HostSession(string dataDir)
     {
-        DataDir = Path.GetFullPath(dataDir);
-        SaveDir = Path.Combine(DataDir, "Saves", "SaveGame_1");
-        MelonEnvironment.UserDataDirectory = Path.Combine(DataDir, "UserData");
+        dataDir = Path.GetFullPath(dataDir);
+        SaveDir = Path.Combine(dataDir, "Saves", "SaveGame_1");
+        MelonEnvironment.UserDataDirectory = Path.Combine(dataDir, "UserData");
         Directory.CreateDirectory(MelonEnvironment.UserDataDirectory);
         // Each feature file adds its commands in a parameterless Register* method.
         foreach (var m in GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic)
@@ -75,29 +74,26 @@ public partial class HostSession
         {
             Engine.Step(FrameTime);
             Loader.Update();
-            Loader.LateUpdate();
         }
     }
 
     // Loading Main: the scene's content, the mod's scene hook, S1API's NPCs, then the save (or a new game).
     public void EnterMain(bool fromSave)
     {
-        Engine.LoadScene(MainScene, 1);
+        Engine.LoadScene(MainScene);
         MainSceneBuilder.Build();
         if (fromSave) Singleton<LoadManager>.Instance.Load(SaveDir);
         Loader.SceneLoaded(1, MainScene);
         Lifecycle.OnMainSceneLoaded();
         Lifecycle.LoadAll(fromSave ? SaveDir : null);
         if (fromSave) LoadPlayer();
-        InMain = true;
         RunFrames(FrameTime);
     }
 
     public void LeaveMain()
     {
-        Engine.LoadScene("Menu", 0);
+        Engine.LoadScene("Menu");
         Loader.SceneLoaded(0, "Menu");
-        InMain = false;
     }
 
     public void Save()
@@ -197,6 +193,16 @@ public partial class HostSession
             Print("new game");
         });
     }
+
+    // An NPC by its id, the start of its id or name, or the end of its id ("street" for bp_escort_midnight_street); null if none.
+    private static NPC FindNpc(string who) => NPCManager.GetNPC(who) ?? NPCManager.NPCRegistry.FirstOrDefault(n => n != null
+        && (n.ID.StartsWith(who, StringComparison.OrdinalIgnoreCase) || n.ID.EndsWith("_" + who, StringComparison.OrdinalIgnoreCase)
+            || n.FullName.StartsWith(who, StringComparison.OrdinalIgnoreCase)));
+
+    private static NPC NpcNamed(string who) => FindNpc(who) ?? throw new InvalidOperationException("no NPC " + who);
+
+    // The scene's dead drop.
+    private static DeadDrop TheDeadDrop => DeadDrop.DeadDrops.First(d => d != null);
 
     // One NPC's line in `npcs`; feature files add their parts through NpcDetails.
     public static readonly List<Func<NPC, string>> NpcDetails = new();

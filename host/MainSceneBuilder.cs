@@ -104,10 +104,17 @@ public static class MainSceneBuilder
         NetworkSingleton<ProductManager>.Instance.AddProduct(product);
     }
 
+    // A new object of the scene at the given place.
+    public static GameObject Place(string name, Vector3 position)
+    {
+        var go = new GameObject(name);
+        go.transform.position = position;
+        return go;
+    }
+
     private static void AddPlayer()
     {
-        var player = new GameObject("Player");
-        player.transform.position = PlayerStart;
+        var player = Place("Player", PlayerStart);
         player.AddComponent<Player>();
         player.AddComponent<PlayerInventory>();
         player.AddComponent<ScheduleOne.Combat.PunchController>();
@@ -122,8 +129,7 @@ public static class MainSceneBuilder
 
     public static T AddNpc<T>(string id, string first, string last, EMapRegion region, Vector3 position) where T : NPC
     {
-        var go = new GameObject(first + " " + last);
-        go.transform.position = position;
+        var go = Place(first + " " + last, position);
         var body = new GameObject("Avatar");
         body.transform.SetParent(go.transform, false);
         body.AddComponent<ScheduleOne.AvatarFramework.Avatar>();
@@ -146,16 +152,12 @@ public static class MainSceneBuilder
         AddCustomer("peter_file", "Peter", "File", EMapRegion.Downtown, new Vector3(25f, 0f, 5f));
     }
 
-    public static Customer AddCustomer(string id, string first, string last, EMapRegion region, Vector3 position)
-    {
-        var npc = AddNpc<NPC>(id, first, last, region, position);
-        return npc.gameObject.AddComponent<Customer>();
-    }
+    public static void AddCustomer(string id, string first, string last, EMapRegion region, Vector3 position)
+        => AddNpc<NPC>(id, first, last, region, position).gameObject.AddComponent<Customer>();
 
     private static void AddDeadDrop()
     {
-        var go = new GameObject("DeadDrop_TopTattoo");
-        go.transform.position = DeadDropPosition;
+        var go = Place("DeadDrop_TopTattoo", DeadDropPosition);
         var storage = go.AddComponent<WorldStorageEntity>();
         storage.StorageEntityName = "Dead Drop";
         var drop = go.AddComponent<DeadDrop>();
@@ -165,8 +167,7 @@ public static class MainSceneBuilder
 
     private static void AddTattooShop()
     {
-        var shop = new GameObject("Tattoo Parlour");
-        shop.transform.position = BrothelDoor + new Vector3(-4f, 0f, 0f);
+        var shop = Place("Tattoo Parlour", BrothelDoor + new Vector3(-4f, 0f, 0f));
         var door = new GameObject("Door");
         door.transform.SetParent(shop.transform, false);
         door.transform.position = BrothelDoor;

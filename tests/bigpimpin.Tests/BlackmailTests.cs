@@ -20,8 +20,7 @@ namespace bigpimpin.Tests
         {
             BrothelSaveData data = ModHost.AfterIntro("Street", "Madam", "Executive", "Presidential");
             data.BlackmailStates.AddRange(leverage);
-            edit?.Invoke(data);
-            return _host.LoadSave(data, "wait 15");
+            return _host.LoadSave(data, edit, "wait 15");
         }
 
         private static BlackmailSaveEntry Held(BlackmailTargetClass cls, string shop = null)
@@ -123,21 +122,18 @@ namespace bigpimpin.Tests
         [Fact]
         public void BusinessLeverageLowersOnlyThatShopsPricesByItsPercentage()
         {
-            _host.Run("pref BigPimpin_Blackmail Blackmail_Business_Discount_Percent 20");
-            try
-            {
-                LoadSave(null, Held(BlackmailTargetClass.BusinessOwner, "west_gas_mart"), Held(BlackmailTargetClass.BusinessOwner, "dan_hardware"));
-                Assert.Contains("Energy Drink: $6", _host.Run("shop Gas"));
+            using var prefs = _host.Prefs(["pref BigPimpin_Blackmail Blackmail_Business_Discount_Percent 20"],
+                ["pref BigPimpin_Blackmail Blackmail_Business_Discount_Percent 10"]);
+            LoadSave(null, Held(BlackmailTargetClass.BusinessOwner, "west_gas_mart"), Held(BlackmailTargetClass.BusinessOwner, "dan_hardware"));
+            Assert.Contains("Energy Drink: $6", _host.Run("shop Gas"));
 
-                string live = _host.Run("reply big_pimp Blackmail", "reply big_pimp Use leverage: West Gas Mart", "shop Gas", "shop Dan", "shop Bleuballs");
-                Assert.Contains("Energy Drink: $4.8", live);
-                Assert.Contains("Cuke: $3.2", live);
-                Assert.Contains("Shovel: $30", live);
-                Assert.Contains("Collar Jacket: $120", live);
+            string live = _host.Run("reply big_pimp Blackmail", "reply big_pimp Use leverage: West Gas Mart", "shop Gas", "shop Dan", "shop Bleuballs");
+            Assert.Contains("Energy Drink: $4.8", live);
+            Assert.Contains("Cuke: $3.2", live);
+            Assert.Contains("Shovel: $30", live);
+            Assert.Contains("Collar Jacket: $120", live);
 
-                Assert.Contains("Shovel: $15", _host.Run("reply big_pimp Use leverage: Dan", "shop Dan"));
-            }
-            finally { _host.Run("pref BigPimpin_Blackmail Blackmail_Business_Discount_Percent 10"); }
+            Assert.Contains("Shovel: $15", _host.Run("reply big_pimp Use leverage: Dan", "shop Dan"));
         }
 
         [Fact]

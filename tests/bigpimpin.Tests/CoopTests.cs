@@ -30,13 +30,8 @@ namespace bigpimpin.Tests
 
             public Peer(int port, bool owner)
             {
-                var info = new ProcessStartInfo("dotnet")
-                {
-                    RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = Encoding.UTF8,
-                };
-                foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--data", DataDir, "--lobby", port.ToString() })
-                    info.ArgumentList.Add(arg);
-                if (owner) info.ArgumentList.Add("--owner");
+                var info = ModHost.HostProcess(DataDir, owner ? ["--lobby", port.ToString(), "--owner"] : ["--lobby", port.ToString()]);
+                info.StandardOutputEncoding = Encoding.UTF8;
                 _process = Process.Start(info);
                 _process.OutputDataReceived += (_, e) => { if (e.Data == null) _lines.CompleteAdding(); else _lines.Add(e.Data); };
                 _process.BeginOutputReadLine();
@@ -116,7 +111,7 @@ namespace bigpimpin.Tests
 
             // The owner's save, one point short of Hustla with $500 waiting at Street; then the owner recruits her and stocks the drop.
             owner.Run("save");
-            string file = Path.Combine(owner.DataDir, "Saves", "SaveGame_1", "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json");
+            string file = ModHost.ModSaveFile(Path.Combine(owner.DataDir, "Saves", "SaveGame_1"));
             var data = JsonConvert.DeserializeObject<BrothelSaveData>(File.ReadAllText(file));
             data.PimpPoints = 39;
             data.EscortCashBuckets = new List<EscortCashBucketEntry> { new EscortCashBucketEntry(EscortTier.Street, 500, false) };

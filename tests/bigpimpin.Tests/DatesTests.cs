@@ -24,25 +24,17 @@ namespace bigpimpin.Tests
         public DatesTests(ModHost host) { _host = host; }
 
         // A player's save after the intro with Street recruited, listed and stocked, loaded in a new game (08:00).
-        private string LoadSave(Action<BrothelSaveData> edit = null)
-        {
-            BrothelSaveData data = ModHost.AfterIntro("Street");
-            data.NelsonCallQueued = data.NelsonCallCompleted = data.NelsonMeetingSmsSent = false; // this save never had Nelson's call marked
-            data.ListedProducts["bp_escort_street"] = true;
-            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 });
-            edit?.Invoke(data);
-            return _host.LoadSave(data, "wait 1");
-        }
+        private string LoadSave(Action<BrothelSaveData> edit = null) => _host.LoadSave(ModHost.StreetListed("Street"), edit, "wait 1");
 
         private static readonly Regex Accepted = new(@"contract (?<who>[^:]+): Street Date \$(?<price>\d+) window 1200-1800 Active awaiting delivery escort Shay Shay");
 
         // A date offered at load: accepted for the afternoon; the clock is set to just before its window, then the date runs.
-        private string RunDate(out string price, string clock = "1155", string wait = "200")
+        private string RunDate(out string price)
         {
             Match m = Accepted.Match(_host.Run("contracts"));
             Assert.True(m.Success, "no Street date accepted");
             price = m.Groups["price"].Value;
-            return _host.Run("time " + clock, "wait " + wait, "contracts", "inventory bp_escort_midnight_street", "inventory deaddrop", "cash", "bank");
+            return _host.Run("time 1155", "wait 200", "contracts", "inventory bp_escort_midnight_street", "inventory deaddrop", "cash", "bank");
         }
 
         // A customer asks for a Street date the way the game offers an order for a listed product.
@@ -83,23 +75,15 @@ namespace bigpimpin.Tests
         public void ThePayGoesToTheBankCashOrDeadDropAsTheSettingsSay()
         {
             var cases = new[] { ("Payout_BankBalance", "bank +{0} 'Big Pimp - daily take'"), ("Payout_Immediate", "cash +{0} -> {0}"), ("Payout_DeadDrop", "inventory Alleyway behind Top Tattoo: cash ${0}") };
-            try
+            using var collect = _host.Prefs(["pref BigPimpin_Payout Payout_CollectAtDealer false"], ["pref BigPimpin_Payout Payout_CollectAtDealer true"]);
+            foreach (var (key, expected) in cases)
             {
-                _host.Run("pref BigPimpin_Payout Payout_CollectAtDealer false");
-                foreach (var (key, expected) in cases)
-                {
-                    _host.Run($"pref BigPimpin_Payout {key} true");
-                    try
-                    {
-                        LoadSave();
-                        string run = RunDate(out string price);
-                        Assert.Contains(string.Format(expected, price), run);
-                        Assert.Contains("inventory Shay Shay: empty", run);
-                    }
-                    finally { _host.Run($"pref BigPimpin_Payout {key} false"); }
-                }
+                using var payout = _host.Prefs([$"pref BigPimpin_Payout {key} true"], [$"pref BigPimpin_Payout {key} false"]);
+                LoadSave();
+                string run = RunDate(out string price);
+                Assert.Contains(string.Format(expected, price), run);
+                Assert.Contains("inventory Shay Shay: empty", run);
             }
-            finally { _host.Run("pref BigPimpin_Payout Payout_CollectAtDealer true"); }
         }
 
         [Fact]
@@ -139,17 +123,13 @@ namespace bigpimpin.Tests
         [Fact]
         public void AnOfferRefusedWhileSheSleepsDoesNotKeepTheTierBusy()
         {
-            _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled true", "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7",
-                "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
-            try
-            {
-                // 08:00: Street sleeps until 14:00, so the offer made at load is refused.
-                LoadSave();
-                Assert.DoesNotContain("contract ", _host.Run("contracts"));
-                string awake = _host.Run("time 1400", "wait 60", "contracts");
-                Assert.Matches(@"contract [^:]+: Street Date \$\d+ window 1800-2400 Active awaiting delivery escort Shay Shay", awake);
-            }
-            finally { _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false"); }
+            using var prefs = _host.Prefs(["pref BigPimpin_Escorts Escort_Sleep_Enabled true", "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7",
+                "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14"], ["pref BigPimpin_Escorts Escort_Sleep_Enabled false"]);
+            // 08:00: Street sleeps until 14:00, so the offer made at load is refused.
+            LoadSave();
+            Assert.DoesNotContain("contract ", _host.Run("contracts"));
+            string awake = _host.Run("time 1400", "wait 60", "contracts");
+            Assert.Matches(@"contract [^:]+: Street Date \$\d+ window 1800-2400 Active awaiting delivery escort Shay Shay", awake);
         }
 
         [Fact]

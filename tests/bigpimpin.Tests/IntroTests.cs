@@ -71,19 +71,16 @@ namespace bigpimpin.Tests
         public void BrothelPriceComesFromTheSettingAndCashBelowItBuysNothing()
         {
             _host.NewGame();
-            _host.Run("pref BigPimpin_Prices Price_Brothel_BigPimpHouse 500");
-            try
-            {
-                Assert.Contains("I got a brothel for $500, you in?", ReachWelcome());
-                string broke = _host.Run("reply big_pimp Yeah", "cash 499", "reply big_pimp Buy", "texts big_pimp");
-                Assert.Contains("($499 cash on hand.)", broke);
-                Assert.Contains("button: Buy the brothel", broke);
-                Assert.False(BigPimpinIntro.IntroCompleted);
+            using var prefs = _host.Prefs(["pref BigPimpin_Prices Price_Brothel_BigPimpHouse 500"],
+                ["pref BigPimpin_Prices Price_Brothel_BigPimpHouse 15000"]);
+            Assert.Contains("I got a brothel for $500, you in?", ReachWelcome());
+            string broke = _host.Run("reply big_pimp Yeah", "cash 499", "reply big_pimp Buy", "texts big_pimp");
+            Assert.Contains("($499 cash on hand.)", broke);
+            Assert.Contains("button: Buy the brothel", broke);
+            Assert.False(BigPimpinIntro.IntroCompleted);
 
-                Assert.Contains("cash 1", _host.Run("cash 501", "reply big_pimp Buy", "cash"));
-                Assert.True(BigPimpinIntro.IntroCompleted);
-            }
-            finally { _host.Run("pref BigPimpin_Prices Price_Brothel_BigPimpHouse 15000"); }
+            Assert.Contains("cash 1", _host.Run("cash 501", "reply big_pimp Buy", "cash"));
+            Assert.True(BigPimpinIntro.IntroCompleted);
         }
 
         [Fact]

@@ -1,11 +1,13 @@
 using System;
 using System.IO;
 using System.Diagnostics;
+using System.Linq;
 using System.Text.RegularExpressions;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using BigPimpinHost;
 using Newtonsoft.Json;
+using ScheduleOne.Product;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -38,8 +40,10 @@ namespace bigpimpin.Tests
 
         public string NewGame() => Run("newgame");
 
-        // The mod's save in the game's save folder.
-        public string SaveFile => Path.Combine(Session.SaveDir, "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json");
+        // The mod's save in the game's save folder (this host's, or the given one's).
+        public string SaveFile => ModSaveFile(Session.SaveDir);
+
+        public static string ModSaveFile(string saveDir) => Path.Combine(saveDir, "Modded", "Saveables", "BigPimpinSaveData", "brothel_state.json");
 
         // Marks a mod save as past the intro: the brothel bought and Uncle Nelson's call and meeting done.
         public static void CompleteIntro(BrothelSaveData d)
@@ -58,6 +62,16 @@ namespace bigpimpin.Tests
             return data;
         }
 
+        // The same with Street listed and stocked, from a save that never had Nelson's call marked.
+        public static BrothelSaveData StreetListed(params string[] tiers)
+        {
+            BrothelSaveData data = AfterIntro(tiers);
+            data.NelsonCallQueued = data.NelsonCallCompleted = data.NelsonMeetingSmsSent = false;
+            data.ListedProducts["bp_escort_street"] = true;
+            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 });
+            return data;
+        }
+
         // Writes the given mod save over the current game's.
         public void WriteSave(BrothelSaveData data)
         {
@@ -72,6 +86,31 @@ namespace bigpimpin.Tests
             WriteSave(data);
             return Run(["load", .. then]);
         }
+
+        // The same with the save changed by edit first.
+        public string LoadSave(BrothelSaveData data, Action<BrothelSaveData> edit, params string[] then)
+        {
+            edit?.Invoke(data);
+            return LoadSave(data, then);
+        }
+
+        // Sets preferences with the given `pref` commands until disposed, then runs the commands that set them back.
+        public IDisposable Prefs(string[] set, string[] restore)
+        {
+            Run(set);
+            return new Undo(() => Run(restore));
+        }
+
+        // Sets the escorts' sleep back as a new game has it: off, from 7 until 14.
+        public static readonly string[] SleepOff = ["pref BigPimpin_Escorts Escort_Sleep_Enabled false",
+            "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14"];
+
+        private sealed class Undo(Action undo) : IDisposable
+        {
+            public void Dispose() => undo();
+        }
+
+        public static bool Discovered(string id) => ProductManager.DiscoveredProducts.Any(p => p.ID == id);
 
         public static int Count(string text, string pattern) => Regex.Matches(text, pattern, RegexOptions.Multiline).Count;
 
@@ -93,22 +132,21 @@ namespace bigpimpin.Tests
             string dir = Path.Combine(Path.GetTempPath(), "bigpimpin-run-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(dir, "UserData"));
             if (preferences != null) File.WriteAllText(Path.Combine(dir, "UserData", "MelonPreferences.cfg"), preferences);
-            var info = new ProcessStartInfo("dotnet")
-            {
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true,
-                UseShellExecute = false,
-            };
-            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "host.dll"));
-            info.ArgumentList.Add("--data");
-            info.ArgumentList.Add(dir);
-            foreach (string arg in hostArgs) info.ArgumentList.Add(arg);
-            using var process = Process.Start(info);
+            using var process = Process.Start(HostProcess(dir, hostArgs));
             process.StandardInput.Write(string.Join("\n", commands) + "\n");
             process.StandardInput.Close();
             string output = process.StandardOutput.ReadToEnd();
             process.WaitForExit();
             return output;
+        }
+
+        // The start of the host's process on the given data folder, its standard input and output redirected.
+        public static ProcessStartInfo HostProcess(string dataDir, params string[] hostArgs)
+        {
+            var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            foreach (string arg in new[] { Path.Combine(AppContext.BaseDirectory, "host.dll"), "--data", dataDir }.Concat(hostArgs))
+                info.ArgumentList.Add(arg);
+            return info;
         }
 
         public void Dispose()

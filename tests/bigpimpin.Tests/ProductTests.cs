@@ -15,27 +15,10 @@ namespace bigpimpin.Tests
 
         public ProductTests(ModHost host) { _host = host; }
 
-        // A player's save after the intro with the given tiers recruited and Street stocked, written into a new game.
-        private void WriteSave(string[] tiers, Action<BrothelSaveData> edit = null)
-        {
-            BrothelSaveData data = ModHost.AfterIntro(tiers);
-            data.NelsonCallQueued = data.NelsonCallCompleted = data.NelsonMeetingSmsSent = false; // this save never had Nelson's call marked
-            data.ListedProducts["bp_escort_street"] = true;
-            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = 0, Stock = 10 });
-            edit?.Invoke(data);
-            _host.WriteSave(data);
-        }
-
-        private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null)
-        {
-            _host.NewGame();
-            WriteSave(tiers, edit);
-            return _host.Run("load", "wait 1");
-        }
+        // A player's save after the intro with the given tiers recruited and Street listed and stocked, loaded in a new game.
+        private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null) => _host.LoadSave(ModHost.StreetListed(tiers), edit, "wait 1");
 
         private string GameProductSave() => File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Products.txt"));
-
-        private static bool Discovered(string id) => ProductManager.DiscoveredProducts.Exists(d => d.ID == id);
 
         [Fact]
         public void StreetDateShowsInTheEscortsSectionWithItsPriceAndListingKeptOverSaveAndLoad()
@@ -45,7 +28,7 @@ namespace bigpimpin.Tests
             Assert.Contains("section Escorts: none", before);
             Assert.DoesNotContain("bp_escort", before);
 
-            WriteSave(new[] { "Street" });
+            _host.WriteSave(ModHost.StreetListed("Street"));
             string recruited = _host.Run("load", "wait 1", "products");
             Assert.Contains("section Escorts\n  Street Date (bp_escort_street) $350 listed on icon set", recruited);
             Assert.Contains("OG Kush (ogkush)", recruited);
@@ -86,8 +69,8 @@ namespace bigpimpin.Tests
             }
 
             LoadSave(new[] { "Street" }, d => d.PimpPoints = 40);
-            Assert.True(Discovered("bp_escort_street"));
-            Assert.False(Discovered("bp_escort_madam"));
+            Assert.True(ModHost.Discovered("bp_escort_street"));
+            Assert.False(ModHost.Discovered("bp_escort_madam"));
             _host.Run("list bp_escort_street off");
 
             EscortDealerUnlocks.UnlockAndSave(EscortTier.Madam);
@@ -107,10 +90,10 @@ namespace bigpimpin.Tests
             Assert.DoesNotContain("bp_escort", saved);
             Assert.Contains("price ogkush", saved);
 
-            Assert.True(Discovered("bp_escort_street"));
+            Assert.True(ModHost.Discovered("bp_escort_street"));
             Assert.Contains(EscortProductRegistry.Get(EscortTier.Street), ProductManager.ListedProducts);
-            Assert.False(Discovered("bp_escort_madam"));
-            Assert.False(Discovered("bp_escort_pres"));
+            Assert.False(ModHost.Discovered("bp_escort_madam"));
+            Assert.False(ModHost.Discovered("bp_escort_pres"));
         }
 
         [Fact]

@@ -1,10 +1,8 @@
 using System;
 using System.IO;
-using System.Linq;
 using bigpimpin.Brothel;
 using bigpimpin.Helper;
 using bigpimpin.NPC;
-using ScheduleOne.Product;
 using Xunit;
 
 namespace bigpimpin.Tests
@@ -18,14 +16,7 @@ namespace bigpimpin.Tests
 
         // A player's save after the intro (brothel bought, Nelson's call done), loaded in a new game;
         // then the frames Big Pimp's thread needs to register its buttons.
-        private string LoadAfterIntro(Action<BrothelSaveData> edit = null)
-        {
-            BrothelSaveData data = ModHost.AfterIntro();
-            edit?.Invoke(data);
-            return _host.LoadSave(data, "wait 15");
-        }
-
-        private static bool Discovered(string id) => ProductManager.DiscoveredProducts.Any(p => p.ID == id);
+        private string LoadAfterIntro(Action<BrothelSaveData> edit = null) => _host.LoadSave(ModHost.AfterIntro(), edit, "wait 15");
 
         [Fact]
         public void RecruitingStreetTakesThePriceUnlocksHerAndOffersMadamWhoWaitsForHustla()
@@ -33,7 +24,7 @@ namespace bigpimpin.Tests
             string offer = LoadAfterIntro() + _host.Run("texts big_pimp");
             Assert.Contains("button: Yeah I'm down for $2,000", offer);
             Assert.Contains("button: Nah, hold off on her", offer);
-            Assert.False(Discovered("bp_escort_street"));
+            Assert.False(ModHost.Discovered("bp_escort_street"));
 
             string yes = _host.Run("cash 5000", "reply big_pimp Yeah", "cash");
             Assert.Contains("Big Pimp: Done. Street hoe is yours.", yes);
@@ -41,8 +32,8 @@ namespace bigpimpin.Tests
             Assert.Contains("button [Big Pimp]: Yeah I'm down for $3,000", yes);
             Assert.EndsWith("cash 3000", yes.Trim());
             Assert.True(EscortDealerUnlocks.IsUnlocked(EscortTier.Street));
-            Assert.True(Discovered("bp_escort_street"));
-            Assert.False(Discovered("bp_escort_madam"));
+            Assert.True(ModHost.Discovered("bp_escort_street"));
+            Assert.False(ModHost.Discovered("bp_escort_madam"));
 
             // Shown at the brothel: she walks in from its door, and may set off to a spot near it.
             string shown = _host.Run("wait 10", "npcs", "wait 5", "save");
@@ -68,8 +59,7 @@ namespace bigpimpin.Tests
         [Fact]
         public void RankGateOpensMadamAtFortyPointsAtTheSetPriceAndNamesMackDaddyForExecutive()
         {
-            _host.Run("pref BigPimpin_Prices Price_Recruit_Madam 3500");
-            try
+            using (_host.Prefs(["pref BigPimpin_Prices Price_Recruit_Madam 3500"], ["pref BigPimpin_Prices Price_Recruit_Madam 3000"]))
             {
                 LoadAfterIntro(d => { d.UnlockedEscortDealers.Add("Street"); d.PimpPoints = 40; });
                 string madam = _host.Run("texts big_pimp", "cash 10000", "reply big_pimp Yeah", "cash");
@@ -79,7 +69,6 @@ namespace bigpimpin.Tests
                 Assert.EndsWith("cash 6500", madam.Trim());
                 Assert.True(EscortDealerUnlocks.IsUnlocked(EscortTier.Madam));
             }
-            finally { _host.Run("pref BigPimpin_Prices Price_Recruit_Madam 3000"); }
 
             string exec = _host.Run("reply big_pimp Yeah I'm down for $4,000", "cash");
             Assert.Contains("Big Pimp: Hold up — you gotta reach Mack Daddy status first.", exec);

@@ -41,62 +41,59 @@ namespace bigpimpin.Tests
         public void ABrothelInFullSwingComesBackFromTheSaveAndANewGameStartsWithoutIt()
         {
             _host.NewGame();
-            _host.Run("pref BigPimpin_Prices Price_Brothel_BigPimpHouse 12000");
-            try
+            using var prefs = _host.Prefs(["pref BigPimpin_Prices Price_Brothel_BigPimpHouse 12000"],
+                ["pref BigPimpin_Prices Price_Brothel_BigPimpHouse 15000"]);
+            _host.Run("know salvador", "wait 15", "answer", "goto deaddrop", "wait 2", "reply big_pimp Yeah", "cash 30000",
+                "reply big_pimp Buy", "reply big_pimp Yeah I'm down for $2,000", "save");
+            // Forty points of dates later, with the cop's leverage held and $250 of pay in Shay Shay's stash.
+            EditSave(d =>
             {
-                _host.Run("know salvador", "wait 15", "answer", "goto deaddrop", "wait 2", "reply big_pimp Yeah", "cash 30000",
-                    "reply big_pimp Buy", "reply big_pimp Yeah I'm down for $2,000", "save");
-                // Forty points of dates later, with the cop's leverage held and $250 of pay in Shay Shay's stash.
-                EditSave(d =>
-                {
-                    d.EscortInventories = new List<EscortInventorySaveEntry> { new EscortInventorySaveEntry { LocationId = "MidnightSuites", Tier = 0,
-                        Stacks = new List<EscortInventoryStack> { new EscortInventoryStack { DefinitionId = "cash", Quality = -1, Quantity = 250 } } } };
-                    d.PimpPoints = 40;
-                    d.PimpMaxAnnouncedLevel = 1;
-                    d.PimpDatesByTier = new List<int> { 20, 0, 0, 0 };
-                    d.BlackmailStates.Add(new BlackmailSaveEntry { TargetClass = (int)BlackmailTargetClass.Cop, Unlocked = true });
-                });
-                _host.Run("load", "wait 15");
-                string played = _host.Run("reply big_pimp Yeah I'm down for $3,000", "reply big_pimp Blackmail", "reply big_pimp Use leverage: Cop",
-                    "put cocaine 8 Standard into deaddrop", "close", "wait 3", "put ogkush 2 into street", "close", "punch street");
-                Assert.Contains("Big Pimp: Done. Cop leverage is live now", played);
-                string dates = "";
-                for (int i = 0; i < 30 && !Date.IsMatch(dates); i++) dates = _host.Run("wait 20", "contracts");
-                string accepted = Dates(dates);
-                Assert.NotEqual("", accepted);
-                string before = Look();
-                Assert.Contains("inventory Shay Shay: cash $250, 2x OG Kush", before);
+                d.EscortInventories = new List<EscortInventorySaveEntry> { new EscortInventorySaveEntry { LocationId = "MidnightSuites", Tier = 0,
+                    Stacks = new List<EscortInventoryStack> { new EscortInventoryStack { DefinitionId = "cash", Quality = -1, Quantity = 250 } } } };
+                d.PimpPoints = 40;
+                d.PimpMaxAnnouncedLevel = 1;
+                d.PimpDatesByTier = new List<int> { 20, 0, 0, 0 };
+                d.BlackmailStates.Add(new BlackmailSaveEntry { TargetClass = (int)BlackmailTargetClass.Cop, Unlocked = true });
+            });
+            _host.Run("load", "wait 15");
+            string played = _host.Run("reply big_pimp Yeah I'm down for $3,000", "reply big_pimp Blackmail", "reply big_pimp Use leverage: Cop",
+                "put cocaine 8 Standard into deaddrop", "close", "wait 3", "put ogkush 2 into street", "close", "punch street");
+            Assert.Contains("Big Pimp: Done. Cop leverage is live now", played);
+            string dates = "";
+            for (int i = 0; i < 30 && !Date.IsMatch(dates); i++) dates = _host.Run("wait 20", "contracts");
+            string accepted = Dates(dates);
+            Assert.NotEqual("", accepted);
+            string before = Look();
+            Assert.Contains("inventory Shay Shay: cash $250, 2x OG Kush", before);
 
-                _host.Run("save");
-                Assert.Contains("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
-                // The next new date was about to be offered when the game was saved.
-                typeof(EscortContractService).GetField("_countdown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 1f);
-                string loaded = _host.Run("load", "contracts");
-                Assert.DoesNotContain("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
-                Assert.DoesNotMatch(Date, loaded);
-                string after = _host.Run("wait 15");
-                Assert.Contains("button [Big Pimp]: What's my status?", after);
-                Assert.Contains("button [Big Pimp]: Blackmail leverage", after);
-                string now = Look();
-                Assert.Equal(Strip(before), Strip(now));
-                Assert.Equal(Baggies(before), Baggies(now), 0.05);
-                // Within the minute after the load, the same dates are offered again (and taken).
-                string again = "";
-                for (int i = 0; i < 9 && Dates(again) != accepted; i++) again = _host.Run("wait 5", "contracts");
-                Assert.Equal(accepted, Dates(again));
+            _host.Run("save");
+            Assert.Contains("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
+            // The next new date was about to be offered when the game was saved.
+            typeof(EscortContractService).GetField("_countdown", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, 1f);
+            string loaded = _host.Run("load", "contracts");
+            Assert.DoesNotContain("bp_escort_", File.ReadAllText(Path.Combine(_host.Session.SaveDir, "Quests.json")));
+            Assert.DoesNotMatch(Date, loaded);
+            string after = _host.Run("wait 15");
+            Assert.Contains("button [Big Pimp]: What's my status?", after);
+            Assert.Contains("button [Big Pimp]: Blackmail leverage", after);
+            string now = Look();
+            Assert.Equal(Strip(before), Strip(now));
+            Assert.Equal(Baggies(before), Baggies(now), 0.05);
+            // Within the minute after the load, the same dates are offered again (and taken).
+            string again = "";
+            for (int i = 0; i < 9 && Dates(again) != accepted; i++) again = _host.Run("wait 5", "contracts");
+            Assert.Equal(accepted, Dates(again));
 
-                string fresh = _host.Run("newgame", "wait 15", "quests", "stock", "contracts", "texts big_pimp", "inventory bp_escort_midnight_street", "products");
-                Assert.DoesNotContain("quest '", fresh);
-                Assert.DoesNotContain("contract ", fresh);
-                Assert.Contains("inventory Shay Shay: empty", fresh);
-                Assert.Contains("stock Street: none", fresh);
-                Assert.Contains("section Escorts: none", fresh);
-                Assert.Matches(@"conversation Big Pimp:\s*>", fresh);
-                Assert.Equal(0, PimpProgressionManager.Points);
-                Assert.Empty(BlackmailManager.SnapshotForSave());
-                Assert.Equal(12000, ModConfig.PriceBrothel);
-            }
-            finally { _host.Run("pref BigPimpin_Prices Price_Brothel_BigPimpHouse 15000"); }
+            string fresh = _host.Run("newgame", "wait 15", "quests", "stock", "contracts", "texts big_pimp", "inventory bp_escort_midnight_street", "products");
+            Assert.DoesNotContain("quest '", fresh);
+            Assert.DoesNotContain("contract ", fresh);
+            Assert.Contains("inventory Shay Shay: empty", fresh);
+            Assert.Contains("stock Street: none", fresh);
+            Assert.Contains("section Escorts: none", fresh);
+            Assert.Matches(@"conversation Big Pimp:\s*>", fresh);
+            Assert.Equal(0, PimpProgressionManager.Points);
+            Assert.Empty(BlackmailManager.SnapshotForSave());
+            Assert.Equal(12000, ModConfig.PriceBrothel);
         }
 
         // A player's save far into the game: every part of the brothel holds something.

@@ -49,26 +49,17 @@ namespace bigpimpin.Tests
         public void StreetAndMadamSleepInAWindowThatWrapsPastMidnight()
         {
             _host.NewGame();
-            _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled true",
+            using var prefs = _host.Prefs(["pref BigPimpin_Escorts Escort_Sleep_Enabled true",
                 "pref BigPimpin_Escorts Escort_Sleep_From_Hour 22",
-                "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 6");
-            try
-            {
-                _host.Run("time 2330");
-                Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
-                Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Executive));
-                _host.Run("time 0559");
-                Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
-                _host.Run("time 0600");
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
-            }
-            finally
-            {
-                _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false",
-                    "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7",
-                    "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
-            }
+                "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 6"], ModHost.SleepOff);
+            _host.Run("time 2330");
+            Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
+            Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Executive));
+            _host.Run("time 0559");
+            Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
+            _host.Run("time 0600");
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
         }
     }
 }

@@ -20,12 +20,7 @@ namespace bigpimpin.Tests
         public SupplyTests(ModHost host) { _host = host; }
 
         // A player's save after the intro with the given tiers recruited, loaded in a new game.
-        private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null)
-        {
-            BrothelSaveData data = ModHost.AfterIntro(tiers);
-            edit?.Invoke(data);
-            return _host.LoadSave(data, "wait 3");
-        }
+        private string LoadSave(string[] tiers, Action<BrothelSaveData> edit = null) => _host.LoadSave(ModHost.AfterIntro(tiers), edit, "wait 3");
 
         private static EscortStockEntry Entry(EscortTier tier, float stock, int punches = 0, int inARow = 0) => new EscortStockEntry
         {
@@ -92,15 +87,12 @@ namespace bigpimpin.Tests
             mix.Properties.Add(ScriptableObject.CreateInstance<Effect>());
             mix.ValidPackaging = coke.ValidPackaging;
             ScheduleOne.Registry.Instance.AddToRegistry(mix);
-            _host.Run("pref BigPimpin_Escorts Presidential_Requires_MixedHeavenly true");
-            try
-            {
-                string mixed = _host.Run("put cocaine 1 Trash into deaddrop", "put cocaine 2 Heavenly into deaddrop",
-                    "put cokemix 2 Heavenly into deaddrop", "put cokemix 1 Premium into deaddrop", "close", "wait 3", "inventory deaddrop");
-                Assert.Contains("4 coke baggies added to the Midnight Suites showroom supply (1x Madam, 1x Executive, 2x Presidential).", mixed);
-                Assert.Contains("inventory Alleyway behind Top Tattoo: 1x Cocaine, 1x Coke Mix", mixed);
-            }
-            finally { _host.Run("pref BigPimpin_Escorts Presidential_Requires_MixedHeavenly false"); }
+            using var prefs = _host.Prefs(["pref BigPimpin_Escorts Presidential_Requires_MixedHeavenly true"],
+                ["pref BigPimpin_Escorts Presidential_Requires_MixedHeavenly false"]);
+            string mixed = _host.Run("put cocaine 1 Trash into deaddrop", "put cocaine 2 Heavenly into deaddrop",
+                "put cokemix 2 Heavenly into deaddrop", "put cokemix 1 Premium into deaddrop", "close", "wait 3", "inventory deaddrop");
+            Assert.Contains("4 coke baggies added to the Midnight Suites showroom supply (1x Madam, 1x Executive, 2x Presidential).", mixed);
+            Assert.Contains("inventory Alleyway behind Top Tattoo: 1x Cocaine, 1x Coke Mix", mixed);
         }
 
         [Fact]

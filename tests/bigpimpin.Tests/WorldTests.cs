@@ -32,8 +32,7 @@ namespace bigpimpin.Tests
         {
             var data = new BrothelSaveData();
             data.UnlockedEscortDealers.AddRange(new[] { "Street", "Madam" });
-            edit?.Invoke(data);
-            return _host.LoadSave(data);
+            return _host.LoadSave(data, edit);
         }
 
         private static NpcLine Npc(string output, string id)
@@ -104,24 +103,20 @@ namespace bigpimpin.Tests
                 o.carving = true;
                 o.size = new Vector3(sx, 4f, sz);
             }
-            _host.Run("pref BigPimpin Debug true");
-            try
-            {
-                string run = _host.Run("wait 90", "npcs");
-                Assert.Contains("CalculatePath unreachable escort='Shay Shay'", run);
-                Assert.DoesNotContain("Walking->AtPOI", run);
-                Assert.True(Flat(Npc(run, "bp_escort_midnight_street").Pos, StreetStand) < 2f);
-                Assert.DoesNotContain("on phone", Npc(run, "bp_escort_midnight_street").Idle);
-            }
-            finally { _host.Run("pref BigPimpin Debug false"); }
+            using var prefs = _host.Prefs(["pref BigPimpin Debug true"], ["pref BigPimpin Debug false"]);
+            string run = _host.Run("wait 90", "npcs");
+            Assert.Contains("CalculatePath unreachable escort='Shay Shay'", run);
+            Assert.DoesNotContain("Walking->AtPOI", run);
+            Assert.True(Flat(Npc(run, "bp_escort_midnight_street").Pos, StreetStand) < 2f);
+            Assert.DoesNotContain("on phone", Npc(run, "bp_escort_midnight_street").Idle);
         }
 
         [Fact]
         public void SleepingStreetAndMadamAreHiddenAndOfferedNoDateUntilTheyWake()
         {
             // Asleep from 00:00 to 23:00, from the first frame of the loaded game.
-            _host.Run("pref BigPimpin_Escorts Escort_Sleep_From_Hour 0", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 23",
-                "pref BigPimpin_Escorts Escort_Sleep_Enabled true");
+            using var prefs = _host.Prefs(["pref BigPimpin_Escorts Escort_Sleep_From_Hour 0", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 23",
+                "pref BigPimpin_Escorts Escort_Sleep_Enabled true"], ModHost.SleepOff);
             LoadSave(d =>
             {
                 ModHost.CompleteIntro(d);
@@ -131,56 +126,40 @@ namespace bigpimpin.Tests
                 d.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = (int)EscortTier.Madam, Stock = 10 });
             });
             _host.Run("know kyle_cooley", "know jessi_waters", "know tobias_wentworth", "time 0100");
-            try
-            {
-                // Long enough for the next date offer (at most 6 minutes away).
-                string asleep = _host.Run("wait 400", "npcs", "contracts");
-                foreach (string id in new[] { "bp_escort_midnight_street", "bp_escort_midnight_madam" })
-                    Assert.False(Npc(asleep, id).Visible && Npc(asleep, id).Pos.y > -100f);
-                Assert.DoesNotMatch(@"(Street|Madam) Date \$", asleep);
+            // Long enough for the next date offer (at most 6 minutes away).
+            string asleep = _host.Run("wait 400", "npcs", "contracts");
+            foreach (string id in new[] { "bp_escort_midnight_street", "bp_escort_midnight_madam" })
+                Assert.False(Npc(asleep, id).Visible && Npc(asleep, id).Pos.y > -100f);
+            Assert.DoesNotMatch(@"(Street|Madam) Date \$", asleep);
 
-                string awake = _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false", "wait 400", "contracts");
-                Assert.Matches(@"(Street|Madam) Date \$", awake);
-            }
-            finally
-            {
-                _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false",
-                    "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
-            }
+            string awake = _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false", "wait 400", "contracts");
+            Assert.Matches(@"(Street|Madam) Date \$", awake);
         }
 
         [Fact]
         public void SleepWindowIsHalfOpenAndMovesAStreetDateWhollyInsideItToTheWakeHour()
         {
             _host.NewGame();
-            _host.Run("pref BigPimpin_Escorts Escort_Sleep_From_Hour 6", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 20",
-                "pref BigPimpin_Escorts Escort_Sleep_Enabled true");
-            try
-            {
-                _host.Run("time 0559");
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
-                _host.Run("time 0600");
-                Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
-                _host.Run("time 1959");
-                Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Presidential));
-                _host.Run("time 2000");
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
+            using var prefs = _host.Prefs(["pref BigPimpin_Escorts Escort_Sleep_From_Hour 6", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 20",
+                "pref BigPimpin_Escorts Escort_Sleep_Enabled true"], ModHost.SleepOff);
+            _host.Run("time 0559");
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
+            _host.Run("time 0600");
+            Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Madam));
+            _host.Run("time 1959");
+            Assert.True(EscortSleepSchedule.IsSleeping(EscortTier.Street));
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Presidential));
+            _host.Run("time 2000");
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
 
-                // At 08:00 the next window (12-18) lies inside the sleep hours: Street's moves to the first after 20:00.
-                _host.Run("time 0800");
-                Assert.Equal(EDealWindow.LateNight, EscortDealWindowSelector.PickNext(EscortTier.Street));
-                Assert.Equal(EDealWindow.Afternoon, EscortDealWindowSelector.PickNext(EscortTier.Executive));
+            // At 08:00 the next window (12-18) lies inside the sleep hours: Street's moves to the first after 20:00.
+            _host.Run("time 0800");
+            Assert.Equal(EDealWindow.LateNight, EscortDealWindowSelector.PickNext(EscortTier.Street));
+            Assert.Equal(EDealWindow.Afternoon, EscortDealWindowSelector.PickNext(EscortTier.Executive));
 
-                // Equal hours switch sleeping off.
-                _host.Run("pref BigPimpin_Escorts Escort_Sleep_Until_Hour 6");
-                Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
-            }
-            finally
-            {
-                _host.Run("pref BigPimpin_Escorts Escort_Sleep_Enabled false",
-                    "pref BigPimpin_Escorts Escort_Sleep_From_Hour 7", "pref BigPimpin_Escorts Escort_Sleep_Until_Hour 14");
-            }
+            // Equal hours switch sleeping off.
+            _host.Run("pref BigPimpin_Escorts Escort_Sleep_Until_Hour 6");
+            Assert.False(EscortSleepSchedule.IsSleeping(EscortTier.Street));
         }
 
         [Fact]
