@@ -61,6 +61,8 @@ namespace bigpimpin.Tests
             Assert.Contains("Big Pimp: Done. Cop leverage is live now", played);
             string dates = "";
             for (int i = 0; i < 30 && !Date.IsMatch(dates); i++) dates = _host.Run("wait 20", "contracts");
+            // The mod refreshes its save field every 2.5 s: a date taken just now reaches the save after the next refresh.
+            dates = _host.Run("wait 3", "contracts");
             string accepted = Dates(dates);
             Assert.NotEqual("", accepted);
             string before = Look();
