@@ -375,7 +375,7 @@ public class bigpimpinMod : MelonMod
     private void TryInitializeData()
     {
         // If any step throws, the flag stays false and the whole block runs again next frame.
-        // Earlier steps run again too, so a second compass object can be created.
+        // Earlier steps run again too; the save data and the compass object are made only once.
         try
         {
             EscortManager.Initialize();
@@ -384,12 +384,15 @@ public class bigpimpinMod : MelonMod
             ModProductRegistry.RegisterProducts();
 
             // Initialize Save Data (Instance assigned in constructor)
-            _ = new BigPimpinSaveData();
+            if (BigPimpinSaveData.Instance == null) _ = new BigPimpinSaveData();
 
-            GameObject compassObj = new GameObject("BigPimpinCompass");
-            compassObj.AddComponent<BigPimpinCompassController>();
-            // Created once, because init succeeds only once; it survives scene changes.
-            UnityEngine.Object.DontDestroyOnLoad(compassObj);
+            if (UnityEngine.Object.FindObjectOfType<BigPimpinCompassController>() == null)
+            {
+                GameObject compassObj = new GameObject("BigPimpinCompass");
+                compassObj.AddComponent<BigPimpinCompassController>();
+                // Created once; it survives scene changes.
+                UnityEngine.Object.DontDestroyOnLoad(compassObj);
+            }
 
             EscortContractService.Initialize();
 

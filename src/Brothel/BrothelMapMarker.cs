@@ -97,7 +97,8 @@ namespace bigpimpin.Brothel
         private void OnDestroy()
         {
             if (string.IsNullOrEmpty(BrothelId)) return;
-            if (_markers.ContainsKey(BrothelId))
+            // Only this marker's own entry: a marker recreated under the same id stays tracked.
+            if (_markers.TryGetValue(BrothelId, out BrothelMapMarker tracked) && tracked == this)
             {
                 _markers.Remove(BrothelId);
             }

@@ -225,7 +225,16 @@ namespace bigpimpin.Clients
                     ClearEscortForCustomer(customerId);
                 return true;
             }
-            catch { return false; }
+            catch
+            {
+                // A throw while the offer is prepared or sent leaves no date either: drop the
+                // mapping it recorded, or the customer and tier stay busy.
+                string failedId = customer?.NPC?.ID;
+                if (!string.IsNullOrWhiteSpace(failedId) && _customerToEscort.TryGetValue(failedId, out EscortInstance mapped)
+                    && mapped == escort && !EscortContractPatches.ContainsEscortProductPublic(customer.CurrentContract?.ProductList))
+                    ClearEscortForCustomer(failedId);
+                return false;
+            }
         }
 
         /// <summary>

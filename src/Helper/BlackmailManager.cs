@@ -298,6 +298,8 @@ namespace bigpimpin.Helper
         {
             _state.Clear();
             _businessState.Clear();
+            // The tithe cursor starts again from the loaded day on the first tick.
+            _lastTitheDay = -1;
             if (entries == null)
                 return;
 

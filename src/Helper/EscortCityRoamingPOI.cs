@@ -89,10 +89,8 @@ internal static class EscortCityRoamingPOI
         try
         {
             var pois = UnityEngine.Object.FindObjectsOfType<POI>(true);
-            // A scene with no POIs returns before the overlay calls, so typed anchors are not
-            // collected either. With _scanned already true, they stay missing until
-            // ResetForSceneReload.
-            if (pois == null || pois.Length == 0) return;
+            // A scene with no POIs still gets the typed anchors of the overlay below.
+            if (pois == null) pois = Array.Empty<POI>();
 
             for (int i = 0; i < pois.Length; i++)
             {

@@ -37,7 +37,7 @@ namespace bigpimpin.Helper
             public string    DisplayName     { get; }
             /// <summary>Library grouping for the UI.</summary>
             public RoutineCategory Category  { get; }
-            /// <summary>Tiers this routine fits; empty = universal.</summary>
+            /// <summary>Tiers this routine fits; empty = disabled, offered to no tier.</summary>
             public IReadOnlyList<EscortTier> SuitableTiers { get; }
             /// <summary>Free-form lore / lifecycle note for the UI hover-tooltip.</summary>
             public string    Notes           { get; }
@@ -53,16 +53,16 @@ namespace bigpimpin.Helper
                 TypeName       = typeName;
                 DisplayName    = displayName;
                 Category       = category;
-                // Null becomes empty, and IsSuitableFor treats an empty list as fitting every
-                // tier. The array is stored as given, not copied.
+                // Null becomes empty, and IsSuitableFor treats an empty list as fitting no tier.
+                // The array is stored as given, not copied.
                 SuitableTiers  = suitableTiers ?? Array.Empty<EscortTier>();
                 // Notes is never null, so tooltip code can use it directly.
                 Notes          = notes ?? string.Empty;
             }
 
-            /// <summary>True when this routine is generic (any tier) or explicitly listed.</summary>
+            /// <summary>True when this routine lists the tier (generic ones list all four).</summary>
             public bool IsSuitableFor(EscortTier tier)
-                => SuitableTiers.Count == 0 || System.Linq.Enumerable.Contains(SuitableTiers, tier);
+                => System.Linq.Enumerable.Contains(SuitableTiers, tier);
         }
 
         // Generic shorthand: assign to "all four tiers".
@@ -71,7 +71,7 @@ namespace bigpimpin.Helper
         /// These presets are shared by reference by every entry that uses them, because the
         /// constructor does not copy them; writing into one changes all those entries. They must
         /// stay above _entries because static initialisers run in text order. A preset that is
-        /// still null when the table is built turns into an empty list, which means every tier.
+        /// still null when the table is built turns into an empty list, which means no tier.
         /// </summary>
         private static readonly EscortTier[] StreetOnly = { EscortTier.Street };
         private static readonly EscortTier[] StreetMadam = { EscortTier.Street, EscortTier.Madam };
@@ -389,7 +389,7 @@ namespace bigpimpin.Helper
         }
 
         /// <summary>
-        /// Deferred, in table order. Entries whose tier list is empty are returned for every tier.
+        /// Deferred, in table order. Entries whose tier list is empty (disabled) are never returned.
         /// </summary>
         public static System.Collections.Generic.IEnumerable<RoutineEntry> ForTier(EscortTier tier)
         {

@@ -15,8 +15,8 @@ namespace bigpimpin.Helper
     /// EscortStockManager.ApplyPunchedAwayFromNetwork.
     ///
     /// The first value seen for a member is applied against a zero baseline. If a member's
-    /// cumulative ever MOVES BACKWARD (restart), the host rebaselines to the new
-    /// lower value without applying anything.
+    /// cumulative ever MOVES BACKWARD (restart), the client counted again from zero, so the
+    /// host applies the new value in full.
     /// </summary>
     internal static class PunchNetSync
     {
@@ -86,13 +86,12 @@ namespace bigpimpin.Helper
 
                     // Member cumulative went BACKWARD (client restart reset its
                     // counters while the member key persisted in the lobby):
-                    // rebaseline, no apply.
+                    // everything since the restart is applied against a zero baseline.
                     bool restarted = false;
                     for (int i = 0; i < 4; i++) if (cum[i] < seen[i]) { restarted = true; break; }
                     if (restarted)
                     {
-                        _seen[member] = cum;
-                        continue;
+                        seen = new int[4];
                     }
 
                     for (int i = 0; i < 4; i++)

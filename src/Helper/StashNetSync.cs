@@ -106,6 +106,8 @@ namespace bigpimpin.Helper
                     EscortTier t = (EscortTier)i;
 
                     int sDelta = supplied[i] - seenS[i];
+                    // A decrease means the client restarted its count from zero: all of it is new.
+                    if (sDelta < 0) sDelta = supplied[i];
                     if (sDelta > 0)
                     {
                         try
@@ -121,9 +123,10 @@ namespace bigpimpin.Helper
                     }
                     // Any change (including a decrease after a client restart) becomes
                     // the new baseline.
-                    if (sDelta != 0) seenS[i] = supplied[i];
+                    if (supplied[i] != seenS[i]) seenS[i] = supplied[i];
 
                     int cDelta = collect[i] - seenC[i];
+                    if (cDelta < 0) cDelta = collect[i];
                     if (cDelta > 0)
                     {
                         try
@@ -140,7 +143,7 @@ namespace bigpimpin.Helper
                         }
                         catch (Exception ex) { BPLog.DebugWarn($"[bigpimpin][stash-net] Collect ex: {ex.Message}"); }
                     }
-                    if (cDelta != 0) seenC[i] = collect[i];
+                    if (collect[i] != seenC[i]) seenC[i] = collect[i];
                 }
             }
 

@@ -169,10 +169,11 @@ namespace bigpimpin.Messaging
                     EnsureQuestOneWelcome(conv);
                     // Clients don't create sendables.
                     if (!IsClientPeer()) RegisterIntroButtons(conv);
-                    // Both flags are set even on a client, where no buttons were created, so
-                    // Update moves on to the reopen patch.
+                    // On a client, where no buttons are created, both flags are set so Update
+                    // moves on to the reopen patch. A host without the sender interface yet made
+                    // no button, so Update keeps retrying registration.
                     _initialized = true;
-                    _buttonsRegistered = true;
+                    _buttonsRegistered = IsClientPeer() || conv.senderInterface != null;
                 }
                 else
                 {

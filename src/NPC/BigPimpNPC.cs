@@ -612,10 +612,10 @@ namespace bigpimpin.NPC
                 }
 
                 modelReactivated = false;
-                if (!_modelRoot.activeSelf)
+                if (!_modelRoot.activeSelf && _lastVisible)
                 {
-                    // Any deactivated model is turned back on each tick that reaches this point.
-                    // _lastVisible is updated so SetVisible's early return stays consistent.
+                    // A model deactivated by other means is turned back on each tick that reaches
+                    // this point; one that SetVisible(false) hid stays hidden.
                     _modelRoot.SetActive(true);
                     modelReactivated = true;
                     _lastVisible = true;

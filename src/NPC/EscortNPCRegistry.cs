@@ -78,6 +78,10 @@ namespace bigpimpin.NPC
         {
             _slots.Clear();
             _slotsByLocation.Clear();
+            // Leases of the old scene are marked released, so their coroutines and later releases
+            // leave the slots that new leases take alone.
+            foreach (EscortSlotLease lease in _activeBySlot.Values)
+                if (lease != null) lease.Released = true;
             _activeBySlot.Clear();
             _warnedMissingLocations.Clear();
             // _nextLeaseToken is not reset, so tokens keep rising across reloads and a stale lease

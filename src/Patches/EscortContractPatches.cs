@@ -2448,9 +2448,13 @@ internal static class EscortContractPatches
             string key = npcId + ":" + tier;
             if (_dynamicDeliveryTargets.TryGetValue(key, out DynamicDeliveryTarget existing) && existing?.Location != null)
             {
-                // A cached target is only renamed here. Its position is set once, in
-                // UpdateDynamicDeliveryTarget, when it is created.
+                // A cached target is renamed and placed beside the customer again, since she may
+                // have moved since its last date. It leaves the cache meanwhile, so
+                // ResolveEscortSaleTarget does not return its old stand point.
                 RefreshDeliveryLocationName(existing.Location, npcId, tier);
+                _dynamicDeliveryTargets.Remove(key);
+                UpdateDynamicDeliveryTarget(existing.Location, customer, tier);
+                _dynamicDeliveryTargets[key] = existing;
                 target = existing;
                 return true;
             }

@@ -183,8 +183,10 @@ namespace bigpimpin.Patches
                     {
                         TextMeshProUGUI tmp = tmps[i];
                         if (tmp == null) continue;
-                        // Only heading labels outside the rows container are set to the new label.
+                        // Only heading labels outside the rows container and the None display are
+                        // set to the new label.
                         if (tmp.transform.IsChildOf(cloneEntries)) continue;
+                        if (cloneNoneDisplay != null && tmp.transform.IsChildOf(cloneNoneDisplay)) continue;
                         tmp.text = NewLabel;
                     }
                 }
@@ -196,6 +198,7 @@ namespace bigpimpin.Patches
                         Text text = texts[i];
                         if (text == null) continue;
                         if (text.transform.IsChildOf(cloneEntries)) continue;
+                        if (cloneNoneDisplay != null && text.transform.IsChildOf(cloneNoneDisplay)) continue;
                         text.text = NewLabel;
                     }
                 }
@@ -208,6 +211,7 @@ namespace bigpimpin.Patches
             if (clonedContainer == null) clonedContainer = cloneObj.GetComponentInChildren<ProductTypeContainer>(true);
             if (clonedContainer == null)
             {
+                UnityEngine.Object.Destroy(cloneObj);
                 MelonLogger.Warning("Escorts clone has no ProductTypeContainer component.");
                 return;
             }
@@ -235,7 +239,7 @@ namespace bigpimpin.Patches
                 if (rect.GetComponent<VerticalLayoutGroup>() != null) return true;
             }
             catch { }
-            return true;
+            return false;
         }
 
         // CHANGE-298: An existing Heroin container is renamed and activated; inside the cloned

@@ -143,6 +143,24 @@ namespace bigpimpin.Tests
         }
 
         [Fact]
+        public void AnExecutiveDateOfferedAgainAfterALoadMeetsTheClientWhereHeIsNow()
+        {
+            // Only the Executive escort is listed and in stock, so her date goes to her preferred client, the cop.
+            BrothelSaveData data = ModHost.AfterIntro("Street", "Madam", "Executive", "Presidential");
+            data.ListedProducts["bp_escort_exec"] = true;
+            data.EscortStocks.Add(new EscortStockEntry { LocationId = "MidnightSuites", Tier = (int)EscortTier.Executive, Stock = 5f });
+            Assert.Contains("contract Chris Sullivan: Executive Date", _host.LoadSave(data, "wait 5", "contracts"));
+
+            // After the load he stands somewhere else when the date is offered again.
+            _host.Run("save", "load");
+            var chris = ScheduleOne.NPCs.NPCManager.GetNPC("chris_sullivan").GetComponent<Customer>();
+            chris.transform.position = new UnityEngine.Vector3(40f, 0f, 30f);
+            Assert.Contains("contract Chris Sullivan: Executive Date", _host.Run("wait 10", "contracts"));
+            UnityEngine.Vector3 meeting = chris.CurrentContract.DeliveryLocation.CustomerStandPoint.position;
+            Assert.True(UnityEngine.Vector3.Distance(meeting, chris.transform.position) < 3f, $"the date is set at {meeting}");
+        }
+
+        [Fact]
         public void DatePointsClimbTheRanksWithBannersAndBigPimpLeaves()
         {
             // 38 points and an escort punched 10 times: her date is worth 2 points, reaching Hustla.

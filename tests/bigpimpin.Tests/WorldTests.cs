@@ -173,11 +173,14 @@ namespace bigpimpin.Tests
         [Fact]
         public void BigPimpHidesWhileBookedAsDjAtAnActiveRave()
         {
-            // Its own process, started with the rave mod installed.
-            string run = ModHost.RunProcess(null, new[] { "--rave" }, "wait 3", "npcs", "know salvador_moreno", "wait 12", "answer", "npcs",
-                "rave on", "npcs", "rave off", "npcs");
-            var shown = Regex.Matches(run, @"^npc big_pimp '[^']*' at \S+ \S+ \S+ (\w+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
-            Assert.Equal(new[] { "hidden", "visible", "hidden", "visible" }, shown);
+            // Its own process, started with the rave mod installed: alone, and as a lobby's owner.
+            foreach (string[] args in new[] { new[] { "--rave" }, new[] { "--rave", "--lobby", CoopTests.FreePort().ToString(), "--owner" } })
+            {
+                string run = ModHost.RunProcess(null, args, "wait 3", "npcs", "know salvador_moreno", "wait 12", "answer", "npcs",
+                    "rave on", "wait 1", "npcs", "rave off", "npcs");
+                var shown = Regex.Matches(run, @"^npc big_pimp '[^']*' at \S+ \S+ \S+ (\w+)", RegexOptions.Multiline).Select(m => m.Groups[1].Value);
+                Assert.Equal(new[] { "hidden", "visible", "hidden", "visible" }, shown);
+            }
         }
     }
 }
