@@ -123,7 +123,7 @@ namespace bigpimpin.Helper
                     }
                     // Any change (including a decrease after a client restart) becomes
                     // the new baseline.
-                    if (supplied[i] != seenS[i]) seenS[i] = supplied[i];
+                    seenS[i] = supplied[i];
 
                     int cDelta = collect[i] - seenC[i];
                     if (cDelta < 0) cDelta = collect[i];
@@ -143,7 +143,7 @@ namespace bigpimpin.Helper
                         }
                         catch (Exception ex) { BPLog.DebugWarn($"[bigpimpin][stash-net] Collect ex: {ex.Message}"); }
                     }
-                    if (collect[i] != seenC[i]) seenC[i] = collect[i];
+                    seenC[i] = collect[i];
                 }
             }
 

@@ -618,7 +618,6 @@ namespace bigpimpin.NPC
                     // this point; one that SetVisible(false) hid stays hidden.
                     _modelRoot.SetActive(true);
                     modelReactivated = true;
-                    _lastVisible = true;
                 }
 
                 // The renderer list is rebuilt when the model root changes, for example after a
