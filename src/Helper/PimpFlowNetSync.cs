@@ -69,8 +69,8 @@ namespace bigpimpin.Helper
         }
 
         /// <summary>
-        /// Compact host-side snapshot: unlocked bucket bitmask + gross + the first
-        /// four seed values. Format: "unlocked|gross|s0|s1|s2|s3", followed by
+        /// Compact host-side snapshot: unlocked bucket bitmask + points + the four
+        /// per-tier date counts. Format: "unlocked|points|street|madam|exec|presi", followed by
         /// "|coopEarned" unless running on a dedicated server.
         /// </summary>
         private static string BuildHostPayload()
@@ -78,13 +78,13 @@ namespace bigpimpin.Helper
             try
             {
                 int unlocked = EscortDealerUnlocks.GetUnlockedBitmask();
-                int gross; int last; bool claw; List<int> seed;
-                PimpProgressionManager.SnapshotForSave(out gross, out last, out claw, out seed);
-                int q = (seed != null && seed.Count > 0) ? seed[0] : 0;
-                int e = (seed != null && seed.Count > 1) ? seed[1] : 0;
-                int p = (seed != null && seed.Count > 2) ? seed[2] : 0;
-                int r = (seed != null && seed.Count > 3) ? seed[3] : 0;
-                string core = $"{unlocked}|{gross}|{q}|{e}|{p}|{r}";
+                int points; int maxAnnouncedLevel; bool departed; List<int> datesByTier;
+                PimpProgressionManager.SnapshotForSave(out points, out maxAnnouncedLevel, out departed, out datesByTier);
+                int streetDates = (datesByTier != null && datesByTier.Count > 0) ? datesByTier[0] : 0;
+                int madamDates = (datesByTier != null && datesByTier.Count > 1) ? datesByTier[1] : 0;
+                int execDates = (datesByTier != null && datesByTier.Count > 2) ? datesByTier[2] : 0;
+                int presiDates = (datesByTier != null && datesByTier.Count > 3) ? datesByTier[3] : 0;
+                string core = $"{unlocked}|{points}|{streetDates}|{madamDates}|{execDates}|{presiDates}";
                 if (NetworkHelper.IsDedicatedServer) return core;
                 return core + "|" + ClientSystem.CoopEarnedTotal;
             }
@@ -94,19 +94,19 @@ namespace bigpimpin.Helper
         /// <summary>Client-side: decode and mirror host state.</summary>
         private static void ApplyClientPayload(string payload)
         {
-            // Expected: "unlocked|gross|s0|s1|s2|s3" + optional "|coopEarned".
+            // Expected: "unlocked|points|street|madam|exec|presi" + optional "|coopEarned".
             string[] parts = payload.Split('|');
             if (parts.Length < 6) return;
 
             int unlocked;
             if (!int.TryParse(parts[0], out unlocked)) return;
-            int g, q, e, p, r;
-            int.TryParse(parts[1], out g);
-            int.TryParse(parts[2], out q);
-            int.TryParse(parts[3], out e);
-            int.TryParse(parts[4], out p);
-            int.TryParse(parts[5], out r);
-            PimpProgressionManager.ApplyNetworkState(g, q, e, p, r);
+            int points, streetDates, madamDates, execDates, presiDates;
+            int.TryParse(parts[1], out points);
+            int.TryParse(parts[2], out streetDates);
+            int.TryParse(parts[3], out madamDates);
+            int.TryParse(parts[4], out execDates);
+            int.TryParse(parts[5], out presiDates);
+            PimpProgressionManager.ApplyNetworkState(points, streetDates, madamDates, execDates, presiDates);
             EscortDealerUnlocks.ApplyUnlockedBitmaskFromNetwork(unlocked);
 
             // Coop earned mirror — host-reported running total, client credits the positive delta since
