@@ -266,8 +266,7 @@ namespace bigpimpin.Helper
 
                 // GetCokeBaggieCount reads the slots again. If the count is short, this returns
                 // false without removing anything.
-                int have = GetCokeBaggieCount();
-                if (have < amount) return false;
+                if (GetCokeBaggieCount() < amount) return false;
 
                 int remaining = amount;
                 for (int i = 0; i < slots.Count && remaining > 0; i++)
@@ -634,8 +633,7 @@ namespace bigpimpin.Helper
                 // Only Heavenly quality passes, and at least one property is also required.
                 if (qii.Quality != EQuality.Heavenly) return false;
 
-                var def = item.Definition;
-                var prop = Compat.GameCompat.TryCast<PropertyItemDefinition>(def);
+                var prop = Compat.GameCompat.TryCast<PropertyItemDefinition>(item.Definition);
                 if (prop == null) return false;
 
                 var effects = prop.Properties;

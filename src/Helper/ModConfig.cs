@@ -410,8 +410,7 @@ public static class ModConfig
             if (_catGeneral == null) return entry;
             // Re-creating the id there loads any value saved under it. If nothing was saved, it
             // reads def and no copy happens below.
-            var before = _catGeneral.CreateEntry(id, def, displayName, description);
-            var oldVal = before.Value;
+            var oldVal = _catGeneral.CreateEntry(id, def, displayName, description).Value;
             // Deleting it stops the legacy copy from being saved again, so each id is migrated at
             // most once.
             _catGeneral.DeleteEntry(id);

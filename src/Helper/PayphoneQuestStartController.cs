@@ -377,13 +377,12 @@ internal static class PayphoneQuestStartController
 
     private static PhoneCallData.Stage BuildStage(string text)
     {
-        var stage = new PhoneCallData.Stage
+        return new PhoneCallData.Stage
         {
             Text = text,
             OnStartTriggers = GameCompat.RefArray<SystemTrigger>(0),
             OnDoneTriggers = GameCompat.RefArray<SystemTrigger>(0),
         };
-        return stage;
     }
 
     private static bool IsPlayerAtMeetingPoint()
