@@ -60,7 +60,7 @@ internal sealed class BigPimpIntroQuest : S1API.Quests.Quest
 
     // Quest entries
 
-    // Phase 1 - 6 - Uncle Nelson quest entries
+    // Uncle Nelson quest entries
 
     public QuestEntry EntryNelsonCall { get; private set; }
     public QuestEntry EntryMeetBigPimp { get; private set; }
@@ -69,7 +69,7 @@ internal sealed class BigPimpIntroQuest : S1API.Quests.Quest
     public QuestEntry EntryBuy { get; private set; }
 
 
-    // Phase 7 - pimpin quest reminder (final entry)
+    // pimpin quest reminder (final entry)
     public QuestEntry EntryFinalStep { get; private set; }
     /// <summary>
     /// Same object as EntryFinalStep, not a separate entry.
@@ -80,7 +80,7 @@ internal sealed class BigPimpIntroQuest : S1API.Quests.Quest
 
     public BigPimpIntroQuest()
     {
-        // Phase 1 - Nelson call then meet Big Pimp
+        // Nelson call then meet Big Pimp
         EntryNelsonCall = AddEntry(
        "Answer Uncle Nelson's payphone call");
 
@@ -88,7 +88,6 @@ internal sealed class BigPimpIntroQuest : S1API.Quests.Quest
         EntryMeetBigPimp = AddEntry(
        "Go to the meeting behind Midnight Suites");
 
-        //Phase 2 -  6: 
         EntryRead = AddEntry(
        "Read Big Pimp's message");
 
@@ -98,7 +97,7 @@ internal sealed class BigPimpIntroQuest : S1API.Quests.Quest
         EntryBuy = AddEntry(
        "Buy the brothel");
 
-        // Phase 7 - pimpin quest reminder
+        // pimpin quest reminder
         EntryFinalStep = AddEntry(
         "Buy Street, Madam, Executive, then Presidential for Midnight Suites & keep the DeadDrop (or talk to an Escort) supplied with coke baggies. Upgrade your pimp status to buy more hoes.");
 
