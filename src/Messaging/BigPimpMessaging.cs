@@ -586,7 +586,7 @@ namespace bigpimpin.Messaging
                                     // insertion point is found.
                                     if (c == null || bigpimpin.Compat.GameCompat.SameInstance(c, conversation)) continue;
                                     if (c.entry == null) continue;
-                                    bool isCartel = false;
+                                    bool isSupplier = false;
                                     try
                                     {
                                         var cats = c.Categories;
@@ -596,14 +596,14 @@ namespace bigpimpin.Messaging
                                             {
                                                 if (cats[j] == ScheduleOne.Messaging.EConversationCategory.Supplier)
                                                 {
-                                                    isCartel = true;
+                                                    isSupplier = true;
                                                     break;
                                                 }
                                             }
                                         }
                                     }
                                     catch { }
-                                    if (!isCartel) continue;
+                                    if (!isSupplier) continue;
                                     int sib = c.entry.GetSiblingIndex();
                                     if (sib > cartelBottom) cartelBottom = sib;
                                 }
@@ -641,13 +641,13 @@ namespace bigpimpin.Messaging
                 {
                     // Use the category color from the messages app when
                     // available, otherwise a fixed red.
-                    var hookerColor = new UnityEngine.Color(0.82f, 0.27f, 0.27f);
+                    var supplierColor = new UnityEngine.Color(0.82f, 0.27f, 0.27f);
                     try
                     {
                         if (messagesApp != null)
                         {
                             var info = messagesApp.GetCategoryInfo(ScheduleOne.Messaging.EConversationCategory.Supplier);
-                            if (info != null) hookerColor = info.Color;
+                            if (info != null) supplierColor = info.Color;
                         }
                     }
                     catch { }
@@ -661,7 +661,7 @@ namespace bigpimpin.Messaging
                         if (t.text == "C" || t.text == "D")
                         {
                             t.text = "S";
-                            ((UnityEngine.UI.Graphic)t).color = hookerColor;
+                            ((UnityEngine.UI.Graphic)t).color = supplierColor;
                         }
                     }
                 }

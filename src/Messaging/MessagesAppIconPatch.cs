@@ -66,13 +66,13 @@ namespace bigpimpin.Messaging
                 return;
             // Entries differ in layout: the icon can sit directly under the rect or under
             // IconMask, so both paths are tried and both set if present.
-            Transform icon1 = rect.Find("Icon");
-            if (icon1 != null)
-                ApplyIcon(icon, icon1.GetComponent<Image>());
+            Transform directIcon = rect.Find("Icon");
+            if (directIcon != null)
+                ApplyIcon(icon, directIcon.GetComponent<Image>());
 
-            Transform icon2 = rect.Find("IconMask/Icon");
-            if (icon2 != null)
-                ApplyIcon(icon, icon2.GetComponent<Image>());
+            Transform maskedIcon = rect.Find("IconMask/Icon");
+            if (maskedIcon != null)
+                ApplyIcon(icon, maskedIcon.GetComponent<Image>());
         }
 
         [HarmonyPatch(typeof(S1Npc), "set_Icon")]
