@@ -463,8 +463,7 @@ namespace bigpimpin.Clients
             {
                 if (IsTierBusy(tier)) return false;
                 if (!EscortStockManager.IsAvailable(ActiveShowroomLocation, tier)) return false;
-                EscortInstance instance = ShowroomEscorts.Get(ActiveShowroomLocation, tier);
-                return EscortCooldownManager.CanSellNow(instance);
+                return EscortCooldownManager.CanSellNow(ShowroomEscorts.Get(ActiveShowroomLocation, tier));
             }
             catch { return true; }
         }

@@ -661,7 +661,7 @@ namespace bigpimpin.Messaging
                         if (t.text == "C" || t.text == "D")
                         {
                             t.text = "S";
-                            ((UnityEngine.UI.Graphic)t).color = supplierColor;
+                            t.color = supplierColor;
                         }
                     }
                 }
@@ -1286,11 +1286,10 @@ namespace bigpimpin.Messaging
                     Action handler = () => HandleActivateLeverage(captured, capturedText);
                     var sendable = TryCreateSendableMessage(conv, text, text);
                     if (sendable == null) continue;
-                    var il2cpp = handler;
-                    sendable.onSent = il2cpp;
+                    sendable.onSent = handler;
                     // The handlers and texts are kept so ClearLeverageButtons can later remove
                     // exactly these buttons.
-                    _leverageActions.Add(il2cpp);
+                    _leverageActions.Add(handler);
                     _leverageButtonTexts.Add(text);
                     rendered++;
                 }
@@ -1377,9 +1376,8 @@ namespace bigpimpin.Messaging
                     Action handler = () => HandleRehireBuy(captured, capturedText);
                     var sendable = TryCreateSendableMessage(conv, text, text);
                     if (sendable == null) continue;
-                    var il2cpp = handler;
-                    sendable.onSent = il2cpp;
-                    _rehireActions.Add(il2cpp);
+                    sendable.onSent = handler;
+                    _rehireActions.Add(handler);
                     _rehireButtonTexts.Add(text);
                 }
             }

@@ -165,8 +165,7 @@ namespace bigpimpin.Messaging
                 {
                     if (c == null)
                         return;
-                    ScheduleOneGameNpc sender = c.sender;
-                    if (!IsBigPimp(sender))
+                    if (!IsBigPimp(c.sender))
                         return;
                     Sprite sprite = bigpimpin.NPC.BigPimpNPC.GetCachedIconSprite();
                     if (sprite == null)
@@ -193,8 +192,7 @@ namespace bigpimpin.Messaging
                 {
                     if (conversation == null)
                         return;
-                    ScheduleOneGameNpc sender = conversation.sender;
-                    if (!IsBigPimp(sender))
+                    if (!IsBigPimp(conversation.sender))
                         return;
                     Sprite sprite = bigpimpin.NPC.BigPimpNPC.GetCachedIconSprite();
                     if (sprite == null)
