@@ -35,13 +35,13 @@ namespace bigpimpin.Clients
         private static readonly List<EscortContractSaveEntry> _pendingRestore = new List<EscortContractSaveEntry>();
         private static float _restoreInitialDelay = -1f;
         /// <summary>
-        /// All timers are in seconds of Update deltaTime. ActiveUnlockedFloor also serves as the
+        /// All timers are in seconds of Update deltaTime. ActiveUnlockedCap also serves as the
         /// restore timeout.
         /// </summary>
         private const float MinInterval = 180f;
         private const float MaxInterval = 360f;
         private const float HardFloor = 60f;
-        private const float ActiveUnlockedFloor = 45f;
+        private const float ActiveUnlockedCap = 45f;
 
         private static float _countdown;
         private static bool _initialized;
@@ -281,7 +281,7 @@ namespace bigpimpin.Clients
 
         /// <summary>
         /// Live state is cleared immediately. Saved entries are re-offered later: after an 8 s
-        /// delay, then every 2 s for up to ActiveUnlockedFloor seconds.
+        /// delay, then every 2 s for up to ActiveUnlockedCap seconds.
         /// </summary>
         public static void RestoreActiveContractsFromSave(List<EscortContractSaveEntry> entries)
         {
@@ -299,7 +299,7 @@ namespace bigpimpin.Clients
             if (_pendingRestore.Count > 0)
             {
                 _restoreInitialDelay = 8f;
-                _restoreTimeout = ActiveUnlockedFloor;
+                _restoreTimeout = ActiveUnlockedCap;
                 _restoreThrottle = 0f;
                 // New offers wait the initial floor, so they cannot take a tier before its saved date is re-offered.
                 ScheduleNext(initial: true);
@@ -539,7 +539,7 @@ namespace bigpimpin.Clients
 
             if (BigPimpinIntro.IsActivated() && HasUnlockedListedTier())
             {
-                next = Mathf.Min(next, ActiveUnlockedFloor);
+                next = Mathf.Min(next, ActiveUnlockedCap);
             }
 
             if (initial) next = Mathf.Max(next, HardFloor);
