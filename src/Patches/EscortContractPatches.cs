@@ -58,12 +58,12 @@ internal static class EscortContractPatches
         public DeliveryLocation Location;
     }
 
-    // Fix D: tracks escorts that are currently walking out post-handover. Keyed by escort.Id so a new
+    // Tracks escorts that are currently walking out post-handover. Keyed by escort.Id so a new
     // customer's preemptive walk can find the still-leased NPC instead of creating a new one.
     private static readonly Dictionary<string, EscortSlotLease> _escortInPostHandoverWalk =
         new(StringComparer.Ordinal);
 
-    // Fix D: set of leases whose post-handover walk was cancelled-and-handed-to-followup. The
+    // Set of leases whose post-handover walk was cancelled-and-handed-to-followup. The
     // originator coroutine checks this set after wait and skips its own ReleaseLease call.
     private static readonly HashSet<EscortSlotLease> _leasesHandedToFollowup = new();
 
@@ -676,7 +676,7 @@ internal static class EscortContractPatches
                 saleEscort = ShowroomEscorts.Get(handoverLocIdOuter, saleTier);
             }
 
-            // V.3 — record the sale on the escort that closed it so subsequent dates back off.
+            // Record the sale on the escort that closed it so subsequent dates back off.
             EscortCooldownManager.MarkSale(saleEscort);
         }
         catch
@@ -695,7 +695,7 @@ internal static class EscortContractPatches
             if (!retiredNow)
             {
                 PimpProgressionManager.AwardDatePoints(ppMult, contractTier);
-                // Stock overhaul: reset the loss streak after the date is finalized,
+                // Reset the loss streak after the date is finalized,
                 // not just when the customer accepts the offer.
                 EscortStockManager.NotifyDateCompletedResetStreak(handoverLocIdOuter, contractTier);
             }
@@ -1734,7 +1734,7 @@ internal static class EscortContractPatches
 
         if (escortNpc == null || escortNpc.transform == null) yield break;
 
-        // Fix D: track this escort as "in post-handover walk" so a new customer's preemptive walk
+        // Track this escort as "in post-handover walk" so a new customer's preemptive walk
         // can detect it and reuse the still-leased NPC instead of spawning a new one. We key by
         // escort.Id (lifetime ID) to survive NPC reparenting/destruction.
         string escortKey = escort?.Id;
@@ -1769,7 +1769,7 @@ internal static class EscortContractPatches
             {
                 if (lease.Released) yield break;
 
-                // Fix D: every 1.5s, scan for a new awaiting-delivery customer whose mapped escort
+                // Every 1.5s, scan for a new awaiting-delivery customer whose mapped escort
                 // is THIS one. If found, repoint walk destination at followup customer's position
                 // and arm the preemptive-walk state so the followup handover's TryConsumePreemptiveWalk
                 // reuses this exact lease (no visible brothel round-trip between customers).
@@ -1872,7 +1872,7 @@ internal static class EscortContractPatches
     }
 
     /// <summary>
-    /// Fix D: returns true iff this escort is currently in the post-handover walk-back state
+    /// Returns true iff this escort is currently in the post-handover walk-back state
     /// with a live lease, so a new customer's preemptive walk can reuse that lease.
     /// </summary>
     private static bool IsEscortInPostHandoverWalk(EscortInstance escort, out EscortSlotLease existingLease)
@@ -1884,7 +1884,7 @@ internal static class EscortContractPatches
     }
 
     /// <summary>
-    /// Fix D: returns true iff the given slot has an active post-handover-walk lease.
+    /// Returns true iff the given slot has an active post-handover-walk lease.
     /// </summary>
     public static bool IsSlotInPostHandoverWalk(global::bigpimpin.NPC.EscortSlotBase slot)
     {
@@ -1905,7 +1905,7 @@ internal static class EscortContractPatches
     }
 
     /// <summary>
-    /// Fix D: scans scene Customer instances for an awaiting-delivery customer whose mapped
+    /// Scans scene Customer instances for an awaiting-delivery customer whose mapped
     /// escort is the given one. Returns null if none is found.
     /// </summary>
     private static Customer TryFindFollowupCustomerFor(EscortInstance escort)
@@ -2159,7 +2159,7 @@ internal static class EscortContractPatches
             // Zero means no target, so nothing is armed.
             if (queuePos == Vector3.zero) return;
 
-            // Fix D: if this escort is still finishing a previous customer's walk-back, reuse
+            // If this escort is still finishing a previous customer's walk-back, reuse
             // her existing lease. Eliminates the visible "brothel → customer home → brothel
             // → customer home" flicker between back-to-back customers.
             if (IsEscortInPostHandoverWalk(escort, out EscortSlotLease reuseLease))

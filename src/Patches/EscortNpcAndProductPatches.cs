@@ -19,7 +19,7 @@ using Object = UnityEngine.Object;
 
 namespace bigpimpin.Patches
 {
-    // ChangeLog: CHANGE-428: auto-untracks escort deals in the Journal when the config option is on.
+    // Auto-untracks escort deals in the Journal when the config option is on.
     [HarmonyPatch(typeof(ScheduleOne.Quests.Quest), "Begin")]
     internal static class Patch_Quest_Begin_EscortDealUntrack
     {
@@ -42,14 +42,14 @@ namespace bigpimpin.Patches
                 if (!_logged)
                 {
                     _logged = true;
-                    bigpimpin.Helper.BPLog.Debug("[bigpimpin] CHANGE-428: auto-untracked an escort deal in the Journal (config on).");
+                    bigpimpin.Helper.BPLog.Debug("[bigpimpin] auto-untracked an escort deal in the Journal (config on).");
                 }
             }
             catch { }
         }
     }
 
-    // ChangeLog CHANGE-452: escort slot NPCs take no damage.
+    // Escort slot NPCs take no damage.
     [HarmonyPatch(typeof(ScheduleOne.NPCs.NPCHealth))]
     internal static class EscortInvulnerabilityPatch
     {
@@ -80,7 +80,7 @@ namespace bigpimpin.Patches
             return true;
         }
 
-        // ChangeLog CHANGE-454: blocks the knock-out side as well.
+        // Blocks the knock-out side as well.
         [HarmonyPatch("KnockOut"), HarmonyPrefix]
         public static bool Prefix_KnockOut(ScheduleOne.NPCs.NPCHealth __instance)
         {
@@ -89,7 +89,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog: CHANGE-299 — Escort product icon replaces the vanilla icon.
+    // Escort product icon replaces the vanilla icon.
     internal static class EscortProductIconPatch
     {
         private static bool _loggedFallback;
@@ -121,7 +121,7 @@ namespace bigpimpin.Patches
                 if (!_loggedFallback)
                 {
                     _loggedFallback = true;
-                    MelonLogger.Warning("[bigpimpin] CHANGE-299: Escort icon override failed for '" + productID + "': " + e.Message);
+                    MelonLogger.Warning("[bigpimpin] Escort icon override failed for '" + productID + "': " + e.Message);
                 }
             }
         }
@@ -147,7 +147,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog: CHANGE-304 — Escort products keep their own listed state; unlisted until the business is activated.
+    // Escort products keep their own listed state; unlisted until the business is activated.
     [HarmonyPatch(typeof(ScheduleOne.UI.Phone.ProductManagerApp.ProductAppDetailPanel), "ListingToggled")]
     internal static class EscortProductListingToggledPatch
     {
@@ -223,7 +223,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog: CHANGE-266 — EarlyRegister before game's ProductManagerLoader.
+    // EarlyRegister before game's ProductManagerLoader.
     [HarmonyPatch(typeof(ScheduleOne.Persistence.Loaders.ProductManagerLoader), "Load")]
     internal static class Patch_ProductManagerLoader_Load
     {
@@ -246,19 +246,19 @@ namespace bigpimpin.Patches
                 if (!_loggedEarlyRegister)
                 {
                     _loggedEarlyRegister = true;
-                    MelonLogger.Msg("[bigpimpin] CHANGE-266: early Register before ProductManagerLoader.Load " +
+                    MelonLogger.Msg("[bigpimpin] early Register before ProductManagerLoader.Load " +
                                     "(definitions: " + before + " -> " + after + "; path='" + mainPath + "')");
                 }
             }
             catch (Exception e)
             {
                 // On failure it logs and lets the game's load continue.
-                MelonLogger.Warning("[bigpimpin] CHANGE-266: early Register failed (fail-open): " + e.Message);
+                MelonLogger.Warning("[bigpimpin] early Register failed (fail-open): " + e.Message);
             }
         }
     }
 
-    // ChangeLog: CHANGE-314 — Purge legacy escort NPC IDs from the save folders and the NPC registry.
+    // Purge legacy escort NPC IDs from the save folders and the NPC registry.
     [HarmonyPatch(typeof(ScheduleOne.Persistence.Loaders.NPCsLoader), "Load")]
     internal static class Patch_NPCsLoader_Load_LegacyCleanup
     {
@@ -268,7 +268,7 @@ namespace bigpimpin.Patches
             try { Run(mainPath); }
             catch (Exception e)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-314: legacy cleanup failed (fail-open): " + e.Message);
+                MelonLogger.Warning("[bigpimpin] legacy cleanup failed (fail-open): " + e.Message);
             }
         }
 
@@ -291,7 +291,7 @@ namespace bigpimpin.Patches
             int registryRemoved = PurgeLegacyRegistryEntries();
             if (foldersRemoved > 0 || registryRemoved > 0)
             {
-                MelonLogger.Msg("[bigpimpin] CHANGE-314: legacy escort cleanup — " +
+                MelonLogger.Msg("[bigpimpin] legacy escort cleanup — " +
                                 "disk folders removed: " + foldersRemoved + ", " +
                                 "registry entries removed: " + registryRemoved + ".");
             }
@@ -323,13 +323,13 @@ namespace bigpimpin.Patches
                     }
                     catch (Exception inner)
                     {
-                        MelonLogger.Warning("[bigpimpin] CHANGE-314: failed to delete '" + dir + "': " + inner.Message);
+                        MelonLogger.Warning("[bigpimpin] failed to delete '" + dir + "': " + inner.Message);
                     }
                 }
             }
             catch (Exception e)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-314: disk scan failed: " + e.Message);
+                MelonLogger.Warning("[bigpimpin] disk scan failed: " + e.Message);
             }
             return removed;
         }
@@ -363,7 +363,7 @@ namespace bigpimpin.Patches
             }
             catch (Exception e)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-314: registry scan failed: " + e.Message);
+                MelonLogger.Warning("[bigpimpin] registry scan failed: " + e.Message);
             }
             return removed;
         }
@@ -380,7 +380,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog CHANGE-466: fist hits on escort work slots are registered as punches.
+    // Fist hits on escort work slots are registered as punches.
     [HarmonyPatch(typeof(ScheduleOne.NPCs.NPCHealth), "TakeDamage")]
     internal static class Patch_NPCHealth_TakeDamage_EscortSlap
     {
@@ -451,7 +451,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog CHANGE-416: escorts never call the police.
+    // Escorts never call the police.
     internal static class EscortNoPoliceCallPatch
     {
         private static bool _loggedSuppress;
@@ -591,7 +591,7 @@ namespace bigpimpin.Patches
         }
     }
 
-    // ChangeLog CHANGE-428 (round addendum #3): CLIENT-SIDE stale-ref guard.
+    // CLIENT-SIDE stale-ref guard.
     [HarmonyPatch(typeof(ScheduleOne.NPCs.Behaviour.CustomerAttendDealBehaviour), "Activate")]
     internal static class EscortWaitForDeliveryGuardPatch
     {

@@ -6,7 +6,7 @@ using ScheduleOne.UI.Phone.ContactsApp;
 namespace bigpimpin.Patches
 {
     /// <summary>
-    /// CHANGE-313: swallows exceptions thrown by ContactsApp.Update (for example
+    /// Swallows exceptions thrown by ContactsApp.Update (for example
     /// when the region dictionaries are not populated yet), logging the first one.
     /// </summary>
     [HarmonyPatch(typeof(ContactsApp), "Update")]
@@ -26,7 +26,7 @@ namespace bigpimpin.Patches
             if (!_logged)
             {
                 _logged = true;
-                MelonLogger.Warning("[bigpimpin] CHANGE-313: ContactsApp.Update threw (suppressed once-logged, S1API populates RegionDict via deferred Start) - " + __exception.GetType().Name + ": " + __exception.Message);
+                MelonLogger.Warning("[bigpimpin] ContactsApp.Update threw (suppressed once-logged, S1API populates RegionDict via deferred Start) - " + __exception.GetType().Name + ": " + __exception.Message);
             }
             // Fail open: suppress rather than rethrow.
             return null;

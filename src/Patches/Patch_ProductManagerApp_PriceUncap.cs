@@ -125,7 +125,7 @@ namespace bigpimpin.Patches
                 if (!_logged)
                 {
                     _logged = true;
-                    MelonLogger.Warning("[bigpimpin] CHANGE-299: GetSaveString prefix purge failed: " + e.Message);
+                    MelonLogger.Warning("[bigpimpin] GetSaveString prefix purge failed: " + e.Message);
                 }
             }
         }
@@ -169,7 +169,7 @@ namespace bigpimpin.Patches
                 if (!_logged)
                 {
                     _logged = true;
-                    MelonLogger.Warning("[bigpimpin] CHANGE-299: GetSaveString postfix re-attach failed: " + e.Message);
+                    MelonLogger.Warning("[bigpimpin] GetSaveString postfix re-attach failed: " + e.Message);
                 }
             }
         }

@@ -47,11 +47,11 @@ namespace bigpimpin.Patches
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-287 ensure Heroin container failed: " + ex.Message);
+                MelonLogger.Warning("[bigpimpin] ensure Heroin container failed: " + ex.Message);
             }
         }
 
-        // CHANGE-287: If no ProductTypeContainer has drugType HEROIN, clone one from a real product
+        // If no ProductTypeContainer has drugType HEROIN, clone one from a real product
         // container so the panel has its own Entries grid.
         private static void EnsureHeroinContainer(ProductManagerApp app)
         {
@@ -149,7 +149,7 @@ namespace bigpimpin.Patches
             if (cloneEntriesGo == null)
             {
                 UnityEngine.Object.Destroy(cloneObj);
-                MelonLogger.Warning("[bigpimpin] CHANGE-297: clone has no Entries-like child.");
+                MelonLogger.Warning("[bigpimpin] clone has no Entries-like child.");
                 return;
             }
 
@@ -158,7 +158,7 @@ namespace bigpimpin.Patches
             if (cloneEntries == null)
             {
                 UnityEngine.Object.Destroy(cloneObj);
-                MelonLogger.Warning("[bigpimpin] CHANGE-297: cloneEntries has no RectTransform.");
+                MelonLogger.Warning("[bigpimpin] cloneEntries has no RectTransform.");
                 return;
             }
 
@@ -242,7 +242,7 @@ namespace bigpimpin.Patches
             return false;
         }
 
-        // CHANGE-298: An existing Heroin container is renamed and activated; inside the cloned
+        // An existing Heroin container is renamed and activated; inside the cloned
         // Escorts section it is moved last and gets a fresh header cloned in front of it.
         private static void NormalizeHeroinContainer(ProductTypeContainer heroinContainer)
         {
@@ -367,7 +367,7 @@ namespace bigpimpin.Patches
             try
             {
                 if (__instance == null) return;
-                MelonLogger.Msg("[bigpimpin] CHANGE-295: Start postfix fired.");
+                MelonLogger.Msg("[bigpimpin] Start postfix fired.");
                 // The tab is relabeled before entries are moved. The move step returns early when
                 // no Heroin container exists.
                 RenameHeroinTab(__instance);

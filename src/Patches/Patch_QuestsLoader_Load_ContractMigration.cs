@@ -9,7 +9,7 @@ using ScheduleOne.Persistence.Loaders;
 namespace bigpimpin.Patches
 {
     /// <summary>
-    /// CHANGE-334: Remove stale escort-contract receipts from Quests.json before
+    /// Remove stale escort-contract receipts from Quests.json before
     /// QuestsLoader.Load reads it.
     /// </summary>
     [HarmonyPatch(typeof(QuestsLoader), "Load")]
@@ -30,7 +30,7 @@ namespace bigpimpin.Patches
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-334: contract receipts migration failed (fail-open): " + ex.Message);
+                MelonLogger.Warning("[bigpimpin] contract receipts migration failed (fail-open): " + ex.Message);
             }
         }
 
@@ -52,7 +52,7 @@ namespace bigpimpin.Patches
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-334: Quests.json parse failed: " + ex.Message);
+                MelonLogger.Warning("[bigpimpin] Quests.json parse failed: " + ex.Message);
                 return;
             }
 
@@ -89,11 +89,11 @@ namespace bigpimpin.Patches
                     // The file may have vanished since the existence check above.
                     File.Move(tempPath, path);
                 }
-                MelonLogger.Msg("[bigpimpin] CHANGE-334: stale escort contract receipts removed from Quests.json — " + removed + " entries.");
+                MelonLogger.Msg("[bigpimpin] stale escort contract receipts removed from Quests.json — " + removed + " entries.");
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-334: failed to write sanitized Quests.json: " + ex.Message);
+                MelonLogger.Warning("[bigpimpin] failed to write sanitized Quests.json: " + ex.Message);
             }
         }
 

@@ -7,7 +7,7 @@ using ScheduleOne.Persistence.Loaders;
 namespace bigpimpin.Patches
 {
     /// <summary>
-    /// CHANGE-322: swallows exceptions thrown by Customer.UpdateDealAttendance,
+    /// Swallows exceptions thrown by Customer.UpdateDealAttendance,
     /// logging the first one with the customer's name.
     /// </summary>
     [HarmonyPatch(typeof(Customer), "UpdateDealAttendance")]
@@ -27,7 +27,7 @@ namespace bigpimpin.Patches
                 // The name lookup is guarded so that logging itself cannot throw out of the
                 // finalizer.
                 try { npcName = __instance?.NPC?.FullName ?? "<unknown>"; } catch { npcName = "<unresolvable>"; }
-                MelonLogger.Warning("[bigpimpin] CHANGE-322: Customer.UpdateDealAttendance threw (suppressed once-logged) - customer=" + npcName + " " + __exception.GetType().Name + ": " + __exception.Message);
+                MelonLogger.Warning("[bigpimpin] Customer.UpdateDealAttendance threw (suppressed once-logged) - customer=" + npcName + " " + __exception.GetType().Name + ": " + __exception.Message);
             }
             // Fail open: suppress rather than rethrow.
             return null;
@@ -35,7 +35,7 @@ namespace bigpimpin.Patches
     }
 
     /// <summary>
-    /// CHANGE-323: swallows exceptions thrown by QuestsLoader.Load, logging the
+    /// Swallows exceptions thrown by QuestsLoader.Load, logging the
     /// first one with the load path.
     /// </summary>
     [HarmonyPatch(typeof(QuestsLoader), "Load")]
@@ -51,7 +51,7 @@ namespace bigpimpin.Patches
             if (!_logged)
             {
                 _logged = true;
-                MelonLogger.Warning("[bigpimpin] CHANGE-323: QuestsLoader.Load threw (suppressed once-logged) - path='" + (mainPath ?? "<null>") + "' " + __exception.GetType().Name + ": " + __exception.Message);
+                MelonLogger.Warning("[bigpimpin] QuestsLoader.Load threw (suppressed once-logged) - path='" + (mainPath ?? "<null>") + "' " + __exception.GetType().Name + ": " + __exception.Message);
             }
             // Fail open: suppress rather than rethrow.
             return null;
