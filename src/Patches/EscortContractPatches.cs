@@ -529,16 +529,16 @@ internal static class EscortContractPatches
 
         try
         {
-            string custNpcIdForLog = customer?.NPC?.ID;
+            string customerNpcId = customer?.NPC?.ID;
             // Escort source order: the preemptive walk, then the customer's registered mapping,
             // then the showroom escort for the customer's location and tier.
-            escort ??= EscortContractService.GetEscortForCustomer(custNpcIdForLog);
+            escort ??= EscortContractService.GetEscortForCustomer(customerNpcId);
             escort ??= PickEscortForContract(contract, customer);
             if (escort != null)
             {
                 // This mapping is what TryFindFollowupCustomerFor and RefreshDeliveryLocationName
                 // read. ClearEscortMapping removes it after cleanup.
-                EscortContractService.RegisterEscortForCustomer(custNpcIdForLog, escort);
+                EscortContractService.RegisterEscortForCustomer(customerNpcId, escort);
             }
 
             if (escort != null && !hasPreemptiveWalk)
@@ -1970,12 +1970,12 @@ internal static class EscortContractPatches
         }
     }
 
-    private static bool IsNear(NPC customerNpc, Vector3 target, float maxDistance)
+    private static bool IsNear(NPC npc, Vector3 target, float maxDistance)
     {
         try
         {
-            if (customerNpc == null || customerNpc.transform == null) return false;
-            Vector3 delta = customerNpc.transform.position - target;
+            if (npc == null || npc.transform == null) return false;
+            Vector3 delta = npc.transform.position - target;
             delta.y = 0f;
             // Horizontal distance only. Example: 1.8 m is compared as 3.24 against the squared
             // offset.

@@ -594,11 +594,11 @@ namespace bigpimpin.Patches
             clone.name = EscortsHeaderName;
             SetHeaderText(clone);
 
-            RectTransform parentRect = clone.GetComponent<RectTransform>();
+            RectTransform headerRect = clone.GetComponent<RectTransform>();
             // Inserting at the container's own index puts the header directly above it and pushes
             // the container down by one. For example, a container at index 4 ends up at 5 with the
             // header at 4.
-            if (parentRect != null) parentRect.SetSiblingIndex(escortContainer.GetSiblingIndex());
+            if (headerRect != null) headerRect.SetSiblingIndex(escortContainer.GetSiblingIndex());
             clone.SetActive(true);
         }
 
