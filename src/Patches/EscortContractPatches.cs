@@ -2102,7 +2102,7 @@ internal static class EscortContractPatches
 
     private static void StartMobileEscortWalk(EscortSlotLease lease, Vector3 target)
     {
-        BPLog.Trace("navmesh", "StartMobileEscortWalk escort='" + (lease?.EscortId ?? null) + "' target=" + target);
+        BPLog.Trace("navmesh", "StartMobileEscortWalk escort='" + lease?.EscortId + "' target=" + target);
         try
         {
             MelonLoader.MelonCoroutines.Start(StartMobileEscortWalkWhenReady(lease, target));
@@ -2424,7 +2424,7 @@ internal static class EscortContractPatches
             if (!moving && npc.Movement != null)
             {
                 EscortNavMeshSafety.ActivateAndWalk(npc, target, 5f);
-                BPLog.Trace("navmesh", "contract walk re-issue escort='" + (lease?.EscortId ) +
+                BPLog.Trace("navmesh", "contract walk re-issue escort='" + lease?.EscortId +
                                       "' target=" + target + " dist=" + horiz.ToString("0.0") +
                                       "m (was idle)");
             }

@@ -34,7 +34,6 @@ namespace bigpimpin.Patches
                 if (__instance == null || !__instance.IsTracked) return;
                 var c = GameCompat.TryCast<ScheduleOne.Quests.Contract>(__instance);
                 if (c == null) return;
-                bigpimpin.Brothel.EscortTier _;
                 // Only contracts the tier lookup recognises as escort deals get untracked.
                 if (!EscortContractPatches.TryGetContractTierExternal(c, out _)) return;
                 c.SetIsTracked(false);
@@ -578,7 +577,7 @@ namespace bigpimpin.Patches
                 try
                 {
                     ScheduleOne.NPCs.NPC npc = null;
-                    try { npc = (__instance as ScheduleOne.NPCs.Responses.NPCResponses)?.npc; } catch { }
+                    try { npc = __instance?.npc; } catch { }
                     if (IsEscortNpc(npc))
                     {
                         TraceSuppressOnce();

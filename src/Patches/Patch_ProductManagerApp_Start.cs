@@ -354,8 +354,7 @@ namespace bigpimpin.Patches
             RectTransform headerRect = cloneObj.GetComponent<RectTransform>();
             if (headerRect != null)
             {
-                int targetIndex = cloneContainer.GetSiblingIndex();
-                headerRect.SetSiblingIndex(targetIndex);
+                headerRect.SetSiblingIndex(cloneContainer.GetSiblingIndex());
             }
 
             cloneObj.SetActive(true);
@@ -577,8 +576,7 @@ namespace bigpimpin.Patches
             Transform parent = escortContainer?.parent;
             if (parent == null) return;
 
-            bool inEscortsSection = IsEscortsSection(parent);
-            if (!inEscortsSection) return;
+            if (!IsEscortsSection(parent)) return;
 
             RemoveExistingEscortsHeaders(parent);
 
