@@ -272,13 +272,13 @@ internal static class EscortContractPatches
         {
             NPC npc = customer?.NPC;
             // Default location for a missing customer or a failed region lookup.
-            if (npc == null) return "MidnightSuites";
+            if (npc == null) return EscortLocations.MidnightSuites;
 
             return EscortLocations.GetLocationIdForRegion(npc.Region);
         }
         catch
         {
-            return "MidnightSuites";
+            return EscortLocations.MidnightSuites;
         }
     }
 
