@@ -152,7 +152,7 @@ namespace bigpimpin.Helper
                     return;
                 }
 
-                if ((UnityEngine.Object)_tattooSource == (UnityEngine.Object)null)
+                if (_tattooSource == null)
                 {
                     _tattooMuted = false;
                     if (_resolveDone) return; // stopped once the resolver gives up
@@ -221,14 +221,14 @@ namespace bigpimpin.Helper
                 {
                     AudioSource s = array[i];
                     // Our own ambient source is never a candidate.
-                    if ((UnityEngine.Object)s == (UnityEngine.Object)null || (UnityEngine.Object)s == (UnityEngine.Object)_source) continue;
+                    if (s == null || s == _source) continue;
 
                     string gameObjectName = null;
                     string parentName = null;
                     try
                     {
-                        gameObjectName = (UnityEngine.Object)((UnityEngine.Component)s).gameObject != (UnityEngine.Object)null
-                            ? ((UnityEngine.Object)((UnityEngine.Component)s).gameObject).name
+                        gameObjectName = s.gameObject != null
+                            ? s.gameObject.name
                             : null;
                     }
                     catch
@@ -236,9 +236,9 @@ namespace bigpimpin.Helper
                     }
                     try
                     {
-                        Transform t = ((UnityEngine.Component)s).transform;
-                        if ((UnityEngine.Object)t != (UnityEngine.Object)null && (UnityEngine.Object)t.parent != (UnityEngine.Object)null)
-                            parentName = ((UnityEngine.Object)t.parent).name;
+                        Transform t = s.transform;
+                        if (t != null && t.parent != null)
+                            parentName = t.parent.name;
                     }
                     catch
                     {
@@ -284,7 +284,7 @@ namespace bigpimpin.Helper
         {
             try
             {
-                if ((UnityEngine.Object)_tattooSource != (UnityEngine.Object)null) _tattooSource.mute = false;
+                if (_tattooSource != null) _tattooSource.mute = false;
             }
             catch
             {
@@ -302,11 +302,11 @@ namespace bigpimpin.Helper
             // OnSceneLoaded to handle.
             RestoreTattooMute();
 
-            if ((UnityEngine.Object)_source != (UnityEngine.Object)null)
+            if (_source != null)
             {
                 try { _source.Stop(); } catch { }
             }
-            if ((UnityEngine.Object)_audioObject != (UnityEngine.Object)null)
+            if (_audioObject != null)
             {
                 try { UnityEngine.Object.Destroy(_audioObject); } catch { }
             }
@@ -468,7 +468,7 @@ namespace bigpimpin.Helper
         {
             try
             {
-                if ((UnityEngine.Object)_source == (UnityEngine.Object)null) return;
+                if (_source == null) return;
 
                 bool settled;
                 // If the time cannot be read, the gate counts as passed.
@@ -513,7 +513,7 @@ namespace bigpimpin.Helper
             {
                 if (!TryResolveCenter(out Vector3 center)) return false;
                 ScheduleOne.PlayerScripts.Player local = ScheduleOne.PlayerScripts.Player.Local;
-                if ((UnityEngine.Object)local == (UnityEngine.Object)null || (UnityEngine.Object)local.transform == (UnityEngine.Object)null) return false;
+                if (local == null || local.transform == null) return false;
                 // Pimp at (0,0,0) and door at (10,0,0) put the center at (5,0,0). A player at
                 // (25,0,0) is 20 m away and in range; at (28,0,0) they are 23 m away and out.
                 return (local.transform.position - center).sqrMagnitude <= PlayRange * PlayRange;
@@ -545,13 +545,13 @@ namespace bigpimpin.Helper
 
         private static string SafeName(AudioSource s)
         {
-            try { return (UnityEngine.Object)((UnityEngine.Component)s).gameObject != (UnityEngine.Object)null ? ((UnityEngine.Object)((UnityEngine.Component)s).gameObject).name : "?"; }
+            try { return s.gameObject != null ? s.gameObject.name : "?"; }
             catch { return "?"; }
         }
 
         private static string SafeClip(AudioSource s)
         {
-            try { return ((UnityEngine.Object)s.clip != (UnityEngine.Object)null ? ((UnityEngine.Object)s.clip).name : "(none)"); }
+            try { return (s.clip != null ? s.clip.name : "(none)"); }
             catch { return "?"; }
         }
 
