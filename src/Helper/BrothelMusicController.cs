@@ -161,17 +161,17 @@ namespace bigpimpin.Helper
                     _resolveTimer = 0f;
                     // True once past the give-up time. If the time read throws it stays false, and
                     // scanning continues.
-                    bool flag = false;
+                    bool pastGiveUp = false;
                     try
                     {
-                        flag = UnityEngine.Time.realtimeSinceStartup > _resolveGiveUpAt;
+                        pastGiveUp = UnityEngine.Time.realtimeSinceStartup > _resolveGiveUpAt;
                     }
                     catch
                     {
                     }
                     // The deadline is checked only after a failed scan, so one last scan always
                     // runs past it.
-                    if (!TryResolveTattooSource() && flag)
+                    if (!TryResolveTattooSource() && pastGiveUp)
                     {
                         _resolveDone = true;
                         BPLog.DebugWarn("[bigpimpin][music] tattoo shop audio source not found - giving up (nothing muted)");
@@ -215,11 +215,11 @@ namespace bigpimpin.Helper
             {
                 // FindObjectsOfType returns only active objects, so a source on an inactive object
                 // is found only once it activates.
-                AudioSource[] array = UnityEngine.Object.FindObjectsOfType<AudioSource>();
-                if (array == null) return false;
-                for (int i = 0; i < array.Length; i++)
+                AudioSource[] sources = UnityEngine.Object.FindObjectsOfType<AudioSource>();
+                if (sources == null) return false;
+                for (int i = 0; i < sources.Length; i++)
                 {
-                    AudioSource s = array[i];
+                    AudioSource s = sources[i];
                     // Our own ambient source is never a candidate.
                     if (s == null || s == _source) continue;
 
