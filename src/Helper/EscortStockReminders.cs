@@ -93,7 +93,7 @@ namespace bigpimpin.Helper
                 // the host.
                 if (ModNet.IsClientPeer || !NetworkHelper.IsHost)
                 {
-                    BigPimpMessaging.SendEscortMessageExternal(tier, EscortReminderTexts.PunchDialogue(tier, 4));
+                    BigPimpMessaging.SendEscortMessageExternal(tier, EscortReminderTexts.PunchDialogue(tier, EscortStockManager.LeaveConsecutiveThreshold));
                     BigPimpMessaging.SendPimpMessageExternal(EscortReminderTexts.PunchedAwayPimpAck(tier));
                     try { PunchNetSync.NotifyPunchedAway(tier); } catch { }
                     return;
@@ -102,7 +102,7 @@ namespace bigpimpin.Helper
                 // Locks first so the display refresh already sees the tier as gone.
                 EscortDealerUnlocks.LockAndSave(tier);
                 EscortLocationDisplayController.Refresh();
-                BigPimpMessaging.SendEscortMessageExternal(tier, EscortReminderTexts.PunchDialogue(tier, 4));
+                BigPimpMessaging.SendEscortMessageExternal(tier, EscortReminderTexts.PunchDialogue(tier, EscortStockManager.LeaveConsecutiveThreshold));
                 BigPimpMessaging.SendPimpMessageExternal(EscortReminderTexts.PunchedAwayPimpAck(tier));
                 BigPimpMessaging.NotifyTierLeftReoffer(tier);
                 try { BigPimpinSaveData.Instance?.PushNow(); } catch { }
