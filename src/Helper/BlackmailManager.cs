@@ -1064,10 +1064,9 @@ namespace bigpimpin.Helper
         {
             try
             {
-                object value = ReadMember(obj, name);
                 // Only a real string is returned. A value of any other type gives null and is not
                 // converted.
-                return value as string;
+                return ReadMember(obj, name) as string;
             }
             catch
             {

@@ -17,8 +17,7 @@ namespace bigpimpin.Helper
         public static byte[] ReadEmbeddedBytes(string resourceName)
         {
             if (string.IsNullOrEmpty(resourceName)) return null;
-            var asm = Assembly.GetExecutingAssembly();
-            using (var stream = asm.GetManifestResourceStream(resourceName))
+            using (var stream = Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 if (stream == null) return null;
                 var buf = new byte[stream.Length];

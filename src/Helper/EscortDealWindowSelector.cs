@@ -18,8 +18,7 @@ namespace bigpimpin.Helper
                 // Night is the fallback when time is unavailable or anything throws.
                 if (tm == null)
                     return ScheduleOne.Economy.EDealWindow.Night;
-                int currentTime = tm.CurrentTime;
-                int currentHour = (currentTime / 100) % 24;
+                int currentHour = (tm.CurrentTime / 100) % 24;
                 // Hour 23 plus 2 wraps to 1, which maps to Morning.
                 int desiredHour = (currentHour + MinLeadHours) % 24;
 

@@ -59,8 +59,7 @@ namespace bigpimpin.Helper
             // Ends the previous variant first. Otherwise its entry would be overwritten and its
             // action never ended.
             End(slotId);
-            IdleVariant v = PickRandomVariant(tier);
-            Begin(slotId, v);
+            Begin(slotId, PickRandomVariant(tier));
         }
 
         public static void BeginForPoi(string slotId, EscortPOIType poiType, EscortTier? tier)

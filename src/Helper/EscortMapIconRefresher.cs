@@ -27,10 +27,9 @@ namespace bigpimpin.Helper
             _methodLookupDone = true;
             try
             {
-                var apiType = typeof(NPCAppearance);
                 // Looked up by name across static members of any visibility. An overload makes
                 // GetMethod throw, which leaves null.
-                _updatePoiIconsMethod = apiType.GetMethod(
+                _updatePoiIconsMethod = typeof(NPCAppearance).GetMethod(
                     "UpdatePoiIcons",
                     BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static);
             }

@@ -306,8 +306,7 @@ internal static class EscortRoamingController
         {
             BPLog.Trace("poi-action",
                 $"AtPOI action escort='{p.Escort?.Name}' tier={p.Tier} type={p.TargetType} pos={npc.transform.position}");
-            EscortSlotBase slot = GetSlot(p);
-            slot?.BeginPoiIdle(p.TargetType);
+            GetSlot(p)?.BeginPoiIdle(p.TargetType);
         }
         catch (Exception ex) { BPLog.TraceWarn("poi-action", $"TryTriggerPoiAction exception: {ex.Message}"); }
     }

@@ -36,9 +36,8 @@ namespace bigpimpin.Helper
                 var tm = ScheduleOne.DevUtilities.NetworkSingleton<ScheduleOne.GameTime.TimeManager>.Instance;
                 if (tm == null)
                     return false;
-                int currentTime = tm.CurrentTime;
                 // CurrentTime is read as HHMM, so 2330 gives hour 23.
-                hour = (currentTime / 100) % 24;
+                hour = (tm.CurrentTime / 100) % 24;
                 return true;
             }
             catch { return false; }
