@@ -33,7 +33,7 @@ namespace bigpimpin.Helper
             public string SlotId;
             public EscortTier Tier;
             public Sprite Captured;
-            public int CapturedHash;
+            public int CapturedInstanceId;
             public float NextPollAt;
         }
 
@@ -100,7 +100,7 @@ namespace bigpimpin.Helper
             {
                 // First acceptance window: wait until current is non-null so we capture the
                 // actual game-assigned sprite rather than a premature null.
-                pin = new PinnedMugshot { SlotId = slotId, Tier = tier, Captured = null, CapturedHash = 0, NextPollAt = now + CaptureGraceSeconds };
+                pin = new PinnedMugshot { SlotId = slotId, Tier = tier, Captured = null, CapturedInstanceId = 0, NextPollAt = now + CaptureGraceSeconds };
                 _pins[slotId] = pin;
             }
             else if (pin.Captured == null)
@@ -111,7 +111,7 @@ namespace bigpimpin.Helper
                 pin.Captured = current;
                 // Identity is the Unity instance ID, so a different Sprite object counts as
                 // changed even if it looks the same. A failed read stores 0.
-                try { pin.CapturedHash = current.GetInstanceID(); } catch { pin.CapturedHash = 0; }
+                try { pin.CapturedInstanceId = current.GetInstanceID(); } catch { pin.CapturedInstanceId = 0; }
                 pin.NextPollAt = now + PollInterval;
             }
             else
@@ -127,9 +127,9 @@ namespace bigpimpin.Helper
                     return;
                 }
 
-                int currentHash = 0;
-                try { currentHash = current.GetInstanceID(); } catch { }
-                if (currentHash != pin.CapturedHash)
+                int currentInstanceId = 0;
+                try { currentInstanceId = current.GetInstanceID(); } catch { }
+                if (currentInstanceId != pin.CapturedInstanceId)
                 {
                     TryPushSprite(npc, pin.Captured);
                 }
