@@ -290,7 +290,7 @@ namespace bigpimpin.Products
             }
             catch (Exception ex)
             {
-                MelonLogger.Warning("[bigpimpin] CHANGE-280 assign DrugTypes(Heroin) failed for " + id + ": " + ex.Message);
+                MelonLogger.Warning("[bigpimpin] assign DrugTypes(Heroin) failed for " + id + ": " + ex.Message);
             }
 
             try
