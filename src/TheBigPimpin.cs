@@ -113,7 +113,7 @@ public class bigpimpinMod : MelonMod
             try { NPC.EscortMobileInventoryHook.ResetForSceneReload(); } catch { }
             try { Clients.EscortAutoHandoverWatcher.ResetForSceneReload(); } catch { }
             try { Helper.BigPimpinIntro.ResetQuestInstanceFlag(); } catch { }
-            try { World.WorldPositions.ResetBrothelDoorCache(); } catch { }
+            try { World.WorldPositions.ResetDeadDropCache(); } catch { }
             // Registrations are reasserted before TryEnsureAll runs against them.
             try { World.BrothelDeliveryLocations.ReassertRegistrations(); } catch { }
             try { World.BrothelDeliveryLocations.TryEnsureAll(); } catch { }
@@ -246,11 +246,11 @@ public class bigpimpinMod : MelonMod
             try
             {
                 // Stays false if the multiplayer query throws.
-                bool _mp = false;
-                try { _mp = Net.ModNet.IsMultiplayer; } catch { }
+                bool isMultiplayer = false;
+                try { isMultiplayer = Net.ModNet.IsMultiplayer; } catch { }
                 // Clients and any multiplayer session keep the client model visible;
                 // the single-player host keeps the NPC anchored.
-                if (!NetworkHelper.IsHost || _mp)
+                if (!NetworkHelper.IsHost || isMultiplayer)
                 {
                     BigPimpNPC.EnsureClientModelVisible();
                 }

@@ -130,11 +130,11 @@ namespace bigpimpin.Brothel
             {
                 // If the progression snapshot throws, the save still goes ahead with 0 points,
                 // level -1, not departed and no dates.
-                int pts; int maxLab; bool departed;
+                int pts; int maxAnnouncedLevel; bool departed;
                 List<int> dates;
-                PimpProgressionManager.SnapshotForSave(out pts, out maxLab, out departed, out dates);
+                PimpProgressionManager.SnapshotForSave(out pts, out maxAnnouncedLevel, out departed, out dates);
                 data.PimpPoints = pts;
-                data.PimpMaxAnnouncedLevel = maxLab;
+                data.PimpMaxAnnouncedLevel = maxAnnouncedLevel;
                 data.BigPimpDeparted = departed;
                 data.PimpDatesByTier = dates;
             }

@@ -33,8 +33,8 @@ namespace bigpimpin.UI
             {
                 // The 2x2 size is a placeholder. LoadImage resizes the texture to the image's
                 // dimensions.
-                UnityEngine.Texture2D mergedTexture = new UnityEngine.Texture2D(2, 2);
-                bool loaded = UnityEngine.ImageConversion.LoadImage(mergedTexture, textureData);
+                UnityEngine.Texture2D texture = new UnityEngine.Texture2D(2, 2);
+                bool loaded = UnityEngine.ImageConversion.LoadImage(texture, textureData);
                 if (!loaded)
                 {
                     MelonLogger.Error($"[bigpimpin] ImageConversion.LoadImage FAILED");
@@ -43,12 +43,12 @@ namespace bigpimpin.UI
                 
                 // Keeps the texture from being freed by Unity's unused-asset cleanup while the
                 // sprite still refers to it.
-                mergedTexture.hideFlags |= UnityEngine.HideFlags.DontUnloadUnusedAsset;
+                texture.hideFlags |= UnityEngine.HideFlags.DontUnloadUnusedAsset;
 
                 // The sprite covers the whole texture with its pivot at the centre.
                 UnityEngine.Sprite sprite = UnityEngine.Sprite.Create(
-                    mergedTexture,
-                    new UnityEngine.Rect(0f, 0f, mergedTexture.width, mergedTexture.height),
+                    texture,
+                    new UnityEngine.Rect(0f, 0f, texture.width, texture.height),
                     new UnityEngine.Vector2(0.5f, 0.5f)
                 );
 

@@ -160,13 +160,13 @@ namespace bigpimpin.World
         /// </summary>
         public static Vector3 GetBrothelDoorPosition()
         {
-            return _brothelDoorCached;
+            return BrothelDoorPosition;
         }
 
-        private static readonly Vector3 _brothelDoorCached = new Vector3(-131.4f, -3f, 80.5f);
+        private static readonly Vector3 BrothelDoorPosition = new Vector3(-131.4f, -3f, 80.5f);
 
         /// <summary>Clears the cached dead drop position so it is looked up again.</summary>
-        public static void ResetBrothelDoorCache()
+        public static void ResetDeadDropCache()
         {
             // The next GetTattooShopDeadDropPosition call searches the live list again, and the
             // spawn and meeting positions follow the result.
