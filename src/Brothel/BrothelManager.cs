@@ -228,7 +228,7 @@ namespace bigpimpin.Brothel
             BrothelLocation location = GetLocationById(brothelId);
             if (location == null) return false;
             // Upgrade level is capped at 3.
-            if (location.CapacityUpgradeLevel >= 3) return false;
+            if (location.CapacityUpgradeLevel >= BrothelUpgrades.MaxLevel) return false;
 
             int cost = BrothelUpgrades.GetUpgradeCost(location.CapacityUpgradeLevel);
             // A non-positive cost is treated as no upgrade available.

@@ -197,7 +197,7 @@ namespace bigpimpin.Brothel
                     if (d == null) continue;
                     string dropName = null;
                     try { dropName = d.DeadDropName; } catch { dropName = null; }
-                    if (string.Equals(dropName, "Alleyway behind Top Tattoo",
+                    if (string.Equals(dropName, World.WorldPositions.TattooShopDeadDropName,
                         StringComparison.OrdinalIgnoreCase))
                     {
                         return d;

@@ -30,7 +30,7 @@ namespace bigpimpin.Brothel
             try
             {
                 float progress = EscortStockManager.GetCooldownReductionProgress(
-                    "MidnightSuites", tier);
+                    EscortLocations.MidnightSuites, tier);
                 if (progress <= 0f) return baseSec;
                 double floor = ModConfig.GetSupaHoeCooldownSeconds(tier);
                 if (floor > baseSec) floor = baseSec;

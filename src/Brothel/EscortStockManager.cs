@@ -150,7 +150,7 @@ namespace bigpimpin.Brothel
             if (e == null) return 0f;
             if (e.SupaHoe) return 1f;
             // Total punches divided by 30, clamped to [0,1]; 15 punches give 0.5.
-            float p = e.PunchCountTotal / (float)MaxStockBaggies;
+            float p = e.PunchCountTotal / (float)SupaHoePunchThreshold;
             return p < 0 ? 0 : (p > 1 ? 1 : p);  // clamp [0,1]
         }
 

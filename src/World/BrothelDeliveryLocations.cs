@@ -98,7 +98,7 @@ namespace bigpimpin.World
                 GameObject root = new GameObject("BigPimp_DeliveryLocation_" + def.LocationId);
                 // MidnightSuites uses the fixed brothel door position; other brothels keep their
                 // authored door positions. The CustomerStandPoint sits two units in front of it.
-                Vector3 delivPos = string.Equals(def.LocationId, "MidnightSuites", StringComparison.OrdinalIgnoreCase)
+                Vector3 delivPos = string.Equals(def.LocationId, EscortLocations.MidnightSuites, StringComparison.OrdinalIgnoreCase)
                     ? WorldPositions.GetBrothelDoorPosition()
                     : def.DoorPosition;
                 // Snapped so the location lies on walkable ground that delivery staff can path to.

@@ -191,7 +191,7 @@ namespace bigpimpin.World
 
                 string name;
                 try { name = candidate.DeadDropName; } catch { name = null; }
-                if (string.Equals(name, "Alleyway behind Top Tattoo", StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(name, WorldPositions.TattooShopDeadDropName, StringComparison.OrdinalIgnoreCase))
                     return candidate;
             }
             return null;
