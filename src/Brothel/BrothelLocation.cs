@@ -84,8 +84,7 @@ namespace bigpimpin.Brothel
                 EscortInstance escort = EscortManager.GetEscortById(escortId);
                 if (escort == null) continue;
 
-                float escortMultiplier = EscortTierHelper.GetIncomeMultiplier(escort.Tier);
-                totalMultiplier += escortMultiplier;
+                totalMultiplier += EscortTierHelper.GetIncomeMultiplier(escort.Tier);
                 validEscortCount++;
             }
 
@@ -94,8 +93,7 @@ namespace bigpimpin.Brothel
             // Average times count equals the sum of multipliers. For example, rate 40 with
             // multipliers 1.0 and 1.5 gives 1.25 × 2 × 40 = 100.
             float averageMultiplier = totalMultiplier / validEscortCount;
-            float effectiveIncome = BaseRate * validEscortCount * averageMultiplier;
-            return effectiveIncome;
+            return BaseRate * validEscortCount * averageMultiplier;
         }
 
         public void SyncAssignedEscorts()

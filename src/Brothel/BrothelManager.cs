@@ -73,8 +73,7 @@ namespace bigpimpin.Brothel
                 try
                 {
                     // A failing location is logged and skipped; the others still pay.
-                    float locationIncome = GenerateIncomeForLocation(location);
-                    totalIncome += locationIncome;
+                    totalIncome += GenerateIncomeForLocation(location);
                 }
                 catch (Exception ex)
                 {
@@ -84,8 +83,7 @@ namespace bigpimpin.Brothel
             if (totalIncome > 0f)
             {
                 // Rounded once on the total rather than per location, e.g. 40.4 + 40.4 pays 81.
-                int rounded = Mathf.RoundToInt(totalIncome);
-                ClientSystem.AddCash(rounded);
+                ClientSystem.AddCash(Mathf.RoundToInt(totalIncome));
             }
         }
 
@@ -102,8 +100,7 @@ namespace bigpimpin.Brothel
                 if (escort == null) continue;
                 // Tick payout ignores tier, e.g. 3 existing escorts at rate 40 pay 120.
                 // CalculateIncome, used for the per-hour figure, applies tier multipliers.
-                float escortIncome = location.BaseRate;
-                totalIncome += escortIncome;
+                totalIncome += location.BaseRate;
             }
             return totalIncome;
         }

@@ -62,8 +62,7 @@ namespace bigpimpin.Brothel
                 existingIds.Add(brothel.Id);
                 if (!_markers.ContainsKey(brothel.Id))
                 {
-                    Vector3 pos = GetPositionForLocation(brothel);
-                    CreateMarker(brothel.Id, pos);
+                    CreateMarker(brothel.Id, GetPositionForLocation(brothel));
                 }
             }
             // Ids are gathered first because removing from the dictionary while enumerating Keys

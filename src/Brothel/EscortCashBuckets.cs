@@ -58,8 +58,7 @@ namespace bigpimpin.Brothel
             // Clients never accrue, so only the host's buckets hold money.
             if (!NetworkHelper.IsHost) return;
 
-            int prior = GetPending(tier);
-            int next = prior + amount;
+            int next = GetPending(tier) + amount;
             _pending[tier] = next;
 
             BPLog.Debug($"[bigpimpin] EscortCashBuckets accrued ${amount} for {tier} ({note}); pending=${next}");

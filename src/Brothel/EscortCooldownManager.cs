@@ -34,8 +34,7 @@ namespace bigpimpin.Brothel
                 if (progress <= 0f) return baseSec;
                 double floor = ModConfig.GetSupaHoeCooldownSeconds(tier);
                 if (floor > baseSec) floor = baseSec;
-                double reduced = baseSec - (baseSec - floor) * progress;
-                return reduced;
+                return baseSec - (baseSec - floor) * progress;
             }
             catch { return baseSec; }
         }

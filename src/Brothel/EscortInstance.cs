@@ -44,8 +44,7 @@ namespace bigpimpin.Brothel
         /// </summary>
         public float GetIncomeMultiplier()
         {
-            float tierMult = EscortTierHelper.GetIncomeMultiplier(Tier);
-            return tierMult * Efficiency * Loyalty;
+            return EscortTierHelper.GetIncomeMultiplier(Tier) * Efficiency * Loyalty;
         }
     }
 }

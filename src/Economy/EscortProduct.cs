@@ -66,8 +66,7 @@ namespace bigpimpin.Economy
         /// </summary>
         public static bool RollDealSuccess(float probability)
         {
-            float roll = (float)_rng.NextDouble();
-            return roll <= probability;
+            return (float)_rng.NextDouble() <= probability;
         }
 
         public static int CalculateEffectivePrice(int basePrice, EscortInstance escort)

@@ -34,8 +34,7 @@ namespace bigpimpin.UI
                 // The 2x2 size is a placeholder. LoadImage resizes the texture to the image's
                 // dimensions.
                 UnityEngine.Texture2D texture = new UnityEngine.Texture2D(2, 2);
-                bool loaded = UnityEngine.ImageConversion.LoadImage(texture, textureData);
-                if (!loaded)
+                if (!UnityEngine.ImageConversion.LoadImage(texture, textureData))
                 {
                     MelonLogger.Error($"[bigpimpin] ImageConversion.LoadImage FAILED");
                     return null;
@@ -46,13 +45,11 @@ namespace bigpimpin.UI
                 texture.hideFlags |= UnityEngine.HideFlags.DontUnloadUnusedAsset;
 
                 // The sprite covers the whole texture with its pivot at the centre.
-                UnityEngine.Sprite sprite = UnityEngine.Sprite.Create(
+                return UnityEngine.Sprite.Create(
                     texture,
                     new UnityEngine.Rect(0f, 0f, texture.width, texture.height),
                     new UnityEngine.Vector2(0.5f, 0.5f)
                 );
-
-                return sprite;
             }
             catch (Exception ex)
             {

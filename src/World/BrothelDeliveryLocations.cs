@@ -91,8 +91,7 @@ namespace bigpimpin.World
                 // The GUID depends only on LocationId, so the same venue gets the same GUID in
                 // every session.
                 string staticSeed = "bp-deliverylocation-" + def.LocationId;
-                byte[] bytes = StableGuidBytes(staticSeed);
-                Guid g = new Guid(bytes);
+                Guid g = new Guid(StableGuidBytes(staticSeed));
                 string guidStr = g.ToString();
 
                 GameObject root = new GameObject("BigPimp_DeliveryLocation_" + def.LocationId);
@@ -113,8 +112,7 @@ namespace bigpimpin.World
                 // units along +x. With no tiers it uses yaw 0, which is +z.
                 float standYaw = (def.Tiers != null && def.Tiers.Count > 0) ? def.Tiers[0].Yaw : 0f;
                 Vector3 standForward = Quaternion.Euler(0, standYaw, 0) * Vector3.forward;
-                Vector3 standTargetUnsnapped = deliverySnap + standForward * 2.0f;
-                Vector3 standTarget = SnapToNavMesh(standTargetUnsnapped);
+                Vector3 standTarget = SnapToNavMesh(deliverySnap + standForward * 2.0f);
                 standPointGo.transform.position = standTarget;
                 // After snapping, both points can land in the same place, and LookRotation needs a
                 // non-zero direction, so standForward is used when they are within 0.1 units
