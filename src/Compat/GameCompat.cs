@@ -62,12 +62,11 @@ namespace bigpimpin.Compat
         internal static T Cast<T>(this object self) where T : class => (T)self;
 
         /// <summary>
-        /// The cast makes Unity's overloaded comparison apply, so a destroyed object counts as not
-        /// alive.
+        /// Unity's overloaded comparison applies, so a destroyed object counts as not alive.
         /// </summary>
         internal static bool Alive(UnityEngine.Object o)
         {
-            return o != (UnityEngine.Object)null;
+            return o != null;
         }
     }
 }

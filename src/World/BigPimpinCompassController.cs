@@ -422,7 +422,7 @@ namespace bigpimpin.World
 
                         // A plain reference check; destroyed Unity targets are caught by the Unity
                         // null checks below.
-                        if (element == (object)null) dead = true;
+                        if (element == null) dead = true;
                         else
                         {
                             try
