@@ -105,8 +105,7 @@ namespace bigpimpin.Brothel
             // reminder flag for a tier without such a key is not saved.
             foreach (KeyValuePair<EscortTier, int> kv in _pending)
             {
-                bool sent; bool s;
-                sent = _reminderSent.TryGetValue(kv.Key, out s) ? s : false;
+                bool sent = _reminderSent.TryGetValue(kv.Key, out bool s) ? s : false;
                 list.Add(new EscortCashBucketEntry(kv.Key, kv.Value, sent));
             }
             return list;
@@ -144,8 +143,7 @@ namespace bigpimpin.Brothel
                 if (threshold <= 0) return;
                 if (pending < threshold) return;
 
-                bool already; bool v;
-                already = _reminderSent.TryGetValue(tier, out v) ? v : false;
+                bool already = _reminderSent.TryGetValue(tier, out bool v) ? v : false;
                 if (already) return;
 
                 // The flag is set before sending, so a failed send is not retried.
