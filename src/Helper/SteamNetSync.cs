@@ -85,9 +85,9 @@ namespace bigpimpin.Helper
         }
 
         /// <summary>
-        /// Set authoritative lobby stage. Only written when this client is the lobby host.
+        /// Set authoritative lobby state. Only written when this client is the lobby host.
         /// </summary>
-        public static void SetStage(string key, string value)
+        public static void SetState(string key, string value)
         {
             try
             {
@@ -97,11 +97,11 @@ namespace bigpimpin.Helper
             }
             catch (Exception ex)
             {
-                BPLog.DebugWarn($"[bigpimpin][net] SetStage('{key}') ex: {ex.Message}");
+                BPLog.DebugWarn($"[bigpimpin][net] SetState('{key}') ex: {ex.Message}");
             }
         }
 
-        public static string GetStage(string key)
+        public static string GetState(string key)
         {
             try
             {
@@ -111,7 +111,7 @@ namespace bigpimpin.Helper
             }
             catch (Exception ex)
             {
-                BPLog.DebugWarn($"[bigpimpin][net] GetStage('{key}') ex: {ex.Message}");
+                BPLog.DebugWarn($"[bigpimpin][net] GetState('{key}') ex: {ex.Message}");
             }
             return null;
         }

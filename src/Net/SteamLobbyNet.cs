@@ -20,8 +20,8 @@ namespace bigpimpin.Net
         /// </summary>
         public bool IsClientPeer  => SteamNetSync.IsInLobby && !SteamNetSync.IsLobbyHost;
 
-        public void SetState(string key, string value) => SteamNetSync.SetStage(key, value);
-        public string GetState(string key)            => SteamNetSync.GetStage(key);
+        public void SetState(string key, string value) => SteamNetSync.SetState(key, value);
+        public string GetState(string key)            => SteamNetSync.GetState(key);
 
         /// <summary>
         /// Runs on every frame tick so Steam sync is set up before state is used.
