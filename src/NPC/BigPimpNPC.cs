@@ -472,7 +472,7 @@ namespace bigpimpin.NPC
                         {
                             _spawnTarget = newTarget;
                             _spawnRot = Quaternion.Euler(0f, WorldPositions.GetBigPimpSpawnYaw(), 0f);
-                            BPLog.Debug("[bigpimpin][anchor] CHANGE-401: client _spawnTarget seeded at " + newTarget.ToString("F1"));
+                            BPLog.Debug("[bigpimpin][anchor] client _spawnTarget seeded at " + newTarget.ToString("F1"));
                         }
                     }
                     catch { }
