@@ -100,8 +100,7 @@ internal static class EscortDealerUnlocks
     public static bool Unlock(EscortTier tier)
     {
         if (!CanUnlock(tier)) return false;
-        bool added = _unlocked.Add(tier);
-        return added;
+        return _unlocked.Add(tier);
     }
 
     public static void UnlockAndSave(EscortTier tier)
@@ -172,8 +171,7 @@ internal static class EscortDealerUnlocks
 
     public static bool Lock(EscortTier tier)
     {
-        bool removed = _unlocked.Remove(tier);
-        return removed;
+        return _unlocked.Remove(tier);
     }
 
     public static void LockAndSave(EscortTier tier)

@@ -77,9 +77,7 @@ namespace bigpimpin.NPC
                 try { ii.SetMessage("Talk"); } catch { }
                 try { ii.SetInteractableState(InteractableObject.EInteractableState.Default); } catch { }
                 try { ii.SetInteractionType(InteractableObject.EInteractionType.Default); } catch { }
-                // Capture slot in a local so the lambda is stable across ticks.
-                var capturedSlot = slot;
-                Action a = () => HandleInteract(capturedSlot);
+                Action a = () => HandleInteract(slot);
                 ii.onInteractStart.AddListener(GameCompat.ToUnityAction(a));
                 // Recorded only after the listener is attached, so an exception above leaves the
                 // id free to retry.

@@ -151,10 +151,8 @@ namespace bigpimpin.NPC
             SplitName(escort, out string first, out string last);
 
             // ShowAt snaps only for smoking-idle placements. ShowNear always snaps.
-            bool showAtSpawn = smokingIdle;
-
             MelonCoroutines.Start(
-                ApplyAndTeleportWhenReady(lease, escort, first, last, worldPos, yaw, showAtSpawn, 600, smokingIdle));
+                ApplyAndTeleportWhenReady(lease, escort, first, last, worldPos, yaw, smokingIdle, 600, smokingIdle));
 
             return lease;
         }

@@ -122,10 +122,9 @@ namespace bigpimpin.NPC
 
         protected override void ConfigurePrefab(NPCPrefabBuilder builder)
         {
-            Vector3 spawnPos = HiddenPos;
             builder
                 .WithIdentity(SlotId, DefaultFirstName, DefaultLastName)
-                .WithSpawnPosition(spawnPos);
+                .WithSpawnPosition(HiddenPos);
 
             // Each builder extra is wrapped on its own, so a failure leaves the identity and spawn
             // position already configured.
