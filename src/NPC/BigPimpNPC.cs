@@ -466,8 +466,7 @@ namespace bigpimpin.NPC
                 {
                     try
                     {
-                        Vector3 newTarget; bool navMeshHit;
-                        newTarget = ComputeSpawnTarget(out navMeshHit);
+                        Vector3 newTarget = ComputeSpawnTarget(out bool navMeshHit);
                         if (navMeshHit)
                         {
                             _spawnTarget = newTarget;
@@ -534,12 +533,6 @@ namespace bigpimpin.NPC
 
                 if (hostCruising) return;
 
-                NPC npc;
-                bool parentReactivated;
-                bool modelReactivated;
-                Renderer[] renderers;
-                int reEnabled;
-
                 // A destroyed model reads as null here. It is re-attached only if one was attached
                 // before, so the first load is left to the setup coroutines.
                 if (_modelRoot == null)
@@ -601,8 +594,8 @@ namespace bigpimpin.NPC
                 }
                 catch { }
 
-                npc = CachedGameNpc;
-                parentReactivated = false;
+                NPC npc = CachedGameNpc;
+                bool parentReactivated = false;
                 // A deactivated NPC root is reactivated every tick, which would otherwise hide the
                 // child model.
                 if (npc != null && npc.gameObject != null && !npc.gameObject.activeSelf)
@@ -611,7 +604,7 @@ namespace bigpimpin.NPC
                     parentReactivated = true;
                 }
 
-                modelReactivated = false;
+                bool modelReactivated = false;
                 if (!_modelRoot.activeSelf && _lastVisible)
                 {
                     // A model deactivated by other means is turned back on each tick that reaches
@@ -627,8 +620,8 @@ namespace bigpimpin.NPC
                     _glbRenderers = _modelRoot.GetComponentsInChildren<Renderer>(true);
                     _glbRenderersRoot = _modelRoot;
                 }
-                renderers = _glbRenderers;
-                reEnabled = 0;
+                Renderer[] renderers = _glbRenderers;
+                int reEnabled = 0;
                 foreach (var r in renderers)
                 {
                     if (r == null) continue;
@@ -1270,8 +1263,7 @@ namespace bigpimpin.NPC
             // load, because the guard above returns while it is true.
             _glbLoadInFlight = true;
 
-            NPC npc;
-            npc = CachedGameNpc;
+            NPC npc = CachedGameNpc;
             if (npc == null)
             {
                 try { npc = NPCManager.GetNPC(NpcId); } catch { }
