@@ -324,14 +324,14 @@ namespace bigpimpin.NPC
         {
             try
             {
-                bool clientSoloRave = false;
-                try { clientSoloRave = !NetworkHelper.IsHost; } catch { }
+                bool isClient = false;
+                try { isClient = !NetworkHelper.IsHost; } catch { }
 
                 // On a joined client the model is always shown. The departed check below runs only
                 // on the host. If IsHost throws, the host path is taken.
-                if (clientSoloRave) visible = true;
+                if (isClient) visible = true;
 
-                if (visible && !clientSoloRave)
+                if (visible && !isClient)
                 {
                     try
                     {
@@ -523,15 +523,15 @@ namespace bigpimpin.NPC
 
                 // Host before the payphone call completes: anchor only,
                 // leave the model alone.
-                bool hostCruising = false;
-                // If IsHost throws, hostCruising stays false and the model is handled as below.
-                try { hostCruising = NetworkHelper.IsHost && !PayphoneQuestStartController.NelsonCallCompleted; } catch { }
+                bool hostBeforeNelsonCall = false;
+                // If IsHost throws, hostBeforeNelsonCall stays false and the model is handled as below.
+                try { hostBeforeNelsonCall = NetworkHelper.IsHost && !PayphoneQuestStartController.NelsonCallCompleted; } catch { }
 
-                // Anchoring runs before the host-cruising return, so the host pins the NPC even
+                // Anchoring runs before the hostBeforeNelsonCall return, so the host pins the NPC even
                 // while the model is left alone.
                 EnsureNpcAnchored();
 
-                if (hostCruising) return;
+                if (hostBeforeNelsonCall) return;
 
                 // A destroyed model reads as null here. It is re-attached only if one was attached
                 // before, so the first load is left to the setup coroutines.
@@ -570,12 +570,12 @@ namespace bigpimpin.NPC
                         int bigPimpCount = 0;
                         try
                         {
-                            var regv = NPCManager.NPCRegistry;
-                            for (int i = 0; i < regv.Count; i++)
+                            var registry = NPCManager.NPCRegistry;
+                            for (int i = 0; i < registry.Count; i++)
                             {
-                                var nn2 = regv[i];
-                                if (nn2 == null || nn2.ID == null) continue;
-                                if (nn2.ID.ToLower() == NpcId) bigPimpCount++;
+                                var entry = registry[i];
+                                if (entry == null || entry.ID == null) continue;
+                                if (entry.ID.ToLower() == NpcId) bigPimpCount++;
                             }
                         }
                         catch { }
@@ -1071,8 +1071,8 @@ namespace bigpimpin.NPC
                 }
             }
 
-            var skinned2 = root.GetComponentsInChildren<SkinnedMeshRenderer>(true);
-            foreach (var skin in skinned2)
+            var skinnedRenderers = root.GetComponentsInChildren<SkinnedMeshRenderer>(true);
+            foreach (var skin in skinnedRenderers)
             {
                 if (skin == null) continue;
                 skin.enabled = true;
@@ -1324,10 +1324,10 @@ namespace bigpimpin.NPC
             {
                 if (_pendingVisibility.HasValue)
                 {
-                    bool wasVisible = _pendingVisibility.Value;
+                    bool pendingVisible = _pendingVisibility.Value;
                     _pendingVisibility = null;
-                    BPLog.Debug($"[bigpimpin] BigPimp model ready — applying pending visibility={wasVisible}");
-                    SetVisible(wasVisible);
+                    BPLog.Debug($"[bigpimpin] BigPimp model ready — applying pending visibility={pendingVisible}");
+                    SetVisible(pendingVisible);
                 }
             }
             catch (System.Exception ex)

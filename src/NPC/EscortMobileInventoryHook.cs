@@ -71,14 +71,14 @@ namespace bigpimpin.NPC
                 // The NPC may not be spawned yet. Returning without recording the id lets a later
                 // tick try again.
                 if (npcObj == null) return;
-                var ii = EscortClientInteraction.ResolveDialogueInteractable(npcObj.gameObject, id);
-                if (ii == null) return;
-                EscortClientInteraction.PrepareForClient(id, ii);
-                try { ii.SetMessage("Talk"); } catch { }
-                try { ii.SetInteractableState(InteractableObject.EInteractableState.Default); } catch { }
-                try { ii.SetInteractionType(InteractableObject.EInteractionType.Default); } catch { }
+                var interactable = EscortClientInteraction.ResolveDialogueInteractable(npcObj.gameObject, id);
+                if (interactable == null) return;
+                EscortClientInteraction.PrepareForClient(id, interactable);
+                try { interactable.SetMessage("Talk"); } catch { }
+                try { interactable.SetInteractableState(InteractableObject.EInteractableState.Default); } catch { }
+                try { interactable.SetInteractionType(InteractableObject.EInteractionType.Default); } catch { }
                 Action a = () => HandleInteract(slot);
-                ii.onInteractStart.AddListener(GameCompat.ToUnityAction(a));
+                interactable.onInteractStart.AddListener(GameCompat.ToUnityAction(a));
                 // Recorded only after the listener is attached, so an exception above leaves the
                 // id free to retry.
                 _wired.Add(id);
