@@ -1256,13 +1256,13 @@ namespace bigpimpin.NPC
             // equal to null under Unity's equality, so a reload is allowed.
             if (_modelRoot != null) yield break;
 
-            // Use the cached NPC; fall back to NPCManager.GetNPC("big_pimp")
-            // if the cache is empty.
             if (_glbLoadInFlight) yield break;
             // Every early exit below resets this flag. Leaving it set would block every later
             // load, because the guard above returns while it is true.
             _glbLoadInFlight = true;
 
+            // Use the cached NPC; fall back to NPCManager.GetNPC("big_pimp")
+            // if the cache is empty.
             NPC npc = CachedGameNpc;
             if (npc == null)
             {

@@ -33,11 +33,6 @@ namespace bigpimpin.NPC
         // ---- Identity contract ----
 
         protected abstract string SlotId { get; }
-        /// <summary>
-        /// Only the tier suffix of SlotId is read, so this is safe to call from the base
-        /// constructor. Checks are case-insensitive, and an id ending "_exec" gives Executive.
-        /// Empty ids and unknown suffixes give null.
-        /// </summary>
         public abstract string LocationId { get; }
 
         // IsPhysical = true so the slot is a real registered NPC our other code
@@ -49,6 +44,8 @@ namespace bigpimpin.NPC
         /// Read the escort tier from the slot id suffix so virtual
         /// <see cref="InitialTier"/> is correct even when called from the base
         /// constructor before subclass overrides initialize.
+        /// Checks are case-insensitive, and an id ending "_exec" gives Executive. Empty ids and
+        /// unknown suffixes give null.
         /// </summary>
         public virtual EscortTier? InitialTier
         {
